@@ -1,0 +1,4 @@
+namespace Selbevio.UI.Views
+{
+	public delegate void ListLoadHandler(object sender, ListLoadType type, int index);
+}

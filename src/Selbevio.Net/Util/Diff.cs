@@ -1,0 +1,10 @@
+namespace Selbevio.Util
+{
+	public enum DiffOp
+	{
+		None,
+		Match,
+		Delete,
+		Insert
+	}
+}

@@ -1,0 +1,7 @@
+namespace Vernacular
+{
+	public interface ILanguageGenderProvider
+	{
+		LanguageGender LanguageGender { get; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace Vernacular
+{
+	public enum ResourceIdType
+	{
+		ComprehensibleIdentifier,
+		Base64,
+	}
+}
