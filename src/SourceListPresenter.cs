@@ -274,7 +274,7 @@ namespace Selbevio.UI.Presenters
 
 			if(list_album != null)
 			{
-				string track_count = SelbevioCatalog.GetSongCountString(list_album.Length);
+				string track_count = SelbevioCatalog.GetSongCountString((int)list_album.Length);
 				if(list_album.Duration != TimeSpan.Zero)
 				{
 					text = Vernacular.Catalog.Format("{0} - {1} ({2})", list_album.ReleaseDate.Year, track_count, list_album.DurationString);
@@ -286,7 +286,7 @@ namespace Selbevio.UI.Presenters
 			}
 			else if(list_playlist != null)
 			{
-				string track_count = SelbevioCatalog.GetSongCountString(list_playlist.Length);
+				string track_count = SelbevioCatalog.GetSongCountString((int)list_playlist.Length);
 				if(list_playlist.Duration != TimeSpan.Zero)
 				{
 					text = Vernacular.Catalog.Format("{0} - {1}", track_count, list_playlist.DurationString);

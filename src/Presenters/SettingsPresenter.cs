@@ -12,7 +12,6 @@ using Selbevio.Player;
 using Selbevio.Local;
 using Selbevio.MobileCarrier;
 using Selbevio.MobileCarrier.Subscription;
-using Selbevio.Log;
 using Selbevio.Localization;
 
 namespace Selbevio.UI.Presenters

@@ -8,7 +8,6 @@ using Selbevio.Sleepers;
 using Selbevio.Net.Secret;
 using Selbevio.MobileCarrier.Subscription;
 using Selbevio.MobileCarrier;
-using Selbevio.Log;
 using Selbevio.Localization;
 
 namespace Selbevio.UI.Presenters

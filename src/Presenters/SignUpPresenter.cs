@@ -7,7 +7,6 @@ using Selbevio.Sleepers;
 using Selbevio.UI.Views;
 using Selbevio.Net.Secret;
 using Selbevio.Util;
-using Selbevio.Log;
 using Selbevio.Localization;
 
 namespace Selbevio.UI.Presenters

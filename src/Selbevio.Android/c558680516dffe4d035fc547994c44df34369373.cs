@@ -13,6 +13,11 @@ namespace Selbevio.Local.Bson
             return typed_model != null ? filter(typed_model) : IndexEntry.Empty;
         }) {}
 
+        public MetadataIndex(string name, System.Collections.Generic.IEnumerable<MetadataIndex> dependencies, Func<T, IndexEntry> filter) : base(name, dependencies, model => {
+            var typed_model = model as T;
+            return typed_model != null ? filter(typed_model) : IndexEntry.Empty;
+        }) {}
+
         public override void Update(ObjectModel model) {
             if (!(model is T))
                 return;

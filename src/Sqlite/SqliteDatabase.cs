@@ -124,9 +124,9 @@ namespace Selbevio.Local.Sqlite
 			connection = new SqliteConnection (DatabasePath, open_flags);
 			connection.BusyTimeout = TimeSpan.FromSeconds (4);
 
-			if (Native.Core.VersionNumber < 3007000) {
+			if (global::Sqlite.Native.Core.VersionNumber < 3007000) {
 				Log.Wtf (TAG, "Not enabling WAL journal mode because SQLite is too old ({0}). Throwing an exception because Selbevio requires WAL.",
-				         Native.Core.VersionNumber);
+				         global::Sqlite.Native.Core.VersionNumber);
 				throw new InvalidOperationException ("Bailing because SQLite WAL is required (3.7+)");
 			} else if ((open_flags & OpenFlags.ReadOnly) != 0) {
 				Log.Info (TAG, "Not enabling WAL journal mode because of read-only connection");

@@ -238,7 +238,7 @@ namespace Selbevio.Net
 									"ResponseStatusCode: {1}", response.ResponseExceptionStatus,
 									response.ResponseStatusCode));
 							} else {
-								result.Exception = new SelbevioServiceException (method, response.ResponseException);
+								result.Exception = new SelbevioServiceException (method, null, response.ResponseException);
 							}
 
 							invokeCallback (false);
@@ -295,7 +295,7 @@ namespace Selbevio.Net
 		{
 			try {
 				if (requestState != null) {
-					MaintenanceMode = Selbevio.Net.MaintenanceMode.FromResponse (requestState.Response);
+					MaintenanceMode = global::Selbevio.Net.MaintenanceMode.FromResponse (requestState.Response);
 				}
 			} catch (Exception e) {
 				Log.Error (TAG, e, "OnAfterPerformHttp: unexpected exception with MaintenanceMode.FromResponse");
@@ -529,7 +529,7 @@ namespace Selbevio.Net
 			get { return null; }
 		}
 
-		protected string GetExtras(string @override, string methodDefault = null)
+		protected string GetExtras(string @override = null, string methodDefault = null)
 		{
 			var result = string.Empty;
 			foreach (var e in new string[] { GlobalExtras, methodDefault, @override }) {

@@ -19,26 +19,26 @@ namespace Selbevio.Net.Secret
 	public class SubscriptionChangedEventArgs : EventArgs
 	{
 		public SubscriptionChangedEventArgs (
-			Selbevio.Data.SubscriptionType oldSubType,
-			Selbevio.Data.SubscriptionType newSubType,
-			Selbevio.Data.User user)
+			global::Selbevio.Data.SubscriptionType oldSubType,
+			global::Selbevio.Data.SubscriptionType newSubType,
+			global::Selbevio.Data.User user)
 		{
 			OldSubscription = oldSubType;
 			NewSubscription = newSubType;
 			User = user;
 		}
 		
-		public Selbevio.Data.SubscriptionType OldSubscription {
+		public global::Selbevio.Data.SubscriptionType OldSubscription {
 			get;
 			private set;
 		}
 		
-		public Selbevio.Data.SubscriptionType NewSubscription {
+		public global::Selbevio.Data.SubscriptionType NewSubscription {
 			get;
 			private set;
 		}
 		
-		public Selbevio.Data.User User {
+		public global::Selbevio.Data.User User {
 			get;
 			private set;
 		}
@@ -46,18 +46,18 @@ namespace Selbevio.Net.Secret
 
 	public class SubscriptionNagEventArgs : EventArgs
 	{
-		public SubscriptionNagEventArgs (Selbevio.Data.SubscriptionType subType, Selbevio.Data.User user)
+		public SubscriptionNagEventArgs (global::Selbevio.Data.SubscriptionType subType, global::Selbevio.Data.User user)
 		{
 			SubscriptionType = subType;
 			User = user;
 		}
 		
-		public Selbevio.Data.SubscriptionType SubscriptionType {
+		public global::Selbevio.Data.SubscriptionType SubscriptionType {
 			get;
 			private set;
 		}
 		
-		public Selbevio.Data.User User {
+		public global::Selbevio.Data.User User {
 			get;
 			private set;
 		}

@@ -906,7 +906,7 @@ namespace Selbevio.Player
                     return;
                 }
                 
-                NextStream = StreamManager.Load (nextKey, highQuality);
+                NextStream = StreamManager.Load (nextKey, highQuality, false);
             }
         }
         

@@ -50,9 +50,9 @@ namespace Selbevio.UI.Presenters
             view.SetEmptyText (state, string.Empty);
 
             // firing off two asynchronous requests:
-            albums = Session.WebService.GetAlbumsForArtist ((response) => {
+            albums = Session.WebService.GetAlbumsForArtist ((SelbevioResult<ListModel<Album>> response) => {
                                                               }, (ObjectKey) artist);
-            tracks = Session.WebService.GetTracksForArtist ((response) => {
+            tracks = Session.WebService.GetTracksForArtist ((SelbevioResult<ListModel<Track>> response) => {
                                                             }, (ObjectKey) artist);
 
             albums.Loaded += OnModelLoaded;
