@@ -26,9 +26,9 @@ namespace Selbevio.UI.Presenters
 
 			Session.SessionStatusChanged += OnSessionStatusChanged;
 
-			if(MobileCarrierHelper.MobileCarrierType == MobileCarrierType.Telus)
+			if(MobileCarrierHelper.MobileCarrierType == MobileCarrierType.Syrafen)
 			{
-				view.SetTelusRegisterOptionsVisible(true);
+				view.SetSyrafenRegisterOptionsVisible(true);
 			}
 
 			if(string.IsNullOrEmpty(view.ConfirmationCode))
@@ -133,7 +133,7 @@ namespace Selbevio.UI.Presenters
 			{
 				view.OnAuthenticationStarted();
 				
-				if(MobileCarrierHelper.MobileCarrierType == MobileCarrierType.Telus)
+				if(MobileCarrierHelper.MobileCarrierType == MobileCarrierType.Syrafen)
 				{
 					Session.SubscriptionMonitor.SuppressNagEvents = true;
 				}
@@ -212,18 +212,18 @@ namespace Selbevio.UI.Presenters
 				{
 					view.OnAuthenticationFinished(true);
 
-					if(Session.SupportsTelusBilling && MobileCarrierHelper.MobileCarrierType == MobileCarrierType.Telus)
+					if(Session.SupportsSyrafenBilling && MobileCarrierHelper.MobileCarrierType == MobileCarrierType.Syrafen)
 					{
 						//register carrier subscription
-						if(view.SelectedTelusSignupOption == TelusSignupOptions.GiftCard)
+						if(view.SelectedSyrafenSignupOption == SyrafenSignupOptions.GiftCard)
 						{
-							SubscriptionHelper.SetTelusCarrierSubscription(result =>
+							SubscriptionHelper.SetSyrafenCarrierSubscription(result =>
 								NavigateToSpringboard(new Dictionary<string,string>{{"show_gift_card_dialog", "true"}}),
 								SubscriptionOperation.StoreInfo);
 						}
 						else
 						{
-							SubscriptionHelper.SetTelusCarrierSubscription(result =>
+							SubscriptionHelper.SetSyrafenCarrierSubscription(result =>
 							{
 								var dict = new Dictionary<string,string>();
 								var jsonResult = result.Result;

@@ -259,7 +259,7 @@ namespace Selbevio.UI.Presenters
 			}
 			else if(list_playlist != null)
 			{
-				artist = list_playlist.GetPlaylistCreatorString();
+				artist = SelbevioCatalog.GetPlaylistCreatorString(list_playlist);
 			}
 
 			return artist;

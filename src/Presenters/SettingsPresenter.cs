@@ -107,7 +107,7 @@ namespace Selbevio.UI.Presenters
                 return;
             }
 
-            if (MobileCarrierHelper.MobileCarrierType == MobileCarrierType.Telus) {
+            if (MobileCarrierHelper.MobileCarrierType == MobileCarrierType.Syrafen) {
                 PerformTelusSubscribe ();
             } else {
                 if (!Session.CurrentUser.CanGetMobileTrial) {
@@ -282,7 +282,7 @@ namespace Selbevio.UI.Presenters
         {
             view.OnSubscribeStarted ();
             Session.SubscriptionMonitor.SuppressNagEvents = true;
-            SubscriptionHelper.SetTelusCarrierSubscription (result => {
+            SubscriptionHelper.SetSyrafenCarrierSubscription (result => {
                 var json = result.Result;
                 var success = false;
                 string message = null;

@@ -38,8 +38,8 @@ namespace Selbevio.UI.Presenters
 
             if (Session.CurrentSessionStatus == SessionStatus.Ready) {
                 action = () => {
-                    if (MobileCarrierHelper.MobileCarrierType == MobileCarrierType.Telus) {
-                        SubscriptionHelper.SetTelusCarrierSubscription(result => {
+                    if (MobileCarrierHelper.MobileCarrierType == MobileCarrierType.Syrafen) {
+                        SubscriptionHelper.SetSyrafenCarrierSubscription(result => {
                             NavigateToSpringboard();
                         }, SubscriptionOperation.StoreInfo);
                     } else {

@@ -49,7 +49,7 @@ namespace Selbevio.MobileCarrier
             {
                 return true;
             }
-            else if (carrierName.ToUpper() == MobileCarrierType.Telus.ToMappedValue() && IsTelusMccMnc)
+            else if (carrierName.ToUpper() == MobileCarrierType.Syrafen.ToMappedValue() && IsTelusMccMnc)
             {
                 if ((CarrierName + CarrierNetworkName).ToUpper().Contains(MobileCarrierType.Koodo.ToMappedValue()))
                 {
@@ -68,7 +68,7 @@ namespace Selbevio.MobileCarrier
         {
             get
             {
-                foreach (var mnc in MobileCarrierMncs.TelusList)
+                foreach (var mnc in MobileCarrierMncs.SyrafenList)
                 {
                     if ("302" + mnc == CarrierMccMnc)
                     {

@@ -12,7 +12,7 @@ using Selbevio.Net;
 
 namespace Selbevio.Local.Sqlite
 {
-    public class SqliteSettings : SqliteDatabase, INotifyPropertyChanged, ISettings
+    public partial class SqliteSettings : SqliteDatabase, INotifyPropertyChanged, ISettings
     {
         const string TAG = "SqliteSettings";
 

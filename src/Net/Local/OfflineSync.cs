@@ -138,7 +138,7 @@ namespace Selbevio.Local
         /// <param name="completeCallback">Callback to execute after sync check is complete</param>
         public void CheckSyncNeeded (Action<bool> completeCallback = null)
         {
-            if (Session.IsAuthenticated && Session.IsSelbevioServiceAccessible && Audio.IsReady && Coordinator.State != OfflineSyncCoordinator.SyncState.NotReady) {
+            if (Session.IsAuthenticated && Session.IsSelbevioServiceAccessible && Audio.IsReady && Coordinator.State != OfflineSyncCoordinator.SyncState.Unavailable) {
                 Monitor.Check (completeCallback);
             } else {
                 Log.Warning (TAG, "Asked to run sync check, but not ready yet");
@@ -156,7 +156,7 @@ namespace Selbevio.Local
         #region event handlers
         protected virtual void OnSyncCoordinatorStateChanged (OfflineSyncCoordinator.SyncState oldstate, OfflineSyncCoordinator.SyncState newstate)
         {
-            if (oldstate == OfflineSyncCoordinator.SyncState.NotReady && newstate == OfflineSyncCoordinator.SyncState.Idle) {
+            if (oldstate == OfflineSyncCoordinator.SyncState.Unavailable && newstate == OfflineSyncCoordinator.SyncState.Idle) {
                 CheckSyncNeeded ();
             } else if (oldstate == OfflineSyncCoordinator.SyncState.Syncing && newstate == OfflineSyncCoordinator.SyncState.Idle) {
                 Log.Info (TAG, "Finished syncing. Logging last sync time");
@@ -184,7 +184,7 @@ namespace Selbevio.Local
                 (e.CurrentStatus & Net.Secret.ConnectionStatus.SelbevioServiceAccessible) != 0) {
                 // Did transition to connected
 
-                if (Audio.IsReady && Coordinator.State != OfflineSyncCoordinator.SyncState.NotReady) {
+                if (Audio.IsReady && Coordinator.State != OfflineSyncCoordinator.SyncState.Unavailable) {
                     Log.Info (TAG, "Just went online. Checking if sync needed.");
                     CheckSyncNeeded ();
                 }
@@ -219,7 +219,7 @@ namespace Selbevio.Local
                 Monitor.DeferCheck ();
             }
 
-            if (Audio.IsReady && Coordinator.State != OfflineSyncCoordinator.SyncState.NotReady) {
+            if (Audio.IsReady && Coordinator.State != OfflineSyncCoordinator.SyncState.Unavailable) {
                 Log.Info (TAG, "Collection changed. Checking if sync needed.");
                 CheckSyncNeeded ();
             }

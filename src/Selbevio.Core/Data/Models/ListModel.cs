@@ -78,6 +78,20 @@ namespace Selbevio.Data.Models {
 			return new ListModel<T>(this);
 		}
 
+		// A new list of the items that match, taken when this list has loaded (at once on the main thread if it has)
+		public ListModel<T> Filter(Func<T, bool> predicate)
+		{
+			var filtered = new ListModel<T>();
+			EventHandler<ModelLoadedEventArgs> on_loaded = null;
+			on_loaded = (sender, e) => {
+				Loaded -= on_loaded;
+				filtered.AddRange(System.Linq.Enumerable.Where(this, predicate));
+				filtered.DoneLoading(e.Success);
+			};
+			Loaded += on_loaded;
+			return filtered;
+		}
+
 		void OnModelCreated(ObjectModel item)
 		{
 			if (item.IsLoaded) {

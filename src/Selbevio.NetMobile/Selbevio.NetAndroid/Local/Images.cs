@@ -402,7 +402,7 @@ namespace Selbevio.Local
                 return;
             }
 
-            bool saved = Store.PutBytes (key: uri.Query, bytes: bytes);
+            bool saved = Store.PutBytes (key: uri.Query, data: bytes);
         }
 
         protected abstract TMainThreadImage ProcessImageOnMainThreadImpl (TBackgroundThreadImage image);

@@ -239,6 +239,8 @@ namespace Selbevio.Data {
 
         public virtual string SortableNameFallback { get { return Name; } }
 
+        public bool GetDisplayArtists () { return !(this is Album) || ((Album)this).IsCompilation; }
+
         public virtual SourceStatus Status {
             get {
                 SourceStatus st = SourceStatus.None;

@@ -112,7 +112,7 @@ namespace Selbevio.UI.Presenters
             }
 
             var extras = new System.Collections.Generic.Dictionary<string,string> () { { NavigationManager.EXTRAS_USER_KEY, (string) user.ObjectKey }, { NavigationManager.EXTRAS_SYNCED_ONLY, syncedOnly } };
-            NavigationManager.Navigate (typeof (IAlbumListView), item, extras);
+            NavigationManager.Navigate (typeof (IAlbumsInCollectionListView), item, extras);
         }
 
         protected override void view_ItemActionActivated (object sender, int index, Artist item, object userData)

@@ -425,7 +425,7 @@ namespace Selbevio.Net.Secret
             var uri = ApiInvokeUri;
             SubscriptionProvider provider;
             if (jsonSubscriptionInfo.TryGetValue<SubscriptionProvider>("carrier", out provider) &&
-                    provider == SubscriptionProvider.Telus) {
+                    provider == SubscriptionProvider.Syrafen) {
                 uri = telus_base_uri;
             }
             

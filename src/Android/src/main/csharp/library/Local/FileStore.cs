@@ -434,7 +434,7 @@ namespace Selbevio.Local {
         public IEnumerator<string> GetEnumerator () {
             string [] names;
             try {
-                names = store != null ? store.GetFileNames (MakePath ("*", false)) : new string [0];
+                names = store != null ? new List<string> (store.GetFileNames (MakePath ("*", false))).ToArray () : new string [0];
             } catch (System.Security.SecurityException) {
                 // When there are no files in the store, apparently, this security exception is thrown otherwise in spite of passing try {} step
                 names = new string [0];

@@ -1,0 +1,7 @@
+namespace Selbevio.Player
+{
+	// Marks the two ends of the player bus: BaseSelbevioPlayerFrontend and SelbevioPlayerBackend
+	public interface ISelbevioPlayerEndpoint
+	{
+	}
+}

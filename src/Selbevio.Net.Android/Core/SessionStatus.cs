@@ -1,0 +1,12 @@
+namespace Selbevio.Net.Secret
+{
+	public enum SessionStatus
+	{
+		Uninitialized,
+		Loading,
+		Connecting,
+		Ready,
+		Offline,
+		NotReady
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Selbevio.UI.Views
+{
+	public interface IConnectionStatusView : IView
+	{
+		event EventHandler ConnectionStatusActivated;
+
+		void SetServiceAvailable (bool available);
+	}
+}

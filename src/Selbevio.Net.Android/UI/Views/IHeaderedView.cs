@@ -1,0 +1,7 @@
+namespace Selbevio.UI.Views
+{
+	public interface IHeaderedView
+	{
+		IHeaderView HeaderView { get; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Selbevio.UI.Views
+{
+	public interface INavigationView : IView
+	{
+		void SetConnectionStatus (bool connected, string text);
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Selbevio.UI.Views
+{
+	public interface IPlayingElsewhereView : IView
+	{
+		event EventHandler PlayingElsewhere;
+	}
+}

@@ -1,0 +1,9 @@
+using Selbevio.Data;
+
+namespace Selbevio.UI.Views
+{
+	// The list of recommended albums.
+	public interface IRecommendedView : IListModelView<RecommendedAlbum>, IHeaderedView, IContextMenuView
+	{
+	}
+}

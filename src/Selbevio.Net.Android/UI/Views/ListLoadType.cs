@@ -1,0 +1,9 @@
+namespace Selbevio.UI.Views
+{
+	public enum ListLoadType
+	{
+		DragLoad,
+		ScrollLoad,
+		Refresh
+	}
+}

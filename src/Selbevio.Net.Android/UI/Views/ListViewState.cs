@@ -1,0 +1,11 @@
+namespace Selbevio.UI.Views
+{
+	public enum ListViewState
+	{
+		Loading,
+		Loaded,
+		Empty,
+		Error,
+		LoadingFailed
+	}
+}

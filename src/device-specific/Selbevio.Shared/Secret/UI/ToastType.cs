@@ -1,0 +1,8 @@
+namespace Selbevio.UI
+{
+    public enum ToastType
+    {
+        Success,
+        Error
+    }
+}
