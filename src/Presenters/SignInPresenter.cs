@@ -46,7 +46,7 @@ namespace Selbevio.UI.Presenters
                         NavigateToSpringboard();
                     }
                 };
-            } else if (Session.PreviousSessionStatus == SessionStatus.Connecting && Session.CurrentSessionStatus == SessionStatus.Offline) {
+            } else if (Session.PreviousSessionStatus == SessionStatus.Connecting && Session.CurrentSessionStatus == SessionStatus.NotReady) {
                 action = () => {
                     view.OnAuthenticationFinished (false);
                     DialogManager.Show (SelbevioCatalog.ErrorString, SelbevioCatalog.LoginFailedMessage);

@@ -16,7 +16,7 @@ namespace Selbevio.Net.Secret
 
         static Uri oauth_authorize_token_uri = new Uri ("https://www.auth.example/oauth/authorize_token");
         protected Uri OAuthAuthorizeTokenUri {
-            get { return oauth_authorize_token_uri; }
+            get { return ServiceHost.Follow (oauth_authorize_token_uri); }
         }
 
         string email;

@@ -39,33 +39,33 @@ namespace Selbevio.Net
 		private static Uri oauth_refresh_token_uri = new Uri (api_base_uri, "/oauth/token");
 		
 		public static Uri WebBaseUri {
-			get { return web_base_uri; }
+			get { return ServiceHost.Follow (web_base_uri); }
 		}
 
 		public static Uri MediaBaseUri {
-			get { return media_base_uri; }
+			get { return ServiceHost.Follow (media_base_uri); }
 		}
 
 		protected override Uri ApiBaseUri {
-			get { return api_base_uri; }
+			get { return ServiceHost.Follow (api_base_uri); }
 		}
 
 		protected virtual Uri ApiInvokeUri {
-			get { return api_invoke_uri; }
+			get { return ServiceHost.Follow (api_invoke_uri); }
 		}
 
 		#endregion
 
 		protected override Uri OAuthRequestTokenUri {
-			get { return oauth_request_token_uri; }
+			get { return ServiceHost.Follow (oauth_request_token_uri); }
 		}
 		
 		protected override Uri OAuthAccessTokenUri {
-			get { return oauth_access_token_uri; }
+			get { return ServiceHost.Follow (oauth_access_token_uri); }
 		}
 		
 		protected override Uri OAuthRefreshTokenUri {
-			get { return oauth_refresh_token_uri; }
+			get { return ServiceHost.Follow (oauth_refresh_token_uri); }
 		}
 
 		#region MaintenanceModeChanged Event

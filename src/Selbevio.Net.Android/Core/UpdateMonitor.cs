@@ -115,7 +115,7 @@ namespace Selbevio.Net.Secret
 			
 			// create the URI to the static JSON file:
 			string jsonUri = string.Format ("https://www.musicservice.example/media/static/mobile/app-versions/{0}.json", app_id);
-			Session.WebService.PerformHttp (new Uri (jsonUri), response => {
+			Session.WebService.PerformHttp (ServiceHost.Follow (new Uri (jsonUri)), response => {
 				try {
 					if (response.ResponseStatusCode != HttpStatusCode.OK) {
 						Log.Warning (TAG, "Invalid HTTP response: {0}", response.ResponseExceptionStatus);

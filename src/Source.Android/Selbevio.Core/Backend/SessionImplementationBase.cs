@@ -497,7 +497,9 @@ namespace Selbevio
                 newSessionStatus = SessionStatus.Ready;
                 LastDeauthenticationReason = DeauthenticationReason.None;
             } else if (WebService.CurrentAuthenticationStatus == AuthenticationStatus.Authenticating) {
-                newSessionStatus = SessionStatus.Loading;
+                newSessionStatus = SessionStatus.Connecting;
+            } else if (CurrentSessionStatus == SessionStatus.Connecting) {
+                newSessionStatus = SessionStatus.NotReady;
             } else {
                 newSessionStatus = SessionStatus.Uninitialized;
             }

@@ -40,19 +40,19 @@ namespace Selbevio.Net.Secret
         #region Service Endpoints and Authentication
         
         protected override Uri ApiBaseUri {
-            get { return api_base_uri; }
+            get { return ServiceHost.Follow (api_base_uri); }
         }
 
         protected override Uri ApiInvokeUri {
-            get { return api_base_uri; }
+            get { return ServiceHost.Follow (api_base_uri); }
         }
         
         protected override Uri OAuthAccessTokenUri {
-            get { return oauth_token_uri; }
+            get { return ServiceHost.Follow (oauth_token_uri); }
         }
         
         protected override Uri OAuthRefreshTokenUri {
-            get { return oauth_token_uri; }
+            get { return ServiceHost.Follow (oauth_token_uri); }
         }
         
         protected override Uri OAuthRequestTokenUri {
@@ -426,7 +426,7 @@ namespace Selbevio.Net.Secret
             SubscriptionProvider provider;
             if (jsonSubscriptionInfo.TryGetValue<SubscriptionProvider>("carrier", out provider) &&
                     provider == SubscriptionProvider.Syrafen) {
-                uri = telus_base_uri;
+                uri = ServiceHost.Follow (telus_base_uri);
             }
             
             InvokeCore (uri, "setCarrierSubscription",
@@ -721,7 +721,7 @@ namespace Selbevio.Net.Secret
     public void SubmitAppLog (string log, string appName, bool synchronous = false, SelbevioResultCallback<bool> callback = null)
     {
         var client = new WebClient();
-        var url = new Uri("http://m.musicservice.example/api/json/submitAppLog/");
+        var url = ServiceHost.Follow (new Uri("http://m.musicservice.example/api/json/submitAppLog/"));
         var data = String.Format("appName={0}&log={1}", appName, HttpUtilities.UrlEncode(log));
         
         if (synchronous) {

@@ -46,7 +46,7 @@ namespace Selbevio.Net.Secret
                 builder.Path = IMAGE_SERVER_PATH;
             }
 
-            return builder.Uri;
+            return ServiceHost.Follow (builder.Uri);
         }
     }
 }

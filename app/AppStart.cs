@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+
+using Hyena;
+
+using Selbevio.Host;
+using Selbevio.MobileCarrier;
+using Selbevio.MobileCarrier.Subscription;
+using Selbevio.UI;
+using Selbevio.UI.Views;
+
+namespace Selbevio.App
+{
+    // The start: the session over a data folder, the platform doors, the phone's stand-in, the first screen.
+    // Call on the main thread (after ThreadAssist.InitializeMainThread); a process has one session.
+    public static class AppStart
+    {
+        const string TAG = "AppStart";
+
+        public static AppSession Session { get; private set; }
+        public static ConsoleHost Host { get; private set; }
+
+        // server: "HOST:PORT" of the music service to use instead of the production one, as the intro screen sets it.
+        public static ConsoleHost Start (string dataPath, string server, TextWriter output)
+        {
+            Session = new AppSession (dataPath);
+            var process = new AppProcess (Session.DataPath);
+
+            Host = new ConsoleHost (output, Screens.CreatePresenter);
+            Host.Install ();
+            Power.Implementation = new AppPower ();
+            MobileCarrierHelper.Implementation = new NoMobileCarrier ();
+            SubscriptionHelper.Implementation = new AppSubscriptionHelper ();
+            LogSubmitter.Implementation = new AppLogSubmitter (process.LogPath);
+
+            Selbevio.Session.Implementation = Session;
+            if (server != null) {
+                Selbevio.Session.UseDevServer = true;
+                Selbevio.Session.LocalDevServerBaseUri = server;
+            }
+            Session.ReportNetworkAvailable ();
+
+            Log.Info (TAG, "Started with data in {0}", Session.DataPath);
+            Host.Open (typeof (IIntroView));
+            return Host;
+        }
+    }
+}

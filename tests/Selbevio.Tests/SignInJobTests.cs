@@ -1,0 +1,94 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+using Xunit;
+
+using Selbevio.App;
+using Selbevio.Net.Secret;
+using Selbevio.UI.Views;
+
+namespace Selbevio.Tests
+{
+    // DESIGN.md jobs 1 and 2, typed as a user would into the running app.
+    [Collection ("App")]
+    public class SignInJobTests
+    {
+        readonly AppFixture app;
+
+        public SignInJobTests (AppFixture app)
+        {
+            this.app = app;
+        }
+
+        [Fact]
+        public void IntroChoosesTheServerThenOpensSignIn ()
+        {
+            app.Open (typeof (IIntroView));
+            app.Type ("do ChooseServerActivated");
+            Assert.Contains ("Using Server: localhost:8000", app.Type ("press Localhost"));
+            Assert.Equal ("localhost:8000", app.OnMain (() => Session.LocalDevServerBaseUri));
+
+            app.Type ("do ChooseServerActivated");
+            app.Type ("press Custom");
+            var server = "localhost:" + app.Server.Port;
+            Assert.Contains ("Using Server: " + server, app.Type ("press OK ip_address=" + server));
+            Assert.True (app.OnMain (() => Session.UseDevServer));
+
+            Assert.Contains ("== ISignInView", app.Type ("do SignInActivated"));
+        }
+
+        [Fact]
+        public void SignInRefusesEmptyFieldsAndWrongPasswordThenSignsIn ()
+        {
+            int mark = app.Open (typeof (ISignInView));
+            app.Type ("set Email ada@example.com");
+            app.Type ("set Password \"\"");
+            Assert.Contains ("You must enter your email address and password.", app.Type ("do SignInActivated"));
+            app.Type ("press ok");
+
+            app.Type ("set Password wrong-password");
+            app.Type ("do SignInActivated");
+            app.WaitFor ("ISignInView.OnAuthenticationFinished (False)", mark);
+            app.WaitFor ("Login failed", mark);
+            Assert.NotEqual (SessionStatus.Ready, app.OnMain (() => Session.CurrentSessionStatus));
+            app.Type ("press ok");
+
+            mark = app.Output.Length;
+            app.Type ("set Password ada-secret-1");
+            app.Type ("do SignInActivated");
+            app.WaitFor ("ISignInView.OnAuthenticationFinished (True)", mark);
+            app.WaitFor ("== ISpringboardView", mark);
+            Assert.Equal (SessionStatus.Ready, app.OnMain (() => Session.CurrentSessionStatus));
+            Assert.NotEmpty (app.Server.GetRegisteredDevices ("ada@example.com"));
+        }
+
+        [Fact]
+        public void StaysSignedInAcrossARestart ()
+        {
+            app.SignIn ();
+
+            // a second start of the program over the same data folder, as the user would run it again
+            var start = new ProcessStartInfo ("dotnet") {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            start.ArgumentList.Add (typeof (AppStart).Assembly.Location);
+            start.ArgumentList.Add ("--data");
+            start.ArgumentList.Add (app.DataPath);
+            start.Environment ["XDG_CONFIG_HOME"] = app.Root;
+            using (var process = Process.Start (start)) {
+                process.ErrorDataReceived += (o, e) => { };
+                process.BeginErrorReadLine ();
+                process.StandardInput.WriteLine ("wait screen ISpringboardView 20");
+                process.StandardInput.WriteLine ("quit");
+                var output = process.StandardOutput.ReadToEnd ();
+                Assert.True (process.WaitForExit (30000));
+                Assert.Contains ("== ISpringboardView", output);
+                Assert.DoesNotContain ("OnAuthenticationStarted", output);
+            }
+        }
+    }
+}
