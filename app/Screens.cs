@@ -5,6 +5,7 @@ using Hyena;
 
 using Selbevio.Data;
 using Selbevio.Data.Models;
+using Selbevio.Host;
 using Selbevio.Net.Secret;
 using Selbevio.UI;
 using Selbevio.UI.Presenters;
@@ -31,11 +32,25 @@ namespace Selbevio.App
                 return presenter;
             }),
             Row.Of<ISignUpView> ((view, args) => new SignUpPresenter (view)),
-            Row.Of<ISignUpRegistrationView> ((view, args) => new SignUpRegistrationPresenter (view)),
+            // The confirmation link of the invitation e-mail opens the registration with its code ("code")
+            Row.Of<ISignUpRegistrationView> ((view, args) => {
+                if (args.Get ("code") != null) {
+                    view.ConfirmationCode = args.Get ("code");
+                }
+                return new SignUpRegistrationPresenter (view);
+            }),
             Row.Of<IInvalidRegionView> ((view, args) => new InvalidRegionPresenter (view)),
             Row.Of<IEmailSentView> (null),
             Row.Of<IInvalidRegionEmailSubmittedView> (null),
-            Row.Of<IOAuthAuthorizationView> ((view, args) => new OAuthAuthorizationPresenter (view)),
+            // A third-party application asks for the grant with its key and secret ("consumer_key", "consumer_secret")
+            Row.Of<IOAuthAuthorizationView> ((view, args) => {
+                var generic = view as IGenericView;
+                if (generic != null && args.Get ("consumer_key") != null) {
+                    generic.Set ("AppKey", args.Get ("consumer_key"));
+                    generic.Set ("AppSecret", args.Get ("consumer_secret"));
+                }
+                return new OAuthAuthorizationPresenter (view);
+            }),
 
             // Settings and log
             Row.Of<ISettingsView> ((view, args) => new SettingsPresenter (view)),

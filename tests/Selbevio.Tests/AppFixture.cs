@@ -159,6 +159,13 @@ namespace Selbevio.Tests
             public override void Write (string value) { lock (this) { base.Write (value); } }
             public override void WriteLine (string value) { lock (this) { base.WriteLine (value); } }
         }
+
+        // Signs out fully (user key, e-mail, password and the user's files forgotten), as before another user signs
+        // in or up on the device: the intro and sign-in screens then stay.
+        public void SignOut ()
+        {
+            OnMain (() => { Session.Deauthenticate (DeauthenticationReason.None, true); return true; });
+        }
     }
 
     [CollectionDefinition ("App")]

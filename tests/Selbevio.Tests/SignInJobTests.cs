@@ -24,6 +24,7 @@ namespace Selbevio.Tests
         [Fact]
         public void IntroChoosesTheServerThenOpensSignIn ()
         {
+            app.SignOut ();
             app.Open (typeof (IIntroView));
             app.Type ("do ChooseServerActivated");
             Assert.Contains ("Using Server: localhost:8000", app.Type ("press Localhost"));
@@ -41,6 +42,7 @@ namespace Selbevio.Tests
         [Fact]
         public void SignInRefusesEmptyFieldsAndWrongPasswordThenSignsIn ()
         {
+            app.SignOut ();
             int mark = app.Open (typeof (ISignInView));
             app.Type ("set Email ada@example.com");
             app.Type ("set Password \"\"");

@@ -56,8 +56,7 @@ namespace Selbevio.Net.Secret
                 Credentials.PrepareAuthorization (token_response);
 
                 if (string.IsNullOrEmpty (email) || string.IsNullOrEmpty (password) || string.IsNullOrEmpty (Credentials.Token)) {
-                    Credentials.ResetAuthorization ();
-                    OnAuthenticationStatusChanged (AuthenticationStatus.Authenticating, AuthenticationStatus.NotAuthenticated);
+                    OnOAuthAuthenticationComplete ();
                     return;
                 }
 
@@ -70,8 +69,7 @@ namespace Selbevio.Net.Secret
                     }
                     string oauth_verifier = response == null ? null : response.GetValueOrDefault<string> ("oauth_verifier");
                     if (string.IsNullOrEmpty (oauth_verifier)) {
-                        Credentials.ResetAuthorization ();
-                        OnAuthenticationStatusChanged (AuthenticationStatus.Authenticating, AuthenticationStatus.NotAuthenticated);
+                        OnOAuthAuthenticationComplete ();
                     } else {
                         Credentials.CallbackVerifier = oauth_verifier;
                         AccessToken ();

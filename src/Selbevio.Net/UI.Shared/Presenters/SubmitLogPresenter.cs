@@ -59,7 +59,9 @@ namespace Selbevio.UI.Presenters
                 string description = Catalog.Format ("{0} manually submitted log", Session.Email);
                 LogSubmitter.SubmitAppLog (description, reason, result => 
                     ThreadAssist.ProxyToMain (delegate {
-                        view.OnSubmitLogFinished (result);
+                        if (!Disposed) {
+                            view.OnSubmitLogFinished (result);
+                        }
                     }));
             }
         }

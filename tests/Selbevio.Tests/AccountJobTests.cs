@@ -1,0 +1,143 @@
+using System;
+using System.Linq;
+
+using Xunit;
+
+using Selbevio.Host;
+using Selbevio.Local;
+using Selbevio.Player;
+using Selbevio.UI.Views;
+
+namespace Selbevio.Tests
+{
+    // DESIGN.md jobs 5 to 8, typed as a user would into the running app.
+    [Collection ("App")]
+    public class AccountJobTests
+    {
+        readonly AppFixture app;
+
+        public AccountJobTests (AppFixture app)
+        {
+            this.app = app;
+        }
+
+        [Fact]
+        public void ThirdPartyAppGetsATokenOnlyWithItsSecret ()
+        {
+            app.SignIn ();
+            int mark = app.Output.Length;
+            app.Type ("open IOAuthAuthorizationView consumer_key=partyplay-key consumer_secret=partyplay-secret-91b2");
+            app.WaitFor ("AppName = \"PartyPlay DJ\"", mark);
+            app.Type ("do AllowOAuthActivated");
+            app.WaitFor ("OnOAuthFinished (True)", mark);
+            Assert.False (String.IsNullOrEmpty ((string)app.OnMain (() => ((IGenericView)app.Host.CurrentView).Get ("TokenSecret"))));
+            app.Type ("back");
+
+            mark = app.Output.Length;
+            app.Type ("open IOAuthAuthorizationView consumer_key=partyplay-key consumer_secret=wrong");
+            app.Type ("do AllowOAuthActivated");
+            app.WaitFor ("OnOAuthFinished (False)", mark);
+            app.Type ("back");
+        }
+
+        [Fact]
+        public void SettingsShowTheAccountKeepChoicesAndAnswerBillingUnpaid ()
+        {
+            app.SignOut ();
+            app.SignIn ("cleo@example.com", "cleo-secret-3");
+            var quality = app.OnMain (() => Session.EnableHighQualityStreams);
+            var sync = app.OnMain (() => Session.EnableAutoSyncing);
+            try {
+                int mark = app.Open (typeof (ISettingsView));
+                var shown = app.WaitFor ("SetAutoSyncStatus", mark);
+                Assert.Contains ("SetEmail (\"cleo@example.com\")", shown);
+                Assert.Contains ("SetAccountType (\"Brightwave Selbevio Web\", null)", shown);
+                Assert.Contains ("SetSubscribeButtonTitle (\"Upgrade Now\")", shown);
+
+                app.Type ("do HighQualityStreamSettingChosen Always");
+                app.Type ("do AutoSyncSettingChosen Disabled");
+                Assert.Equal (HighQualityStreamSetting.Always, app.OnMain (() => Session.EnableHighQualityStreams));
+                Assert.Equal (AutoSyncSetting.Disabled, app.OnMain (() => Session.EnableAutoSyncing));
+                Assert.Contains ("open http://www.brightwave.example/mobile/termsOfService", app.Type ("do TermsOfServiceActivated"));
+                Assert.Contains ("open http://www.brightwave.example/mobile/privacyPolicy", app.Type ("do PrivacyPolicyActivated"));
+
+                mark = app.Output.Length;
+                app.Type ("do SubscribeButtonActivated");
+                Assert.Contains ("/subscribe?user=s3&deviceid=", app.WaitFor ("OnSubscribeFinished (True)", mark));
+                app.Type ("do GiftCardButtonActivated");
+                app.Type ("press OK code=GIFT-1");
+                Assert.Contains ("The code GIFT-1 is not valid.", app.WaitFor ("OnGiftCardApplyFinished (False)", mark));
+                app.Type ("press ok");
+
+                app.Server.SetSubscription ("cleo@example.com", 1);
+                mark = app.Output.Length;
+                app.Type ("do RefreshNeeded");
+                app.WaitFor ("SetAccountType (\"Brightwave Selbevio Unlimited\", null)", mark);
+                app.Type ("back");
+            } finally {
+                app.Server.SetSubscription ("cleo@example.com", 3);
+                app.OnMain (() => { Session.EnableHighQualityStreams = quality; Session.EnableAutoSyncing = sync; return true; });
+                app.SignOut ();
+                app.SignIn ();
+            }
+        }
+
+        [Fact]
+        public void SettingsStartNoTrialOnTheServer ()
+        {
+            try {
+                app.SignOut ();
+                app.SignIn ("ben@example.com", "ben-secret-2");
+                int mark = app.Open (typeof (ISettingsView));
+                app.WaitFor ("SetSubscribeButtonTitle (\"Start Trial\")", mark);
+                app.Type ("do SubscribeButtonActivated");
+                app.WaitFor ("OnStartMobileTrialFinished (False, null)", mark);
+                Assert.True (app.OnMain (() => Session.CurrentUser.CanGetMobileTrial));
+                app.Type ("back");
+            } finally {
+                app.SignOut ();
+                app.SignIn ();
+            }
+        }
+
+        [Fact]
+        public void SubmitLogAsksForAReasonThenSendsTheLog ()
+        {
+            app.SignIn ();
+            app.Open (typeof (ISubmitLogView));
+            app.Type ("do SubmitLogActivated");
+            Assert.Contains ("** dialog: Submit Log", app.Type ("press OK reason="));
+            int mark = app.Output.Length;
+            app.Type ("press OK \"reason=music stops after a minute\"");
+            app.WaitFor ("OnSubmitLogFinished (True)", mark);
+            Assert.Contains (app.Server.SubmittedLogs, log => log.Log.Contains ("ada@example.com manually submitted log") &&
+                log.Log.Contains ("Reason: music stops after a minute"));
+            app.Type ("back");
+        }
+
+        [Fact]
+        public void HomeScreenFollowsTheConnectionToggle ()
+        {
+            app.SignIn ();
+            try {
+                int mark = app.Open (typeof (ISpringboardView));
+                app.WaitFor ("IConnectionStatusView.SetServiceAvailable (True)", mark);
+                Assert.Contains ("SetDestinationEnabled (ITopChartsView, True, True)", app.Output.Since (mark));
+
+                mark = app.Output.Length;
+                app.Type ("do IConnectionStatusView.ConnectionStatusActivated");
+                var offline = app.WaitFor ("IConnectionStatusView.SetServiceAvailable (False)", mark);
+                Assert.Contains ("SetDestinationEnabled (ITopChartsView, False, True)", offline);
+                Assert.Contains ("INavigationView.SetConnectionStatus (False, \"Go Online\")", offline);
+
+                mark = app.Output.Length;
+                app.Type ("do IConnectionStatusView.ConnectionStatusActivated");
+                var online = app.WaitFor ("IConnectionStatusView.SetServiceAvailable (True)", mark);
+                Assert.Contains ("INavigationView.SetConnectionStatus (True, \"Go Offline\")", online);
+                Assert.True (app.OnMain (() => Session.IsSelbevioServiceAccessible));
+            } finally {
+                app.OnMain (() => Session.IsManuallyOffline = false);
+            }
+        }
+    }
+}
