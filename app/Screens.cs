@@ -66,7 +66,8 @@ namespace Selbevio.App
             // Browse (EXTRAS_KEY: the user, none for the signed-in user)
             Row.Of<INewReleasesView> ((view, args) => new NewReleasesPresenter (view)),
             Row.Of<ITopChartsView> ((view, args) => new TopChartsPresenter (view)),
-            Row.Of<IHeavyRotationView> ((view, args) => new HeavyRotationPresenter (args.Key, view)),
+            // heavy rotation keeps each scope's first page (the service's request cache) until pulled to refresh
+            Row.Of<IHeavyRotationView> ((view, args) => new HeavyRotationPresenter (args.Key, view, enableCaching: true)),
             Row.Of<IRecommendedView> ((view, args) => new RecommendationsPresenter (args.Cached<User> (args.Key), view)),
             Row.Of<IHistoryView> ((view, args) => new HistoryPresenter (args.Key, view)),
             Row.Of<IActivityStreamView> ((view, args) => new ActivityStreamPresenter (args.Key, view)),

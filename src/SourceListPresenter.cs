@@ -105,7 +105,7 @@ namespace Selbevio.UI.Presenters
 			TypedObjectKey tk = new TypedObjectKey { Type = type, Key = key };
 			var cached_source = ModelFactory.GetInstance<Source>(key);
 
-			if(cached_source != null && cached_source.Tracks != null && cached_source.Tracks.HasErrors)
+			if(cached_source != null && cached_source.Tracks != null && (cached_source.Tracks.HasErrors || cached_source.TrackKeys != null && cached_source.Tracks.Count != cached_source.TrackKeys.Length))
 			{
 				cached_source.Tracks = null;
 			}

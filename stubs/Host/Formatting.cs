@@ -106,6 +106,11 @@ namespace Selbevio.Host
         // An item of a numbered list: "Name (key)" for an item, "(loading) (key)" for a slot not yet loaded.
         public static string Item (object item)
         {
+            var recommended = item as RecommendedAlbum;
+            if (recommended != null && recommended.Album != null) {
+                // a recommendation: its album, and the artist it is like
+                return Item (recommended.Album) + (recommended.SimilarToArtist == null ? "" : " like " + recommended.SimilarToArtist.Name);
+            }
             var model = item as ObjectModel;
             if (model != null) {
                 string name = null;
@@ -124,6 +129,10 @@ namespace Selbevio.Host
                 }
                 if (update.Date != default (DateTime)) {
                     text.Append (" on ").Append (update.Date.ToString ("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
+                }
+                var review = update as ReviewedItemUpdate;
+                if (review != null) {
+                    text.Append (": ").Append (review.Item == null ? "null" : Item (review.Item)).Append (' ').Append (Value (review.Comment));
                 }
                 return text.ToString ();
             }

@@ -108,6 +108,12 @@ namespace Selbevio.Server
                 json["people"] = Array (update.PeopleKeys.Select (k => (JsonNode)UserJson (data.Users[k], viewer)));
                 break;
             }
+            if (update.ItemKey != null) {
+                json["reviewed_item"] = ObjectJson (update.ItemKey, viewer, false);
+                if (update.Comment != null) {
+                    json["comment"] = update.Comment;
+                }
+            }
             return json;
         }
 

@@ -73,9 +73,11 @@ namespace Selbevio.Server
     class Update
     {
         public const int AddTrackToLibrary = 0, AddTrackToPlaylist = 3, UserFollowed = 8, UserSubscribed = 9, UserJoined = 10;
+        // a comment on a track, album, artist or playlist: 4 + the index of the item's type code
+        public const string CommentedTypes = "tarp";
         public long Id;
         public int Type;
-        public string OwnerKey, PlaylistKey;
+        public string OwnerKey, PlaylistKey, ItemKey, Comment;
         public DateTime Date;
         public List<string> AlbumKeys = new List<string> ();
         public List<string> PeopleKeys = new List<string> ();
@@ -317,6 +319,18 @@ namespace Selbevio.Server
                 }
 
                 user.Queue.AddRange (Strings (u, "queue").Where (k => ObjectExists (k)));
+
+                // reviews: {item, comment (may be left out)}, each one day after the previous, from the joining day
+                var reviewed = user.Joined;
+                foreach (var r in Array (u, "reviews")) {
+                    var item = Str (r, "item");
+                    if (!ObjectExists (item) || Update.CommentedTypes.IndexOf (item[0]) < 0) {
+                        throw new InvalidDataException ("User " + user.Key + ": cannot review " + item);
+                    }
+                    reviewed = reviewed.AddDays (1);
+                    AddUpdate (new Update { Type = 4 + Update.CommentedTypes.IndexOf (item[0]), OwnerKey = user.Key,
+                        ItemKey = item, Comment = Str (r, "comment"), Date = reviewed });
+                }
             }
 
             foreach (var p in Playlists.Values) {

@@ -325,7 +325,7 @@ namespace Selbevio.Net
 					Log.Error (TAG, "Could not load model", e);
 					error = true;
 				}
-				model.DoneLoading (error);
+				model.DoneLoading (!error);
 				result.Result = model;
 			}, (populateInvoked) => {
 				if (!populateInvoked) {

@@ -21,6 +21,7 @@ namespace Selbevio.Data {
 			user_key = userKey;
 			Session.ObjectModels.OfflineStateChanged += OnLoadOrderedPlaylists;
 			Session.ConnectionStatusChanged += OnLoadOrderedPlaylists;
+			OnLoadOrderedPlaylists (this, EventArgs.Empty);
 		}
 
 		public event EventHandler Changed;
@@ -37,7 +38,7 @@ namespace Selbevio.Data {
 			Session.WebService.CreatePlaylist (delegate (SelbevioResult<Playlist> response) {
 				callback (response);
 				if (response.Success) {
-					OnChanged ();
+					OnLoadOrderedPlaylists (this, EventArgs.Empty);
 				}
 			}, name, description, tracks);
 		}
@@ -54,7 +55,7 @@ namespace Selbevio.Data {
 			}
 
 			if (Session.IsSelbevioServiceAccessible) {
-				user_ordered_playlists = Session.WebService.GetPlaylistsFlat (null, user_key, true);
+				user_ordered_playlists = Session.WebService.GetPlaylistsFlat (delegate {}, user_key, true);
 			} else if (Session.ObjectModels.Offline.IsOfflineAvailable) {
 				user_ordered_playlists = Session.ObjectModels.Offline.Queries.GetSyncedPlaylists ();
 			} else {

@@ -176,7 +176,7 @@ namespace Selbevio.Data.Models {
 
 			try {
 				CopyData(data, iteratedItemCallback);
-				DoneLoading(true);
+				DoneLoading(!has_errors);
 			} catch (Exception e) {
 				Log.Error(TAG, e, "Could not unpack json array");
 				DoneLoading(false);

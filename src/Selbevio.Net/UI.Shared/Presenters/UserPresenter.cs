@@ -28,6 +28,7 @@ namespace Selbevio.UI.Presenters
                 this.user = user;
                 user.PropertyChanged += user_PropertyChanged;
                 PopulateView ();
+                view.SetLoading (false);
             });
             
             view.SetLoading (true);

@@ -14,7 +14,7 @@ namespace Selbevio.Data.Updates
                 Item = ModelFactory.Load<Source> ((JsonObject)arg);
             }
 
-            Comment = data.GetValueOrFallback<string> (Comment, "comment").Trim ();
+            Comment = data.GetValueOrFallback<string> (Comment, "comment")?.Trim ();
         }
 
         private Source item;
