@@ -40,6 +40,13 @@ namespace Selbevio.App
             }
             Session.ReportNetworkAvailable ();
 
+            AppPlayer.Start ();
+            // The phone's screens all show the playing-elsewhere dialog: one view for them, over whatever is shown
+            var playing_elsewhere = GenericView.Create (typeof (IPlayingElsewhereView), Host);
+            Screens.CreatePresenter (typeof (IPlayingElsewhereView), playing_elsewhere, null, null);
+            AppPlayer.Frontend.PlayingElsewhere += (o, e) =>
+                ((IGenericView)playing_elsewhere).Raise ("PlayingElsewhere", playing_elsewhere, EventArgs.Empty);
+
             Log.Info (TAG, "Started with data in {0}", Session.DataPath);
             Host.Open (typeof (IIntroView));
             return Host;

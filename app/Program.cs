@@ -25,6 +25,7 @@ namespace Selbevio.App
             var host = AppStart.Start (data, server, Console.Out);
             host.StartReading (Console.In, ThreadAssist.QuitMainLoop);
             ThreadAssist.RunMainLoop ();
+            AppPlayer.Stop ();
             return 0;
         }
     }

@@ -138,6 +138,7 @@ namespace Selbevio.Tests
 
         public void Dispose ()
         {
+            AppPlayer.Stop ();
             ThreadAssist.QuitMainLoop ();
             Server.Dispose ();
         }
@@ -158,6 +159,16 @@ namespace Selbevio.Tests
             public override void Write (char value) { lock (this) { base.Write (value); } }
             public override void Write (string value) { lock (this) { base.Write (value); } }
             public override void WriteLine (string value) { lock (this) { base.WriteLine (value); } }
+        }
+
+        // The player's message bus queue is in isolated storage, which .NET keys on the program (testhost, the same
+        // for every test run on the machine): each test process keeps its own, so that runs at the same time do not
+        // read each other's player messages.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void KeepIsolatedStorageToThisProcess ()
+        {
+            Environment.SetEnvironmentVariable ("XDG_DATA_HOME",
+                Path.Combine (Path.GetTempPath (), "selbevio-tests-" + Environment.ProcessId));
         }
     }
 

@@ -107,5 +107,38 @@ namespace Selbevio.Tests
             Assert.Equal (keys [0], sequencer.CurrentTrackKey);
             Assert.Equal (keys [1], sequencer.NextTrackKey);
         }
+
+        [Fact]
+        public void CurrentDirectionStaysOnTheTrackToRestartIt ()
+        {
+            var keys = Keys (3);
+            var sequencer = Sequenced (keys, 2);
+            // SkipPrevious past 2 s: NoChange makes the backend play the current track again
+            Assert.Equal (SequencerResponse.NoChange, sequencer.Advance (SequenceDirection.Current));
+            Assert.Equal (keys [2], sequencer.CurrentTrackKey);
+        }
+
+        [Fact]
+        public void ChoosingATrackWhileShuffledPlaysThatTrack ()
+        {
+            var keys = Keys (10);
+            var sequencer = Sequenced (keys, 6);
+            sequencer.Shuffle = true;
+            Assert.Equal (0, sequencer.CurrentIndex);
+
+            // the list shows the tracks in order: index 0 is t0, not the shuffled list's first (t6)
+            Assert.Equal (SequencerResponse.Advanced, sequencer.Advance (0));
+            Assert.Equal (keys [0], sequencer.CurrentTrackKey);
+            Assert.Equal (SequencerResponse.NoChange, sequencer.Advance (0));
+        }
+
+        [Fact]
+        public void RepeatAllStartsAgainAtTheFirstTrackThatCanStream ()
+        {
+            var keys = Keys (4, 0, 1);
+            var sequencer = Sequenced (keys, 3, repeat: RepeatMode.All);
+            Assert.Equal (SequencerResponse.Advanced, sequencer.Advance (SequenceDirection.Next));
+            Assert.Equal (keys [2], sequencer.CurrentTrackKey);
+        }
     }
 }

@@ -208,8 +208,8 @@ namespace Selbevio.Player
             if (IsPlaying && Session.IsSelbevioServiceAccessible) {
                 bool resumed = (args.PreviousStatus & ConnectionStatus.ManuallyOffline) ==
                     ConnectionStatus.ManuallyOffline || 
-                    (args.PreviousStatus & ConnectionStatus.SelbevioServiceInaccessible) !=
-                        ConnectionStatus.SelbevioServiceInaccessible;
+                    (args.PreviousStatus & ConnectionStatus.SelbevioServiceAccessible) !=
+                        ConnectionStatus.SelbevioServiceAccessible;
                         
                 if (resumed) {
                     UpdateActivePlayer (true);

@@ -163,7 +163,7 @@ namespace Selbevio.Player
 			lock (track_keys) {
 				var response = SequencerResponse.Advanced;
 				
-				int old_index = CurrentIndex;
+				int old_index = shuffle && trackIndex >= 0 ? track_keys.IndexOf (CurrentTrackKey) : CurrentIndex;
 				int new_index = CurrentIndex;
 				
 				if (trackIndex >= 0) {
@@ -177,6 +177,9 @@ namespace Selbevio.Player
 				} else if (new_index < 0 || new_index >= track_keys.Count) {
 					if (new_index > 0 && Repeat == RepeatMode.All) {
 						CurrentIndex = 0;
+						while(CurrentIndex < active_track_keys.Count && !active_track_keys[CurrentIndex].CanStream) {
+							++CurrentIndex;
+						}
 						NextIndex = GetNextIndex ();
 					} else {
 						response = SequencerResponse.EndOfSource;
@@ -202,7 +205,7 @@ namespace Selbevio.Player
 
 		private int GetNextIndexWithDirection (SequenceDirection direction)
 		{
-			if (active_track_keys == null || direction == SequenceDirection.None || Repeat == RepeatMode.One) {
+			if (active_track_keys == null || direction == SequenceDirection.None || direction == SequenceDirection.Current || Repeat == RepeatMode.One) {
 				return CurrentIndex;
 			}
 
