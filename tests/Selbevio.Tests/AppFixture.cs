@@ -138,6 +138,7 @@ namespace Selbevio.Tests
 
         public void Dispose ()
         {
+            AppPlayer.Stop ();
             ThreadAssist.QuitMainLoop ();
             Server.Dispose ();
         }
@@ -165,6 +166,16 @@ namespace Selbevio.Tests
         public void SignOut ()
         {
             OnMain (() => { Session.Deauthenticate (DeauthenticationReason.None, true); return true; });
+        }
+
+        // The player's message bus queue is in isolated storage, which .NET keys on the program (testhost, the same
+        // for every test run on the machine): each test process keeps its own, so that runs at the same time do not
+        // read each other's player messages.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void KeepIsolatedStorageToThisProcess ()
+        {
+            Environment.SetEnvironmentVariable ("XDG_DATA_HOME",
+                Path.Combine (Path.GetTempPath (), "selbevio-tests-" + Environment.ProcessId));
         }
     }
 
