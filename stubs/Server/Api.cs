@@ -553,6 +553,7 @@ namespace Selbevio.Server
             json["key"] = CollectionAlbumKey (album, owner);
             json["type"] = "al";
             json["albumKey"] = album.Key;
+            json["artistKey"] = CollectionArtistKey (data.Artists[album.ArtistKey], owner); // the artist in the collection
             json["userKey"] = owner.Key;
             return json;
         }

@@ -156,7 +156,7 @@ namespace Selbevio.Server
         }
 
         // What the user's devices must hold: {offline: [keys], changed: [keys], timestamp}.
-        // offline lists each offline track with its album and collection album, and each offline
+        // offline lists each offline track with its album, collection album and collection artist, and each offline
         // playlist with its tracks; changed lists the offline keys changed after the given timestamp
         // (milliseconds since 1970, as returned by the previous call).
         JsonNode Sync (ApiRequest request)
@@ -172,6 +172,7 @@ namespace Selbevio.Server
                     offline.Add (pair.Key);
                     offline.Add (album.Key);
                     offline.Add (CollectionAlbumKey (album, user));
+                    offline.Add (CollectionArtistKey (data.Artists[album.ArtistKey], user));
                 } else if (data.Playlists.ContainsKey (pair.Key)) {
                     offline.Add (pair.Key);
                     offline.AddRange (data.Playlists[pair.Key].TrackKeys);

@@ -179,7 +179,7 @@ namespace Selbevio.Net.Secret
 				}
 			} else {
 				// user has been too long out of sync
-				Session.IsManuallyOffline = false;
+				if (Session.IsManuallyOffline) Session.IsManuallyOffline = false;
 				// see if we're back online
 				if (Session.IsSelbevioServiceAccessible) {
 					// if we are online, then reload and let the server decide what to do with

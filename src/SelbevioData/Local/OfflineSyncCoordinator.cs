@@ -198,7 +198,8 @@ namespace Selbevio.Local
 
             foreach (var key in keys)
             {
-                keys_needing_metadata.Add(key);
+                if (!keys_needing_metadata.Contains(key))
+                    keys_needing_metadata.Add(key);
                 keys_to_sync.Add(key);
             }
             UpdateState();
@@ -546,7 +547,7 @@ namespace Selbevio.Local
 
         void AddSourceToSync (Source source)
         {
-            if (sources_to_sync_by_key.ContainsKey(source.ObjectKey))
+            if (sources_to_sync_by_key.ContainsKey(source.ObjectKey) && current_source_index < sources_to_sync.Count)
             {
                 return;
             }
@@ -555,6 +556,7 @@ namespace Selbevio.Local
             if (current_source_index >= sources_to_sync.Count)
             {
                 sources_to_sync.Clear();
+                sources_to_sync_by_key.Clear();
                 current_source_index = 0;
             }
 
@@ -777,7 +779,7 @@ namespace Selbevio.Local
             if (total_synced_tracks_so_far > total_tracks_to_sync)
             {
                 Log.Warning(TAG, "OnAudioStoreDownloadComplete Unexpected: total_synced_tracks_so_far > total_tracks_to_sync");
-                total_current_source_tracks_to_sync = total_current_source_synced_tracks_so_far;
+                total_tracks_to_sync = total_synced_tracks_so_far;
             }
 
             UpdateState();
@@ -830,7 +832,7 @@ namespace Selbevio.Local
             if (source != null)
             {
                 source.IsSyncing = syncing;
-                if (!syncing && source.TrackKeys != null)
+                if (!syncing && source.TrackKeys != null && !(source is Artist))
                 {
                     // When we're done, clear out all the tracks for this source
                     // in case they're outside the current scope of the source (search queries?)

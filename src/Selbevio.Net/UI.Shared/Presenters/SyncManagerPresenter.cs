@@ -143,7 +143,7 @@ namespace Selbevio.UI.Presenters
                 return;
             }
             
-            if (total_tracks_to_sync == 0 && state == OfflineSyncCoordinator.SyncState.Idle || state == 0) {
+            if (total_tracks_to_sync == 0 && (state == OfflineSyncCoordinator.SyncState.Idle || state == 0)) {
                 view.SetPrimaryStatusText (SelbevioCatalog.NoSongsToSync);
                 view.SetSecondaryStatusText(GetLastSyncText ());
             } else {
@@ -203,7 +203,7 @@ namespace Selbevio.UI.Presenters
         {
             var last_sync_time = Session.OfflineSync.LastSyncTime;
             var when = SelbevioCatalog.GetWhenString (DateTime.Now - last_sync_time);
-            var to_format = last_sync_time.Year != 1969 ? SelbevioCatalog.LastCheckedFormat : SelbevioCatalog.LastCheckedNever;
+            var to_format = last_sync_time.Year > 1970 ? SelbevioCatalog.LastCheckedFormat : SelbevioCatalog.LastCheckedNever;
             return Catalog.Format (to_format, when);
         }
         

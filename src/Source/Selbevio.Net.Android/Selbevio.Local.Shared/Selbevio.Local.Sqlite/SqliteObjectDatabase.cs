@@ -536,7 +536,6 @@ namespace Selbevio.Local.Sqlite
                 SELECT ObjectKey
                 FROM ObjectKeys
                 WHERE ParentObjectKey = :key
-                LIMIT 1
             ", "key", artistKey);
         }
 
@@ -547,7 +546,7 @@ namespace Selbevio.Local.Sqlite
                 FROM ObjectModels
                 WHERE
                     Type = :type AND
-                    ArtistKey = :key
+                    (CASE Type WHEN 'al' THEN AlbumKey ELSE ArtistKey END) = :key
                 LIMIT 1
             ", "type", type, "key", key);
             var result = command.ExecuteScalar<string>();
@@ -626,7 +625,7 @@ namespace Selbevio.Local.Sqlite
                 if(exception != null) {
                     Log.Error(TAG, exception, "GetListModelForKeyView: Select threw an exception");
                     model.DoneLoading(false);
-                } else {
+                } else if(o != null) {
                     listModelHack.Add((T)o);
                 }
             }, () => {
