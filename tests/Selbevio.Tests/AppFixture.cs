@@ -55,6 +55,9 @@ namespace Selbevio.Tests
             if (failure != null) {
                 throw failure;
             }
+
+            // The user's file storages bind to the first user signed in on the device: make that ada in every run
+            SignIn ();
         }
 
         public MusicServer Server { get; private set; }

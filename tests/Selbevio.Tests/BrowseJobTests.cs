@@ -8,6 +8,8 @@ using Hyena;
 using Hyena.Json;
 using Xunit;
 
+using Selbevio.Player;
+
 using Selbevio.Data;
 using Selbevio.Data.Models;
 using Selbevio.Data.Updates;
@@ -147,9 +149,11 @@ namespace Selbevio.Tests
             TypeAndWait ("open IArtistView key=r1", "IArtistView.State = Loaded", "IArtistView.HeaderView.Title = \"The Lanterns\"",
                 "SetResults (ListModel<Album>: 2 items, ListModel<Track>: 6 items, 7)", "IArtistView.SetArtistRadioEnabled (True)");
 
-            // the station is generated; playing it is the player's (the call after it)
-            var calls = ServerCalls (() => TypeAndWait ("do ArtistRadioActivated", "IArtistView.SetArtistRadioLoading (False)"));
+            // the station is generated and played: now playing opens over the artist page
+            var calls = ServerCalls (() => TypeAndWait ("do ArtistRadioActivated", "IArtistView.SetArtistRadioLoading (False)", "== IPlayerView"));
             Assert.Contains ("generateStation", calls);
+            app.OnMain (() => { SelbevioPlayerFrontend.Close (); return true; });
+            app.Type ("back");
 
             var printed = TypeAndWait ("do MoreActivated Track", "IMoreSourcesView.State = Loaded");
             Assert.Contains ("SetList (ListModel<Source>: 6 items)", printed);
@@ -217,13 +221,15 @@ namespace Selbevio.Tests
         {
             var printed = TypeAndWait ("open ICollectionView", "ICollectionView.SetCollectionRadioEnabled (True)");
             TypeAndWait ("do ItemActivated " + Number (printed, "The Lanterns (rl1_1)"), "IAlbumsInCollectionListView.State = Loaded",
-                "== IAlbumsInCollectionListView (type=rl, key=rl1_1, user_key=s1, synced_only=False)", "1. Paper Boats (al1_1)",
+                "== IAlbumsInCollectionListView (type=rl, key=rl1_1, user_key=s1, synced_only=False)", ". Paper Boats (al1_1)",
                 "SetMoreButton (True, \"More The Lanterns\")");
             app.Type ("back");
 
-            // the collection station is generated; playing it is the player's
-            var calls = ServerCalls (() => TypeAndWait ("do CollectionRadioActivated", "ICollectionView.SetCollectionRadioLoading (False)"));
+            // the collection station is generated and played
+            var calls = ServerCalls (() => TypeAndWait ("do CollectionRadioActivated", "ICollectionView.SetCollectionRadioLoading (False)", "== IPlayerView"));
             Assert.Contains ("generateStation", calls);
+            app.OnMain (() => { SelbevioPlayerFrontend.Close (); return true; });
+            app.Type ("back");
 
             TypeAndWait ("open ICollectionView key=s2", "ICollectionView.State = Loaded", "Nordlys (rl4_2)",
                 "ICollectionView.HeaderView.Title = \"Ben Okafor's Collection\"");

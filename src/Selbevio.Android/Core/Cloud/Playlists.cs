@@ -54,7 +54,7 @@ namespace Selbevio.Data {
 				user_ordered_playlists.Loaded -= OnUserOrderedPlaylistsLoaded;
 			}
 
-			if (Session.IsSelbevioServiceAccessible) {
+			if (Session.IsSelbevioServiceAccessible && Session.IsAuthenticated) {
 				user_ordered_playlists = Session.WebService.GetPlaylistsFlat (delegate {}, user_key, true);
 			} else if (Session.ObjectModels.Offline.IsOfflineAvailable) {
 				user_ordered_playlists = Session.ObjectModels.Offline.Queries.GetSyncedPlaylists ();
