@@ -3,6 +3,8 @@ using System.Threading;
 
 using Xunit;
 
+using Selbevio.UI;
+
 using Selbevio.Net;
 using Selbevio.Net.Secret;
 using Selbevio.UI.Views;
@@ -21,8 +23,9 @@ namespace Selbevio.Tests
             this.app = app;
         }
 
+        // An optional update is offered once in a run; a required one every time, and cannot be dismissed
         [Fact]
-        public void TheUpdateCheckOffersANewerVersion ()
+        public void TheUpdateCheckOffersANewerVersionAndForcesARequiredOne ()
         {
             app.SignIn ();
             app.Server.SetAppVersions ("9.0", "1.0");
@@ -32,7 +35,15 @@ namespace Selbevio.Tests
                 var dialog = app.WaitFor ("button Third: Not Now", mark);
                 Assert.Contains ("** dialog: Update Available", dialog);
                 app.Type ("press Third");
+
+                app.Server.SetAppVersions ("9.0", "9.0");
+                mark = app.Output.Length;
+                CheckForUpdateNow ();
+                dialog = app.WaitFor ("button First: Update", mark);
+                Assert.Contains ("** dialog: Required Update Available", dialog);
+                Assert.False (app.OnMain (() => app.Host.CurrentDialog.CanCancel));
             } finally {
+                app.OnMain (() => { DialogManager.Hide (); return true; });
                 app.Server.SetAppVersions ("1.0", "1.0");
             }
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 
+using Selbevio.Player;
 using Xunit;
 
 using Selbevio.App;
@@ -64,6 +65,18 @@ namespace Selbevio.Tests
                 Assert.Equal (PlainAudio ("t5", 176), ReadSynced ("t5"));
                 Assert.Equal (PlainAudio ("t10", 305), ReadSynced ("t10"));
                 Assert.Null (ReadSynced ("t2"));
+
+                // the player plays the device copy without asking the service
+                var log = new StringWriter ();
+                app.Server.Log = log;
+                mark = app.Output.Length;
+                app.Type ("open ISourceListView type=a key=a2");
+                app.WaitFor ("ISourceListView.State = Loaded", mark);
+                app.Type ("do ItemActivated 1");
+                app.WaitFor ("IPlayerView.SetPosition (\"0:01\"", mark);
+                app.Server.Log = null;
+                Assert.DoesNotContain ("getPlaybackInfo", log.ToString ());
+                app.OnMain (() => { SelbevioPlayerFrontend.Close (); return true; });
             } finally {
                 app.OnMain (() => Session.IsManuallyOffline = false);
                 SetOnDevice ("a", "a2", false);

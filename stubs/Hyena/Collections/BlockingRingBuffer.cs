@@ -29,10 +29,6 @@ namespace Hyena.Collections
             get { return items.Length; }
         }
 
-        public int Count {
-            get { lock (sync) { return count; } }
-        }
-
         // Turning it off wakes the readers and writers that are waiting.
         public bool Blocking {
             get { lock (sync) { return blocking; } }
@@ -42,11 +38,6 @@ namespace Hyena.Collections
                     Monitor.PulseAll (sync);
                 }
             }
-        }
-
-        // True once CompleteAdding () was called: no more writes; reads drain what is left, then return 0.
-        public bool IsAddingCompleted {
-            get { lock (sync) { return adding_completed; } }
         }
 
         // Writes length items; with Blocking waits until all are in (throws InvalidOperationException if

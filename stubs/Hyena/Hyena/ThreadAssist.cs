@@ -2,8 +2,7 @@
 // ThreadAssist: one "main" (UI) thread with a work queue that the main thread itself runs.
 //
 // The program's main thread calls InitializeMainThread () and then RunMainLoop (), which runs queued work until
-// QuitMainLoop () is called. Tests call InitializeMainThread () on the test thread and pump the queue with
-// RunPendingMainWork () or RunMainLoopUntil (condition, timeout).
+// QuitMainLoop () is called; RunMainLoopUntil (condition, timeout) runs it until a condition holds.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -134,19 +133,7 @@ namespace Hyena
             }
         }
 
-        // For tests: runs on the main thread all queued work, including work queued meanwhile, without waiting for
-        // more. An exception thrown by a work item propagates to the caller. Returns the number of items run.
-        public static int RunPendingMainWork ()
-        {
-            EnsureMainThread ();
-            int count = 0;
-            while (TryRunOne (TimeSpan.Zero)) {
-                count++;
-            }
-            return count;
-        }
-
-        // For tests: runs queued work on the main thread (waiting for more) until condition () is true or the timeout
+        // Runs queued work on the main thread (waiting for more) until condition () is true or the timeout
         // has passed. Returns the last value of condition (). Exceptions of work items propagate to the caller.
         public static bool RunMainLoopUntil (Func<bool> condition, TimeSpan timeout)
         {
