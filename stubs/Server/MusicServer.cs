@@ -702,6 +702,14 @@ namespace Selbevio.Server
             }
         }
 
+        // The plain audio of a track, before the encryption it is sent with
+        public byte [] GetPlainAudio (string trackKey)
+        {
+            lock (Api.Lock) {
+                return Media.PlainAudio (Data.Tracks [trackKey]);
+            }
+        }
+
         // The user key registerDevice received from a device (null if none)
         public byte [] GetDeviceUserKey (string email, string deviceId)
         {

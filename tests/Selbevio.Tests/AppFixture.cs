@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
@@ -162,6 +163,36 @@ namespace Selbevio.Tests
             public override void Write (char value) { lock (this) { base.Write (value); } }
             public override void Write (string value) { lock (this) { base.Write (value); } }
             public override void WriteLine (string value) { lock (this) { base.WriteLine (value); } }
+        }
+
+        // Starts the program again as its own process over ROOT/data (XDG_CONFIG_HOME = ROOT), as the user would run it
+        // again, types the commands, waits up to exitSeconds for it to quit and returns what it printed.
+        public static string RunProgram (string root, string timeZone, int exitSeconds, params string [] commands)
+        {
+            var start = new ProcessStartInfo ("dotnet") {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            start.ArgumentList.Add (typeof (AppStart).Assembly.Location);
+            start.ArgumentList.Add ("--data");
+            start.ArgumentList.Add (Path.Combine (root, "data"));
+            start.Environment ["XDG_CONFIG_HOME"] = root;
+            if (timeZone != null) {
+                start.Environment ["TZ"] = timeZone;
+            }
+            using (var process = Process.Start (start)) {
+                process.ErrorDataReceived += (o, e) => { };
+                process.BeginErrorReadLine ();
+                foreach (var command in commands) {
+                    process.StandardInput.WriteLine (command);
+                }
+                process.StandardInput.WriteLine ("quit");
+                var output = process.StandardOutput.ReadToEnd ();
+                Assert.True (process.WaitForExit (exitSeconds * 1000));
+                return output;
+            }
         }
 
         // Signs out fully (user key, e-mail, password and the user's files forgotten), as before another user signs

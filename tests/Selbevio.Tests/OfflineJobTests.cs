@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -7,7 +6,6 @@ using System.Threading;
 using Selbevio.Player;
 using Xunit;
 
-using Selbevio.App;
 using Selbevio.Data;
 using Selbevio.Local;
 using Selbevio.UI.Views;
@@ -62,8 +60,8 @@ namespace Selbevio.Tests
                 screen = app.WaitFor ("ISyncManagerView.SetSyncButtonEnabled (False)", mark);
                 Assert.Contains ("ISyncManagerView.SetPrimaryStatusText (\"Sync complete\")", screen);
                 Assert.DoesNotContain ("No songs to sync", screen);
-                Assert.Equal (PlainAudio ("t5", 176), ReadSynced ("t5"));
-                Assert.Equal (PlainAudio ("t10", 305), ReadSynced ("t10"));
+                Assert.Equal (app.Server.GetPlainAudio ("t5"), ReadSynced ("t5"));
+                Assert.Equal (app.Server.GetPlainAudio ("t10"), ReadSynced ("t10"));
                 Assert.Null (ReadSynced ("t2"));
 
                 // the player plays the device copy without asking the service
@@ -91,26 +89,8 @@ namespace Selbevio.Tests
         {
             // a first start over a new data folder, on a UTC clock, before signing in
             var root = Path.Combine (Path.GetTempPath (), "selbevio-new-" + Guid.NewGuid ().ToString ("N"));
-            var start = new ProcessStartInfo ("dotnet") {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            };
-            start.ArgumentList.Add (typeof (AppStart).Assembly.Location);
-            start.ArgumentList.Add ("--data");
-            start.ArgumentList.Add (Path.Combine (root, "data"));
-            start.Environment ["XDG_CONFIG_HOME"] = root;
-            start.Environment ["TZ"] = "UTC";
-            using (var process = Process.Start (start)) {
-                process.ErrorDataReceived += (o, e) => { };
-                process.BeginErrorReadLine ();
-                process.StandardInput.WriteLine ("open ISyncManagerView");
-                process.StandardInput.WriteLine ("quit");
-                var output = process.StandardOutput.ReadToEnd ();
-                Assert.True (process.WaitForExit (30000));
-                Assert.Contains ("ISyncManagerView.SetSecondaryStatusText (\"Last checked: never\")", output);
-            }
+            var output = AppFixture.RunProgram (root, "UTC", 30, "open ISyncManagerView");
+            Assert.Contains ("ISyncManagerView.SetSecondaryStatusText (\"Last checked: never\")", output);
             Directory.Delete (root, true);
         }
 
@@ -239,7 +219,7 @@ namespace Selbevio.Tests
                 }
                 Assert.Null (ReadSynced ("t6"));
                 WaitDeleted ("t6");
-                Assert.Equal (PlainAudio ("t4", 201), ReadSynced ("t4"));
+                Assert.Equal (app.Server.GetPlainAudio ("t4"), ReadSynced ("t4"));
             } finally {
                 SetOnDevice ("a", "a2", false);
             }
@@ -341,24 +321,6 @@ namespace Selbevio.Tests
                     }
                 }
             });
-            return bytes;
-        }
-
-        // The server replacement's made-up audio of a track: duration x 2000 bytes from a generator seeded by the key.
-        static byte [] PlainAudio (string key, int seconds)
-        {
-            var bytes = new byte [seconds * 2000];
-            uint state = 2166136261;
-            foreach (char c in key) {
-                state = (state ^ c) * 16777619;
-            }
-            state |= 1;
-            for (int i = 0; i < bytes.Length; i++) {
-                state ^= state << 13;
-                state ^= state >> 17;
-                state ^= state << 5;
-                bytes[i] = (byte)state;
-            }
             return bytes;
         }
 

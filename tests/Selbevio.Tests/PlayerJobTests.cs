@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 
 using Xunit;
 
-using Selbevio.App;
 using Selbevio.Player;
 using Selbevio.UI.Views;
 
@@ -173,36 +172,20 @@ namespace Selbevio.Tests
             app.OnMain (() => { SelbevioPlayerFrontend.Stop (); return true; });
             WaitUntil (() => SelbevioPlayerFrontend.CurrentStatus == PlayerStatus.Stopped);
 
-            // a second start of the program over the same data folder, as the user would run it again
-            var start = new ProcessStartInfo ("dotnet") {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            };
-            start.ArgumentList.Add (typeof (AppStart).Assembly.Location);
-            start.ArgumentList.Add ("--data");
-            start.ArgumentList.Add (app.DataPath);
-            start.Environment ["XDG_CONFIG_HOME"] = app.Root;
-            using (var process = Process.Start (start)) {
-                process.ErrorDataReceived += (o, e) => { };
-                process.BeginErrorReadLine ();
-                // the home screen's footer shows the restored track
-                process.StandardInput.WriteLine ("wait text Harbour Wall 30");
-                process.StandardInput.WriteLine ("wait screen ISpringboardView 5");
-                process.StandardInput.WriteLine ("do INowPlayingFooterView.FooterActivated");
-                process.StandardInput.WriteLine ("wait 1");
-                process.StandardInput.WriteLine ("do PlayPauseClicked");
-                process.StandardInput.WriteLine ("wait text \"0:01\" 20");
-                process.StandardInput.WriteLine ("quit");
-                var output = process.StandardOutput.ReadToEnd ();
-                Assert.True (process.WaitForExit (60000));
-                Assert.DoesNotContain ("! waited", output);
-                var player = output.Substring (output.IndexOf ("== IPlayerView"));
-                Assert.Contains ("IPlayerView.SetTrackName (\"Harbour Wall\")", player);
-                Assert.Contains ("IPlayerView.SetCurrentTrackIndex (1)", player);
-                Assert.Contains ("  3. Last Ferry Home (t3)", player);
-            }
+            // a second start of the program over the same data folder, as the user would run it again:
+            // the home screen's footer shows the restored track
+            var output = AppFixture.RunProgram (app.Root, null, 60,
+                "wait text Harbour Wall 30",
+                "wait screen ISpringboardView 5",
+                "do INowPlayingFooterView.FooterActivated",
+                "wait 1",
+                "do PlayPauseClicked",
+                "wait text \"0:01\" 20");
+            Assert.DoesNotContain ("! waited", output);
+            var player = output.Substring (output.IndexOf ("== IPlayerView"));
+            Assert.Contains ("IPlayerView.SetTrackName (\"Harbour Wall\")", player);
+            Assert.Contains ("IPlayerView.SetCurrentTrackIndex (1)", player);
+            Assert.Contains ("  3. Last Ferry Home (t3)", player);
         }
     }
 }

@@ -1,10 +1,7 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 
 using Xunit;
 
-using Selbevio.App;
 using Selbevio.Net.Secret;
 using Selbevio.UI.Views;
 
@@ -71,26 +68,9 @@ namespace Selbevio.Tests
             app.SignIn ();
 
             // a second start of the program over the same data folder, as the user would run it again
-            var start = new ProcessStartInfo ("dotnet") {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            };
-            start.ArgumentList.Add (typeof (AppStart).Assembly.Location);
-            start.ArgumentList.Add ("--data");
-            start.ArgumentList.Add (app.DataPath);
-            start.Environment ["XDG_CONFIG_HOME"] = app.Root;
-            using (var process = Process.Start (start)) {
-                process.ErrorDataReceived += (o, e) => { };
-                process.BeginErrorReadLine ();
-                process.StandardInput.WriteLine ("wait screen ISpringboardView 20");
-                process.StandardInput.WriteLine ("quit");
-                var output = process.StandardOutput.ReadToEnd ();
-                Assert.True (process.WaitForExit (30000));
-                Assert.Contains ("== ISpringboardView", output);
-                Assert.DoesNotContain ("OnAuthenticationStarted", output);
-            }
+            var output = AppFixture.RunProgram (app.Root, null, 30, "wait screen ISpringboardView 20");
+            Assert.Contains ("== ISpringboardView", output);
+            Assert.DoesNotContain ("OnAuthenticationStarted", output);
         }
     }
 }
