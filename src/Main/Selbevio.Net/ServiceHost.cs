@@ -7,8 +7,6 @@ namespace Selbevio.Net
 	// goes to that server instead, over plain http, with the same path and query.
 	public static class ServiceHost
 	{
-		const string DefaultDevServer = "dev-web.720.example";
-
 		public static Uri Follow (Uri uri)
 		{
 			if (uri == null || Session.Implementation == null || !Session.UseDevServer) {
@@ -17,7 +15,7 @@ namespace Selbevio.Net
 
 			var server = Session.LocalDevServerBaseUri;
 			if (String.IsNullOrEmpty (server)) {
-				server = DefaultDevServer;
+				server = Secret.SelbevioSecretService.default_dev_server;
 			}
 
 			var dev = new Uri (server.Contains ("://") ? server : "http://" + server);

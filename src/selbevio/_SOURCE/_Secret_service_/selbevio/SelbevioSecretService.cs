@@ -22,7 +22,7 @@ namespace Selbevio.Net.Secret
         
         #region Constants
 
-        protected const string default_dev_server = "dev-web.720.example";
+        protected internal const string default_dev_server = "dev-web.720.example";
 
         static readonly Uri oauth_token_uri = new Uri ("https://www.musicservice.example/oauth2/token");
         static readonly Uri api_base_uri = new Uri ("https://www.musicservice.example/api/1/");
