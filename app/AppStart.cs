@@ -6,6 +6,7 @@ using Hyena;
 using Selbevio.Host;
 using Selbevio.MobileCarrier;
 using Selbevio.MobileCarrier.Subscription;
+using Selbevio.Net.Secret;
 using Selbevio.UI;
 using Selbevio.UI.Views;
 
@@ -38,6 +39,16 @@ namespace Selbevio.App
                 Selbevio.Session.UseDevServer = true;
                 Selbevio.Session.LocalDevServerBaseUri = server;
             }
+            // As the phone's home screen does: it listens for the nag, which shows the upsell; listening again when a
+            // user is signed in checks that user at once
+            EventHandler<SubscriptionNagEventArgs> nag = (o, e) => ShowUpsell ();
+            Selbevio.Session.SubscriptionMonitor.SubscriptionNagEvent += nag;
+            Selbevio.Session.SessionStatusChanged += (o, e) => {
+                if (e.NewStatus == SessionStatus.Ready) {
+                    Selbevio.Session.SubscriptionMonitor.SubscriptionNagEvent -= nag;
+                    Selbevio.Session.SubscriptionMonitor.SubscriptionNagEvent += nag;
+                }
+            };
             Session.ReportNetworkAvailable ();
 
             AppPlayer.Start ();
@@ -50,6 +61,15 @@ namespace Selbevio.App
             Log.Info (TAG, "Started with data in {0}", Session.DataPath);
             Host.Open (typeof (IIntroView));
             return Host;
+        }
+
+        // The upsell dialog for the signed-in user (none for a user who needs none); its button opens the settings
+        // screen, whose subscribe button does what the upsell names
+        public static void ShowUpsell ()
+        {
+            if (Selbevio.Session.CurrentUser != null) {
+                SubscriptionHelper.CheckSubscription (() => NavigationManager.Navigate (typeof (ISettingsView)));
+            }
         }
     }
 }

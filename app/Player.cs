@@ -90,6 +90,8 @@ namespace Selbevio.App
             Log.Warning (TAG, "Playback error for {0}: {1} {2}", message.TrackKey, message.PlaybackInfoError, message.Message);
             if (message is PlayingElsewhereMessage) {
                 ThreadAssist.ProxyToMainIfNotNull (PlayingElsewhere, handler => handler (this, EventArgs.Empty));
+            } else {
+                ThreadAssist.ProxyToMain (AppStart.ShowUpsell);
             }
         }
 

@@ -534,7 +534,12 @@ namespace Selbevio.Server
                 }
                 if (user.TrialEndDate.HasValue) {
                     json["trialEndDate"] = Iso (user.TrialEndDate.Value);
-                    json["trialDoneMessage"] = "Your free trial has ended. Subscribe to keep listening on your phone.";
+                }
+                // What the client's upsell shows to an unpaid user with no trial to run or start
+                if (user.ActualSubscriptionType == 0 && !user.IsInTrial && !user.CanGetMobileTrial) {
+                    json["trialDoneMessage"] = user.TrialEndDate.HasValue
+                        ? "Your free trial has ended. Subscribe to keep listening on your phone."
+                        : "Subscribe to Selbevio Unlimited to listen on your phone.";
                 }
                 if (user.CompEndDate.HasValue) {
                     json["compEndDate"] = Iso (user.CompEndDate.Value);

@@ -261,9 +261,8 @@ namespace Selbevio.Server
                     Key = Key (u, "s"), Email = Str (u, "email"), Password = Str (u, "password"),
                     FirstName = Str (u, "firstName") ?? "", LastName = Str (u, "lastName") ?? "",
                     Username = Str (u, "username"), Gender = Str (u, "gender"), Location = Str (u, "location"),
-                    Joined = Date (u, "joined") ?? LoadTime, ActualSubscriptionType = Int (u, "subscriptionType", 0),
-                    TrialEndDate = Date (u, "trialEndDate"), CompEndDate = Date (u, "compEndDate"),
-                    TrialAvailable = Bool (u, "trialAvailable", false)
+                    // Every user starts unpaid: only a test's own call (MusicServer.SetSubscription) makes a subscriber
+                    Joined = Date (u, "joined") ?? LoadTime, TrialAvailable = Bool (u, "trialAvailable", false)
                 };
                 Users[user.Key] = user;
                 UserOrder.Add (user.Key);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 
 using Xunit;
@@ -44,6 +45,7 @@ namespace Selbevio.Tests
         public void SettingsShowTheAccountKeepChoicesAndAnswerBillingUnpaid ()
         {
             app.SignOut ();
+            app.Server.SetSubscription ("cleo@example.com", 3);
             app.SignIn ("cleo@example.com", "cleo-secret-3");
             var quality = app.OnMain (() => Session.EnableHighQualityStreams);
             var sync = app.OnMain (() => Session.EnableAutoSyncing);
@@ -75,11 +77,29 @@ namespace Selbevio.Tests
                 app.WaitFor ("SetAccountType (\"Brightwave Selbevio Unlimited\", null)", mark);
                 app.Type ("back");
             } finally {
-                app.Server.SetSubscription ("cleo@example.com", 3);
+                app.Server.SetSubscription ("cleo@example.com", 0);
                 app.OnMain (() => { Session.EnableHighQualityStreams = quality; Session.EnableAutoSyncing = sync; return true; });
                 app.SignOut ();
                 app.SignIn ();
             }
+        }
+
+        [Fact]
+        public void AnUnpaidUserIsShownTheUpsellAfterSignInAndOnATappedSong ()
+        {
+            // its own run of the program over a new data folder: the monitor nags once in a run
+            var root = Path.Combine (Path.GetTempPath (), "selbevio-unpaid-" + Guid.NewGuid ().ToString ("N"));
+            var output = app.RunProgram (root, null, 60,
+                "do SignInActivated", "set Email cleo@example.com", "set Password cleo-secret-3", "do SignInActivated",
+                "wait dialog 20", "press Positive", "wait screen ISettingsView 10",
+                "open ISourceListView type=a key=a4", "wait list 10", "do ItemActivated 2", "wait dialog 20");
+            Directory.Delete (root, true);
+            Assert.DoesNotContain ("! waited", output);
+            var nag = output.Substring (output.IndexOf ("OnAuthenticationFinished (True)"));
+            Assert.Matches (@"^[^=]*\*\* dialog: Subscribe\s+Subscribe to Selbevio Unlimited", nag);
+            Assert.Contains ("== ISettingsView", nag);
+            var tap = output.Substring (output.IndexOf ("raise ISourceListView.ItemActivated"));
+            Assert.Contains ("** dialog: Subscribe", tap);
         }
 
         [Fact]

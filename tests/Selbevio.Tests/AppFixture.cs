@@ -57,7 +57,9 @@ namespace Selbevio.Tests
                 throw failure;
             }
 
-            // The user's file storages bind to the first user signed in on the device: make that ada in every run
+            // The user's file storages bind to the first user signed in on the device: make that ada in every run, as an
+            // Unlimited subscriber (the server starts every user unpaid), so that she may play and sync
+            Server.SetSubscription ("ada@example.com", 1);
             SignIn ();
         }
 
@@ -167,7 +169,7 @@ namespace Selbevio.Tests
 
         // Starts the program again as its own process over ROOT/data (XDG_CONFIG_HOME = ROOT), as the user would run it
         // again, types the commands, waits up to exitSeconds for it to quit and returns what it printed.
-        public static string RunProgram (string root, string timeZone, int exitSeconds, params string [] commands)
+        public string RunProgram (string root, string timeZone, int exitSeconds, params string [] commands)
         {
             var start = new ProcessStartInfo ("dotnet") {
                 RedirectStandardInput = true,
@@ -178,6 +180,8 @@ namespace Selbevio.Tests
             start.ArgumentList.Add (typeof (AppStart).Assembly.Location);
             start.ArgumentList.Add ("--data");
             start.ArgumentList.Add (Path.Combine (root, "data"));
+            start.ArgumentList.Add ("--server");
+            start.ArgumentList.Add ("localhost:" + Server.Port);
             start.Environment ["XDG_CONFIG_HOME"] = root;
             if (timeZone != null) {
                 start.Environment ["TZ"] = timeZone;

@@ -89,7 +89,7 @@ namespace Selbevio.Tests
         {
             // a first start over a new data folder, on a UTC clock, before signing in
             var root = Path.Combine (Path.GetTempPath (), "selbevio-new-" + Guid.NewGuid ().ToString ("N"));
-            var output = AppFixture.RunProgram (root, "UTC", 30, "open ISyncManagerView");
+            var output = app.RunProgram (root, "UTC", 30, "open ISyncManagerView");
             Assert.Contains ("ISyncManagerView.SetSecondaryStatusText (\"Last checked: never\")", output);
             Directory.Delete (root, true);
         }

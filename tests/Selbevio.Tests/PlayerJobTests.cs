@@ -174,7 +174,7 @@ namespace Selbevio.Tests
 
             // a second start of the program over the same data folder, as the user would run it again:
             // the home screen's footer shows the restored track
-            var output = AppFixture.RunProgram (app.Root, null, 60,
+            var output = app.RunProgram (app.Root, null, 60,
                 "wait text Harbour Wall 30",
                 "wait screen ISpringboardView 5",
                 "do INowPlayingFooterView.FooterActivated",

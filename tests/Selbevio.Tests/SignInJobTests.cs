@@ -68,7 +68,7 @@ namespace Selbevio.Tests
             app.SignIn ();
 
             // a second start of the program over the same data folder, as the user would run it again
-            var output = AppFixture.RunProgram (app.Root, null, 30, "wait screen ISpringboardView 20");
+            var output = app.RunProgram (app.Root, null, 30, "wait screen ISpringboardView 20");
             Assert.Contains ("== ISpringboardView", output);
             Assert.DoesNotContain ("OnAuthenticationStarted", output);
         }
