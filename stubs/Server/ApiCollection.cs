@@ -99,13 +99,8 @@ namespace Selbevio.Server
             var user = request.User;
             bool changed = false;
             foreach (var key in CollectionKeysParam (request)) {
-                CollectionEntry entry;
-                if (!user.Collection.TryGetValue (key, out entry)) {
+                if (!user.Collection.Remove (key)) {
                     continue;
-                }
-                user.Collection.Remove (key);
-                if (entry.Offline) {
-                    user.OfflineChanged[key] = NowMs ();
                 }
                 Playlist playlist;
                 if (data.Playlists.TryGetValue (key, out playlist) && playlist.OwnerKey != user.Key &&
@@ -145,7 +140,6 @@ namespace Selbevio.Server
                 }
                 if (entry.Offline != offline) {
                     entry.Offline = offline;
-                    user.OfflineChanged[key] = NowMs ();
                     changed = true;
                 }
             }
@@ -157,8 +151,9 @@ namespace Selbevio.Server
 
         // What the user's devices must hold: {offline: [keys], changed: [keys], timestamp}.
         // offline lists each offline track with its album, collection album and collection artist, and each offline
-        // playlist with its tracks; changed lists the offline keys changed after the given timestamp
-        // (milliseconds since 1970, as returned by the previous call).
+        // playlist with its tracks; changed lists the offline playlists updated after the given timestamp
+        // (milliseconds since 1970, as returned by the previous call). A key newly marked is not "changed": the
+        // client finds it in offline, against what it holds, and loads it once.
         JsonNode Sync (ApiRequest request)
         {
             var user = request.User;
@@ -183,10 +178,8 @@ namespace Selbevio.Server
             var changed = new List<string> ();
             if (since > 0) {
                 foreach (var key in offline) {
-                    long when;
                     Playlist playlist;
-                    if ((user.OfflineChanged.TryGetValue (key, out when) && when > since) ||
-                        (data.Playlists.TryGetValue (key, out playlist) && UnixMs (playlist.LastUpdated) > since)) {
+                    if (data.Playlists.TryGetValue (key, out playlist) && UnixMs (playlist.LastUpdated) > since) {
                         changed.Add (key);
                     }
                 }

@@ -183,13 +183,8 @@ namespace Selbevio.Server
             data.PlaylistOrder.Remove (playlist.Key);
             foreach (var user in data.Users.Values) {
                 user.PlaylistOrder.Remove (playlist.Key);
-                CollectionEntry entry;
-                if (user.Collection.TryGetValue (playlist.Key, out entry)) {
-                    user.Collection.Remove (playlist.Key);
+                if (user.Collection.Remove (playlist.Key)) {
                     user.CollectionVersion++;
-                    if (entry.Offline) {
-                        user.OfflineChanged[playlist.Key] = NowMs ();
-                    }
                 }
                 user.Queue.Remove (playlist.Key);
             }

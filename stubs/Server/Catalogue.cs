@@ -96,7 +96,6 @@ namespace Selbevio.Server
         // state changed by the calls
         public Dictionary<string, CollectionEntry> Collection = new Dictionary<string, CollectionEntry> ();
         public int CollectionVersion = 1;
-        public Dictionary<string, long> OfflineChanged = new Dictionary<string, long> (); // key -> sync timestamp (ms)
         public long LastSyncTimestamp;
         public List<string> PlaylistOrder = new List<string> ();
         public List<string> Queue = new List<string> ();

@@ -144,6 +144,31 @@ namespace Selbevio.Tests
         }
 
         [Fact]
+        public void AfterARestartASongRemovedFromAPlaylistKeptOnTheDeviceLeavesTheList ()
+        {
+            // p1 kept in the object database, as a sync keeps it
+            TypeAndWait ("open ISourceListView type=p key=p1", "ISourceListView.SourceContextForTracks = Sunday Morning (p1)");
+            app.Type ("back");
+            app.OnMain (() => { Session.ObjectModels.StoreOffline (ModelFactory.GetInstance<Playlist> ((ObjectKey)"p1")); return true; });
+            Until (() => Session.ObjectModels.HaveOffline ("p1"), "p1 in the object database");
+            try {
+                // the program started again opens it from there, then from the service; its last song goes
+                var output = app.RunProgram (app.Root, null, 60, "wait screen ISpringboardView 20",
+                    "open ISourceListView type=p key=p1", "wait text \"4. Aurora Static (t13)\" 20", "wait 2",
+                    "do ItemActionActivated 4", "do TrackContextActionActivated RemoveFromPlaylist", "wait text \"list changed\" 20");
+                Assert.DoesNotContain ("! waited", output);
+            } finally {
+                var added = new ManualResetEventSlim ();
+                app.OnMain (() => {
+                    Session.ObjectModels.RemoveOffline ("p1");
+                    Session.WebService.AddToPlaylist (result => added.Set (), "p1", new ObjectKey [] { "t13" });
+                    return true;
+                });
+                Assert.True (added.Wait (20000));
+            }
+        }
+
+        [Fact]
         public void ArtistPageRadioAndAllSongsPaged ()
         {
             TypeAndWait ("open IArtistView key=r1", "IArtistView.State = Loaded", "IArtistView.HeaderView.Title = \"The Lanterns\"",

@@ -206,6 +206,36 @@ namespace Selbevio.Tests
         }
 
         [Fact]
+        public void AnAlbumMarkedAgainCountsItsSongsOnceAndASongRefusedLeavesTheSync ()
+        {
+            app.SignIn ();
+            int mark = app.Open (typeof (ISyncManagerView));
+            try {
+                SetOnDevice ("a", "a2", true);
+                WaitSynced (a2);
+                app.WaitFor ("Sync complete", mark);
+                SetOnDevice ("a", "a2", false);
+                WaitDeleted (a2);
+                mark = app.Output.Length;
+                SetOnDevice ("a", "a2", true);
+                WaitSynced (a2);
+                Thread.Sleep (3000);
+                Assert.Contains ("Synced 3 songs", app.WaitFor ("Sync complete", mark));
+                Assert.DoesNotContain ("6 songs", app.Output.Since (mark));
+
+                // a3's t9 may not be streamed: the service refuses it and the sync completes without it
+                SetOnDevice ("a", "a3", true);
+                WaitSynced ("t7", "t8");
+                WaitUntil (() => Session.OfflineSync.Coordinator.State == OfflineSyncCoordinator.SyncState.Idle, "idle", 10);
+                Assert.False (app.OnMain (() => Session.OfflineSync.CanStreamTrack ("t9")));
+            } finally {
+                SetOnDevice ("a", "a2", false);
+                SetOnDevice ("a", "a3", false);
+            }
+            WaitDeleted (a2.Concat (new [] { "t7", "t8" }));
+        }
+
+        [Fact]
         public void ATrackThatFailsToDecryptIsDeleted ()
         {
             app.SignIn ();

@@ -791,6 +791,13 @@ namespace Selbevio.Local
             waiting_on_async_data = false;
             SetSourceSyncing(trackKey, false);
 
+            if (!shouldTryAgain)
+            {
+                // Refused (no stream address): the track leaves this sync instead of being retried
+                keys_to_sync.Remove(trackKey);
+                UpdateState();
+                return;
+            }
             Log.Warning(TAG, "Audio download failed");
             HandleFailure();
         }

@@ -8,8 +8,8 @@ namespace Selbevio.Data.Models
         /// <summary>
         /// Returns at once the one live instance for the key (created empty if there is none yet) and fills it
         /// offline then online, as ObjectModelLoadBehavior.OfflineThenOnline does for lists: from the object
-        /// database when it has the key (the callback then gets the instance, and the service's "get" with the
-        /// extras refreshes it in place when the service is accessible), else from the service's "get". The
+        /// database when it has the key (then refreshed in place by the service's "get" with the extras when the
+        /// service is accessible, and the callback gets the instance after that), else from the service's "get". The
         /// callback gets the instance once loaded, or null (and ObjectCreationFailed is raised) when it could
         /// not be loaded; with the service not accessible an instance already loaded in memory counts as loaded.
         /// </summary>
@@ -49,9 +49,11 @@ namespace Selbevio.Data.Models
             if (Session.ObjectModels.HaveOffline (key)) {
                 Session.ObjectModels.GetFromOffline (key, offline => {
                     if (offline is T) {
-                        done (true);
+                        // the online load replaces the lists that a caller would take at once: done after it
                         if (Session.IsSelbevioServiceAccessible) {
-                            Service.Get<T> (type, key, extras);
+                            Service.Get<T> (type, key, extras, response => done (true));
+                        } else {
+                            done (true);
                         }
                     } else {
                         load_remote ();
