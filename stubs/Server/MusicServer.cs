@@ -278,14 +278,23 @@ namespace Selbevio.Server
             if (port <= 0 || port >= 65535) {
                 return false;
             }
-            var l = new HttpListener ();
-            l.Prefixes.Add ("http://localhost:" + port + "/");
-            l.Prefixes.Add ("http://127.0.0.1:" + port + "/");
-            try {
-                l.Start ();
-            } catch (HttpListenerException) {
-                l.Close ();
-                return false;
+            HttpListener l = null;
+            for (int attempt = 0; l == null; attempt++) {
+                l = new HttpListener ();
+                l.Prefixes.Add ("http://localhost:" + port + "/");
+                l.Prefixes.Add ("http://127.0.0.1:" + port + "/");
+                try {
+                    l.Start ();
+                } catch (HttpListenerException) {
+                    l.Close ();
+                    return false;
+                } catch (ArgumentNullException) when (attempt < 10) {
+                    // .NET's managed HttpListener accepts before it has made its endpoint's tables: a client connecting
+                    // at that instant fails Start, and the half-made endpoint holds the port until it is collected
+                    l = null;
+                    GC.Collect ();
+                    GC.WaitForPendingFinalizers ();
+                }
             }
             if (!PubSub.TryStart (port + 1)) {
                 l.Close ();
