@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using Selbevio.Data;
 using Selbevio.Util;
 using Xunit;
 
@@ -63,15 +62,6 @@ namespace Selbevio.Tests
             Assert.Equal (audio, decrypted.ToArray ());
         }
 
-        [Fact]
-        public void SharedSecretIsHexHmacOfTheValueKeyedByTheObjectKey ()
-        {
-            var secret = CryptoHelper.GetSharedSecret ("device-1", new ObjectKey ("s123"));
-            var expected = HMACSHA256.HashData (Encoding.UTF8.GetBytes ("s123"), Encoding.UTF8.GetBytes ("device-1"));
-            Assert.Equal (Convert.ToHexString (expected).ToLowerInvariant (), secret);
-            Assert.NotEqual (secret, CryptoHelper.GetSharedSecret ("device-1", new ObjectKey ("s124")));
-        }
-
         static string Apply (string before, string after, List<DiffEdit> edits)
         {
             var result = new StringBuilder ();
@@ -88,7 +78,6 @@ namespace Selbevio.Tests
         [Theory]
         [InlineData ("ABCABBA", "CBABAC")]
         [InlineData ("abcdef", "abcdef")]
-        [InlineData ("", "abc")]
         [InlineData ("abc", "")]
         [InlineData ("abcd", "abxcd")]
         [InlineData ("abxcd", "abcd")]

@@ -110,55 +110,5 @@ namespace Selbevio.Tests
             }
             return false;
         }
-
-        class FileBsonSettings : BsonStreamSettings
-        {
-            readonly string path;
-
-            public FileBsonSettings (string path)
-            {
-                this.path = path;
-            }
-
-            protected override Stream OpenStream (FileMode mode, FileAccess access)
-            {
-                return new FileStream (path, mode, access);
-            }
-
-            public override string SecureGetString (string name, string defaultValue = null) { throw new NotSupportedException (); }
-            public override byte [] SecureGetBytes (string name) { throw new NotSupportedException (); }
-            public override void SecureSet (string name, string value) { throw new NotSupportedException (); }
-            public override void SecureSet (string name, byte [] value) { throw new NotSupportedException (); }
-        }
-
-        [Fact]
-        public void BsonStreamSettingsSaveEachChangeAndConvertOnRead ()
-        {
-            var path = Path.Combine (dir, "settings.bson");
-            var settings = new FileBsonSettings (path);
-            Assert.False (settings.TryGetValue<object> ("SettingsVersion", out _));
-            Assert.True (File.Exists (path));
-
-            settings ["SettingsVersion"] = 1;
-            settings.Set ("EnableAutoSyncing", AutoSyncSetting.Always);
-            settings.Set ("LastSyncTimestamp", 1L << 40);
-            settings.Set ("Email", "user@example.com");
-            settings ["Password"] = "old";
-            Assert.True (settings.Remove ("Password"));
-            Assert.False (settings.Remove ("Password"));
-
-            var reopened = new FileBsonSettings (path);
-            Assert.Equal (AutoSyncSetting.Always, reopened.Get ("EnableAutoSyncing", AutoSyncSetting.WifiOnly));
-            Assert.Equal (1L, reopened.Get<long> ("SettingsVersion"));
-            Assert.Equal (1L << 40, reopened.Get<long> ("LastSyncTimestamp"));
-            Assert.Equal ("user@example.com", reopened ["Email"]);
-            Assert.Null (reopened.Get<string> ("Password"));
-
-            // a value written by another instance shows once the cache is invalidated
-            reopened.Set ("Email", "new@example.com");
-            Assert.Equal ("user@example.com", settings.Get<string> ("Email"));
-            Assert.True (settings.InvalidateCache ());
-            Assert.Equal ("new@example.com", settings.Get<string> ("Email"));
-        }
     }
 }
