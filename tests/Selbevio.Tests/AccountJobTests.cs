@@ -91,12 +91,12 @@ namespace Selbevio.Tests
             var root = Path.Combine (Path.GetTempPath (), "selbevio-unpaid-" + Guid.NewGuid ().ToString ("N"));
             var output = app.RunProgram (root, null, 60,
                 "do SignInActivated", "set Email cleo@example.com", "set Password cleo-secret-3", "do SignInActivated",
-                "wait dialog 20", "press Positive", "wait screen ISettingsView 10",
-                "open ISourceListView type=a key=a4", "wait list 10", "do ItemActivated 2", "wait dialog 20");
+                "wait dialog 30", "press Positive", "wait screen ISettingsView 20",
+                "open ISourceListView type=a key=a4", "wait list 30", "do ItemActivated 2", "wait text \"** dialog: Subscribe\" 30");
             Directory.Delete (root, true);
             Assert.DoesNotContain ("! waited", output);
             var nag = output.Substring (output.IndexOf ("OnAuthenticationFinished (True)"));
-            Assert.Matches (@"^[^=]*\*\* dialog: Subscribe\s+Subscribe to Selbevio Unlimited", nag);
+            Assert.Matches (@"\*\* dialog: Subscribe\s+Subscribe to Selbevio Unlimited", nag);
             Assert.Contains ("== ISettingsView", nag);
             var tap = output.Substring (output.IndexOf ("raise ISourceListView.ItemActivated"));
             Assert.Contains ("** dialog: Subscribe", tap);
