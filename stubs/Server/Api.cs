@@ -45,15 +45,11 @@ namespace Selbevio.Server
 
         public int Int (string name, int fallback)
         {
-            int value;
-            var text = Str (name);
-            if (text == null) {
-                return fallback;
-            }
-            if (!Int32.TryParse (text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value)) {
+            long value = Long (name, fallback);
+            if (value < Int32.MinValue || value > Int32.MaxValue) {
                 throw new ApiError ("Parameter " + name + " must be a number");
             }
-            return value;
+            return (int)value;
         }
 
         public long Long (string name, long fallback)
@@ -259,20 +255,6 @@ namespace Selbevio.Server
                 throw new ApiError ("Unknown artist: " + key);
             }
             return artist;
-        }
-
-        Album AlbumParam (ApiRequest request, string name = "album")
-        {
-            var key = request.Required (name);
-            Album album;
-            var match = collection_key.Match (key);
-            if (match.Success && match.Groups[1].Value == "al") {
-                key = "a" + match.Groups[2].Value;
-            }
-            if (!data.Albums.TryGetValue (key, out album)) {
-                throw new ApiError ("Unknown album: " + key);
-            }
-            return album;
         }
 
         static string CollectionAlbumKey (Album album, User owner)

@@ -13,22 +13,12 @@ using System.Text.RegularExpressions;
 
 namespace Selbevio.Server
 {
-    // An e-mail the server "sent" (printed to its log and kept for tests)
-    public class SentMail
-    {
-        public string To { get; internal set; }
-        public string Subject { get; internal set; }
-        public string Body { get; internal set; }
-        public DateTime Date { get; internal set; }
-    }
-
     partial class Api
     {
         static readonly Regex email_pattern = new Regex (@"^[^@\s]+@[^@\s]+\.[^@\s]+$");
         static readonly Regex username_pattern = new Regex (@"^[A-Za-z0-9_]{3,30}$");
 
         internal readonly Dictionary<string, string> Invites = new Dictionary<string, string> (); // code -> e-mail
-        internal readonly List<SentMail> Outbox = new List<SentMail> ();
         internal readonly List<string> Waitlist = new List<string> ();
 
         void RegisterAccountMethods ()
@@ -51,8 +41,6 @@ namespace Selbevio.Server
 
         void SendMail (string to, string subject, string body)
         {
-            var mail = new SentMail { To = to, Subject = subject, Body = body, Date = DateTime.UtcNow };
-            Outbox.Add (mail);
             server.WriteLog ("mail to {0}: {1}: {2}", to, subject, body);
         }
 

@@ -15,21 +15,13 @@ namespace Selbevio.Server
         void RegisterCatalogMethods ()
         {
             Add ("get", Get, false);
-            Add ("getObjectFromShortCode", GetObjectFromShortCode, false);
-            Add ("getObjectFromUrl", GetObjectFromUrl, false);
-            Add ("resolveAffiliateLink", ResolveAffiliateLink, false);
             Add ("search", Search, false);
-            Add ("searchSuggestions", SearchSuggestions, false);
             Add ("splitSearch", SplitSearch, false);
             Add ("getTopCharts", GetTopCharts, false);
             Add ("getNewReleases", GetNewReleases, false);
             Add ("getHeavyRotation", GetHeavyRotation);
             Add ("getAlbumsForArtist", GetAlbumsForArtist, false);
             Add ("getTracksForArtist", GetTracksForArtist, false);
-            Add ("getAlbumsByUPC", GetAlbumsByUPC, false);
-            Add ("getTracksByISRC", GetTracksByISRC, false);
-            Add ("getAlbumsForLabel", GetAlbumsForLabel, false);
-            Add ("getArtistsForLabel", GetArtistsForLabel, false);
             Add ("generateStation", GenerateStation);
             Add ("getRecommendationsForUser", GetRecommendationsForUser);
         }
@@ -55,52 +47,6 @@ namespace Selbevio.Server
                 }
             }
             return result;
-        }
-
-        // Short codes are the object keys (shortUrl = /x/<key>/)
-        JsonObject ObjectForShortCode (string code, ApiRequest request)
-        {
-            var key = code.Trim ().Trim ('/');
-            if (key.StartsWith ("x/")) {
-                key = key.Substring (2);
-            }
-            var json = ObjectJson (key, request.User, WantsTracks (request));
-            if (json == null) {
-                throw new ApiError ("Unknown short code: " + code);
-            }
-            return json;
-        }
-
-        JsonNode GetObjectFromShortCode (ApiRequest request)
-        {
-            return ObjectForShortCode (request.Required ("short_code"), request);
-        }
-
-        JsonNode ResolveAffiliateLink (ApiRequest request)
-        {
-            var path = request.Required ("path");
-            return new JsonObject { ["content"] = ObjectForShortCode (path, request), ["path"] = path };
-        }
-
-        // Matches the path of a web URL against the "url" of every object
-        JsonNode GetObjectFromUrl (ApiRequest request)
-        {
-            var text = request.Required ("url");
-            Uri uri;
-            string path = Uri.TryCreate (text, UriKind.Absolute, out uri) ? uri.AbsolutePath : text;
-            path = "/" + path.Trim ('/') + "/";
-            if (path.StartsWith ("/x/")) {
-                return ObjectForShortCode (path, request);
-            }
-            var keys = data.ArtistOrder.Concat (data.AlbumOrder).Concat (data.TrackOrder).Concat (data.PlaylistOrder).Concat (data.UserOrder);
-            foreach (var key in keys) {
-                var json = ObjectJson (key, request.User, WantsTracks (request));
-                var url = (string)json["url"];
-                if (String.Equals (url, path, StringComparison.OrdinalIgnoreCase)) {
-                    return json;
-                }
-            }
-            throw new ApiError ("No object at " + text);
         }
 
         #region Search
@@ -156,7 +102,7 @@ namespace Selbevio.Server
 
         // Every word of the query must start a word of the name (2 points) or of the related text
         // (1 point); with orMode one matching word is enough. Whole-name matches score more.
-        static int Score (string [] query, string name, string related, bool orMode, bool prefixOnly)
+        static int Score (string [] query, string name, string related, bool orMode)
         {
             var name_words = Words (name);
             var related_words = Words (related);
@@ -165,7 +111,7 @@ namespace Selbevio.Server
                 if (name_words.Any (w => w.StartsWith (word, StringComparison.Ordinal))) {
                     score += 2;
                     matched++;
-                } else if (!prefixOnly && related_words.Any (w => w.StartsWith (word, StringComparison.Ordinal))) {
+                } else if (related_words.Any (w => w.StartsWith (word, StringComparison.Ordinal))) {
                     score += 1;
                     matched++;
                 }
@@ -183,7 +129,7 @@ namespace Selbevio.Server
             return score;
         }
 
-        List<Hit> FindHits (string query, HashSet<string> types, bool orMode, bool prefixOnly = false)
+        List<Hit> FindHits (string query, HashSet<string> types, bool orMode)
         {
             var words = Words (query);
             var hits = new List<Hit> ();
@@ -194,7 +140,7 @@ namespace Selbevio.Server
                 if (!types.Contains (type)) {
                     return;
                 }
-                int score = Score (words, name, related, orMode, prefixOnly);
+                int score = Score (words, name, related, orMode);
                 if (score > 0) {
                     hits.Add (new Hit { Key = key, Type = type, Name = name, Score = score, Plays = plays });
                 }
@@ -245,13 +191,6 @@ namespace Selbevio.Server
                 ["artist_count"] = hits.Count (h => h.Type == "r"),
                 ["playlist_count"] = hits.Count (h => h.Type == "p"),
             };
-        }
-
-        // Names starting with the words typed so far
-        JsonNode SearchSuggestions (ApiRequest request)
-        {
-            var hits = FindHits (request.Required ("query"), SearchTypes (request.List ("types")), false, true);
-            return Array (hits.Take (10).Select (h => (JsonNode)ObjectJson (h.Key, request.User, false)));
         }
 
         const int SPLIT_SEARCH_GROUP_SIZE = 5;
@@ -403,45 +342,6 @@ namespace Selbevio.Server
             tracks = SortSources (tracks.Where (t => MatchesQuery (t.Name, query)), sort,
                 t => t.Name, t => data.Albums[t.AlbumKey].ReleaseDate, t => data.PlayCount (t));
             return Array (Page (tracks, request, 20).Select (t => (JsonNode)TrackJson (t)));
-        }
-
-        JsonNode GetAlbumsByUPC (ApiRequest request)
-        {
-            var upc = request.Required ("upc");
-            return Array (data.AlbumOrder.Select (k => data.Albums[k]).Where (a => a.Upc == upc)
-                .Select (a => (JsonNode)AlbumJson (a, WantsTracks (request))));
-        }
-
-        JsonNode GetTracksByISRC (ApiRequest request)
-        {
-            var isrc = request.Required ("isrc");
-            return Array (data.TrackOrder.Select (k => data.Tracks[k])
-                .Where (t => String.Equals (t.Isrc, isrc, StringComparison.OrdinalIgnoreCase)).Select (t => (JsonNode)TrackJson (t)));
-        }
-
-        Label LabelParam (ApiRequest request)
-        {
-            Label label;
-            var key = request.Required ("label");
-            if (!data.Labels.TryGetValue (key, out label)) {
-                throw new ApiError ("Unknown label: " + key);
-            }
-            return label;
-        }
-
-        JsonNode GetAlbumsForLabel (ApiRequest request)
-        {
-            var label = LabelParam (request);
-            var albums = data.AlbumOrder.Select (k => data.Albums[k]).Where (a => a.LabelKey == label.Key)
-                .OrderByDescending (a => a.ReleaseDate);
-            return Array (Page (albums, request, 20).Select (a => (JsonNode)AlbumJson (a, WantsTracks (request))));
-        }
-
-        JsonNode GetArtistsForLabel (ApiRequest request)
-        {
-            var label = LabelParam (request);
-            var artists = data.ArtistOrder.Where (k => data.Albums.Values.Any (a => a.LabelKey == label.Key && a.ArtistKey == k));
-            return Array (Page (artists, request, 20).Select (k => (JsonNode)ArtistJson (data.Artists[k])));
         }
 
         #endregion

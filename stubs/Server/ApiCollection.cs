@@ -20,10 +20,6 @@ namespace Selbevio.Server
             Add ("sync", Sync);
             Add ("getArtistsInCollection", GetArtistsInCollection);
             Add ("getAlbumsForArtistInCollection", GetAlbumsForArtistInCollection);
-            Add ("getAlbumsInCollection", GetAlbumsInCollection);
-            Add ("getTracksForAlbumInCollection", GetTracksForAlbumInCollection);
-            Add ("getTracksForArtistInCollection", GetTracksForArtistInCollection);
-            Add ("getTracksInCollection", GetTracksInCollection);
         }
 
         IEnumerable<Track> CollectionTracks (User owner)
@@ -242,65 +238,6 @@ namespace Selbevio.Server
             var artist = ArtistParam (request);
             var albums = SortCollectionAlbums (CollectionAlbums (owner).Where (a => a.ArtistKey == artist.Key), request.Str ("sort"));
             return Array (albums.Select (a => (JsonNode)CollectionAlbumJson (a, owner, WantsTracks (request))));
-        }
-
-        JsonNode GetAlbumsInCollection (ApiRequest request)
-        {
-            var owner = UserParam (request);
-            var query = request.Str ("query");
-            var albums = CollectionAlbums (owner).Where (a => MatchesQuery (a.Name, query));
-            if (request.Str ("artist") != null) {
-                var artist = ArtistParam (request);
-                albums = albums.Where (a => a.ArtistKey == artist.Key);
-            }
-            albums = SortCollectionAlbums (albums, request.Str ("sort"));
-            return Array (Page (albums, request, 100).Select (a => (JsonNode)CollectionAlbumJson (a, owner, WantsTracks (request))));
-        }
-
-        JsonNode GetTracksForAlbumInCollection (ApiRequest request)
-        {
-            var owner = UserParam (request);
-            var album = AlbumParam (request);
-            return Array (album.TrackKeys.Where (owner.Collection.ContainsKey).Select (k => (JsonNode)TrackJson (data.Tracks[k])));
-        }
-
-        JsonNode GetTracksForArtistInCollection (ApiRequest request)
-        {
-            var owner = UserParam (request);
-            var artist = ArtistParam (request);
-            return Array (CollectionTracks (owner).Where (t => data.Albums[t.AlbumKey].ArtistKey == artist.Key || t.ArtistKey == artist.Key)
-                .Select (t => (JsonNode)TrackJson (t)));
-        }
-
-        JsonNode GetTracksInCollection (ApiRequest request)
-        {
-            var owner = UserParam (request);
-            var query = request.Str ("query");
-            var tracks = CollectionTracks (owner).Where (t => MatchesQuery (t.Name, query));
-            if (request.Str ("artist") != null) {
-                var artist = ArtistParam (request);
-                tracks = tracks.Where (t => data.Albums[t.AlbumKey].ArtistKey == artist.Key || t.ArtistKey == artist.Key);
-            }
-            switch ((request.Str ("sort") ?? "name").ToLowerInvariant ()) {
-            case "name":
-                tracks = tracks.OrderBy (t => t.Name, StringComparer.OrdinalIgnoreCase);
-                break;
-            case "artist":
-                tracks = tracks.OrderBy (t => data.Artists[t.ArtistKey].Name, StringComparer.OrdinalIgnoreCase)
-                    .ThenBy (t => data.Albums[t.AlbumKey].Name).ThenBy (t => t.TrackNum);
-                break;
-            case "album":
-                tracks = tracks.OrderBy (t => data.Albums[t.AlbumKey].Name, StringComparer.OrdinalIgnoreCase).ThenBy (t => t.TrackNum);
-                break;
-            case "playcount":
-                tracks = tracks.OrderByDescending (t => data.PlayCount (t));
-                break;
-            case "dateadded":
-                break;
-            default:
-                throw new ApiError ("Unknown sort: " + request.Str ("sort"));
-            }
-            return Array (Page (tracks, request, 100).Select (t => (JsonNode)TrackJson (t)));
         }
     }
 }

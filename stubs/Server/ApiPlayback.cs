@@ -23,7 +23,6 @@ namespace Selbevio.Server
             Add ("updateActivePlayer", UpdateActivePlayer);
             Add ("uploadEvents", UploadEvents);
             Add ("pubsubInfo", PubSubInfo);
-            Add ("getPlaybackToken", GetPlaybackToken);
         }
 
         static byte [] Base64Param (ApiRequest request, string name)
@@ -229,12 +228,6 @@ namespace Selbevio.Server
                 ["topic"] = request.User.PubSubTopic,
                 ["token"] = server.PubSub.IssueToken (request.User.Key),
             };
-        }
-
-        JsonNode GetPlaybackToken (ApiRequest request)
-        {
-            var domain = request.Str ("domain") ?? "localhost";
-            return ServerCrypto.Sign (data.MediaSecret, "playback-token|" + request.User.Key + "|" + domain).Substring (0, 32);
         }
     }
 }

@@ -14,16 +14,10 @@ namespace Selbevio.Server
         void RegisterPlaylistMethods ()
         {
             Add ("getPlaylists", GetPlaylists);
-            Add ("getUserPlaylists", GetUserPlaylists);
-            Add ("getPlaylistsContainingTrack", GetPlaylistsContainingTrack, false);
             Add ("createPlaylist", CreatePlaylist);
             Add ("addToPlaylist", AddToPlaylist);
             Add ("removeFromPlaylist", RemoveFromPlaylist);
             Add ("deletePlaylist", DeletePlaylist);
-            Add ("setPlaylistCollaborating", SetPlaylistCollaborating);
-            Add ("setPlaylistCollaborationMode", SetPlaylistCollaborationMode);
-            Add ("setPlaylistFields", SetPlaylistFields);
-            Add ("setPlaylistOrder", SetPlaylistOrder);
         }
 
         IEnumerable<Playlist> OwnedPlaylists (User user)
@@ -66,33 +60,6 @@ namespace Selbevio.Server
                 ["collab"] = list (CollaboratingPlaylists (user)),
                 ["subscribed"] = list (SubscribedPlaylists (user)),
             };
-        }
-
-        // kind: owned (default), collab, subscribed; sort: dateAdded (default), name, lastUpdated
-        JsonNode GetUserPlaylists (ApiRequest request)
-        {
-            var user = UserParam (request);
-            IEnumerable<Playlist> playlists;
-            switch ((request.Str ("kind") ?? "owned").ToLowerInvariant ()) {
-            case "owned": playlists = OwnedPlaylists (user); break;
-            case "collab": playlists = CollaboratingPlaylists (user); break;
-            case "subscribed": playlists = SubscribedPlaylists (user); break;
-            default: throw new ApiError ("Unknown kind: " + request.Str ("kind"));
-            }
-            switch ((request.Str ("sort") ?? "dateAdded").ToLowerInvariant ()) {
-            case "dateadded": break;
-            case "name": playlists = playlists.OrderBy (p => p.Name, StringComparer.OrdinalIgnoreCase); break;
-            case "lastupdated": playlists = playlists.OrderByDescending (p => p.LastUpdated); break;
-            default: throw new ApiError ("Unknown sort: " + request.Str ("sort"));
-            }
-            return Array (Page (playlists, request, 20).Select (p => (JsonNode)PlaylistJson (p, request.User, WantsTracks (request))));
-        }
-
-        JsonNode GetPlaylistsContainingTrack (ApiRequest request)
-        {
-            var track = TrackParam (request.Required ("track"));
-            var playlists = data.PlaylistOrder.Select (k => data.Playlists[k]).Where (p => p.TrackKeys.Contains (track.Key));
-            return Array (Page (playlists, request, 20).Select (p => (JsonNode)PlaylistJson (p, request.User, false)));
         }
 
         List<string> TracksParam (ApiRequest request, bool required)
@@ -188,73 +155,6 @@ namespace Selbevio.Server
                 }
                 user.Queue.Remove (playlist.Key);
             }
-            return true;
-        }
-
-        // Join (or leave) another user's playlist as a collaborator, when its mode admits the user
-        JsonNode SetPlaylistCollaborating (ApiRequest request)
-        {
-            var playlist = PlaylistParam (request);
-            var user = request.User;
-            bool collaborating = request.Bool ("collaborating", true);
-            if (playlist.OwnerKey == user.Key) {
-                throw new ApiError ("You own this playlist.");
-            }
-            if (collaborating) {
-                if (!MayCollaborate (playlist, user)) {
-                    return false;
-                }
-                playlist.Collaborators.Add (user.Key);
-                if (!user.PlaylistOrder.Contains (playlist.Key)) {
-                    user.PlaylistOrder.Add (playlist.Key);
-                }
-            } else {
-                playlist.Collaborators.Remove (user.Key);
-                if (!user.Collection.ContainsKey (playlist.Key)) {
-                    user.PlaylistOrder.Remove (playlist.Key);
-                }
-            }
-            return true;
-        }
-
-        // mode: 0 nobody, 1 anybody, 2 the owner's followers
-        JsonNode SetPlaylistCollaborationMode (ApiRequest request)
-        {
-            var playlist = OwnPlaylist (request);
-            int mode = request.Int ("mode", -1);
-            if (mode < 0 || mode > 2) {
-                throw new ApiError ("mode must be 0, 1 or 2");
-            }
-            playlist.CollaborationMode = mode;
-            playlist.LastUpdated = DateTime.UtcNow;
-            return true;
-        }
-
-        JsonNode SetPlaylistFields (ApiRequest request)
-        {
-            var playlist = OwnPlaylist (request);
-            var name = request.Str ("name");
-            if (name != null && name.Trim ().Length > 0) {
-                playlist.Name = name.Trim ();
-            }
-            if (request.Params.ContainsKey ("description")) {
-                playlist.Description = request.Params["description"] ?? "";
-            }
-            playlist.LastUpdated = DateTime.UtcNow;
-            return true;
-        }
-
-        // tracks: the playlist's tracks in their new order (the same tracks, each as often)
-        JsonNode SetPlaylistOrder (ApiRequest request)
-        {
-            var playlist = EditablePlaylist (request);
-            var tracks = TracksParam (request, false);
-            if (!tracks.OrderBy (k => k, StringComparer.Ordinal).SequenceEqual (playlist.TrackKeys.OrderBy (k => k, StringComparer.Ordinal))) {
-                throw new ApiError ("The new order must hold the playlist's tracks.");
-            }
-            playlist.TrackKeys.Clear ();
-            playlist.TrackKeys.AddRange (tracks);
-            playlist.LastUpdated = DateTime.UtcNow;
             return true;
         }
     }

@@ -13,7 +13,6 @@ namespace Selbevio.Server
         void RegisterSocialMethods ()
         {
             Add ("currentUser", CurrentUser);
-            Add ("findUser", FindUser, false);
             Add ("addFriend", AddFriend);
             Add ("removeFriend", RemoveFriend);
             Add ("userFollowers", UserFollowers);
@@ -26,20 +25,6 @@ namespace Selbevio.Server
         JsonNode CurrentUser (ApiRequest request)
         {
             return UserJson (request.User, request.User);
-        }
-
-        JsonNode FindUser (ApiRequest request)
-        {
-            var email = request.Str ("email");
-            var vanity = request.Str ("vanityName");
-            if (email == null && vanity == null) {
-                throw new ApiError ("Give email or vanityName");
-            }
-            var user = email != null ? data.FindUserByEmail (email) : data.FindUserByUsername (vanity);
-            if (user == null) {
-                throw new ApiError ("No such user");
-            }
-            return UserJson (user, request.User);
         }
 
         JsonNode AddFriend (ApiRequest request)

@@ -209,10 +209,6 @@ namespace Selbevio.Server
             get { return new Uri ("http://localhost:" + Port + "/"); }
         }
 
-        public bool IsRunning {
-            get { return running; }
-        }
-
         // Where requests and "sent" e-mails are logged; null (the default) logs nothing
         public TextWriter Log { get; set; }
 
@@ -220,11 +216,6 @@ namespace Selbevio.Server
         public int AudioBytesPerSecond {
             get { return Media.BytesPerSecond; }
             set { Media.BytesPerSecond = Math.Max (1, value); }
-        }
-
-        // The API methods served
-        public IList<string> MethodNames {
-            get { return Api.MethodNames.ToList (); }
         }
 
         internal void WriteLog (string format, params object [] args)
@@ -658,10 +649,6 @@ namespace Selbevio.Server
             }
         }
 
-        public IList<SentMail> SentMail {
-            get { lock (Api.Lock) { return Api.Outbox.ToList (); } }
-        }
-
         // Addresses left with letMeKnowWhenSelbevioIsAvailable
         public IList<string> Waitlist {
             get { lock (Api.Lock) { return Api.Waitlist.ToList (); } }
@@ -697,12 +684,6 @@ namespace Selbevio.Server
             }
         }
 
-        // Makes every OAuth 2 access token expire (refresh tokens stay good)
-        public void ExpireAccessTokens ()
-        {
-            OAuth.ExpireAccessTokens ();
-        }
-
         // The play events a user's devices uploaded (decrypted), as JSON texts, oldest first
         public IList<string> GetUploadedEvents (string email)
         {
@@ -716,16 +697,6 @@ namespace Selbevio.Server
         {
             lock (Api.Lock) {
                 return Media.PlainAudio (Data.Tracks [trackKey]);
-            }
-        }
-
-        // The user key registerDevice received from a device (null if none)
-        public byte [] GetDeviceUserKey (string email, string deviceId)
-        {
-            lock (Api.Lock) {
-                Device device;
-                return UserByEmail (email).Devices.TryGetValue (deviceId, out device) && device.UserKey != null
-                    ? (byte [])device.UserKey.Clone () : null;
             }
         }
 

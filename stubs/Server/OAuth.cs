@@ -55,15 +55,6 @@ namespace Selbevio.Server
             this.data = data;
         }
 
-        public void ExpireAccessTokens ()
-        {
-            lock (sync) {
-                foreach (var token in access_tokens.Values) {
-                    token.Expires = DateTime.UtcNow.AddSeconds (-1);
-                }
-            }
-        }
-
         static HttpReply Error (string error, string description)
         {
             return HttpReply.Json (400, new JsonObject { ["error"] = error, ["error_description"] = description });
