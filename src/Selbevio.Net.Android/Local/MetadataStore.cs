@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Selbevio.Data;
-using Selbevio.Net.Data;
 using Selbevio.Data.Models;
 using Selbevio.Net;
 using System.IO;
@@ -46,8 +45,8 @@ namespace Selbevio.Local
 
             // Do initialization on main thread so that OfflineStore is guaranteed to have been initialized.
             ThreadAssist.ProxyToMainAlways(() => {
-                if (Session.OfflineStore != null) {
-                    Session.OfflineStore.Audio.ReadyStateChanged += LoadIndexesWhenReady;
+                if (Session.OfflineSync != null) {
+                    Session.OfflineSync.Audio.ReadyStateChanged += LoadIndexesWhenReady;
                 }
                 
                 file_store.StateChanged += OnFileStoreStateChanged;
@@ -67,7 +66,7 @@ namespace Selbevio.Local
                 return;
             }
 
-            if (Session.OfflineStore != null && Session.OfflineStore.Audio.IsReady && file_store.Available) {
+            if (Session.OfflineSync != null && Session.OfflineSync.Audio.IsReady && file_store.Available) {
                 Log.Info (TAG, "Loading indexes");
                 Indexes = new MetadataIndexes (this);
                 Indexes.LoadFromOffline (() =>  {
@@ -257,7 +256,7 @@ namespace Selbevio.Local
 
         // Online and Offline Shared Methods
 
-        public ListModel<T> Get<T> (IEnumerable<ObjectKey> keys, MetadataLoadBehavior behavior = MetadataLoadBehavior.OfflineThenOnline) where T : ObjectModel
+        public ListModel<T> Get<T> (IEnumerable<ObjectKey> keys, ObjectModelLoadBehavior behavior = ObjectModelLoadBehavior.OfflineThenOnline) where T : ObjectModel
         {
             var model = new ListModel<T> (keys);
             
@@ -272,7 +271,7 @@ namespace Selbevio.Local
                 if (processed_count >= model.Count) {
                     if (!Session.IsSelbevioServiceAccessible) {
                         model.DoneLoading (true);
-                    } else if (behavior == MetadataLoadBehavior.OfflineOnlyOnlineIfNeeded) {
+                    } else if (behavior == ObjectModelLoadBehavior.OfflineOnlyOnlineIfNeeded) {
                         GetRemote (model.Keys.Where (key => model [key] == null));
                     } else {
                         GetRemote (model.Keys.Select (key => key));
@@ -282,7 +281,7 @@ namespace Selbevio.Local
             
             // First then check if the key is available offline and if not get it remotely
             foreach (var key in keys) {
-                if (behavior == MetadataLoadBehavior.OnlineOnly || !HaveOffline (key)) {
+                if (behavior == ObjectModelLoadBehavior.OnlineOnly || !HaveOffline (key)) {
                     ++processed_count;
                     load_remote ();
                     continue;
@@ -290,7 +289,7 @@ namespace Selbevio.Local
                 
                 GetFromOffline (key, offline_o => {
                     ++processed_count;
-                    if (offline_o != null || (offline_o == null && behavior != MetadataLoadBehavior.OfflineOnly)) {
+                    if (offline_o != null || (offline_o == null && behavior != ObjectModelLoadBehavior.OfflineOnly)) {
                         load_remote ();
                     }
                 });

@@ -8,6 +8,8 @@ public enum ObjectModelLoadBehavior {
     // The offline copies; only the models not stored offline from the server
     OfflineOnlyOnlineIfNeeded,
     // Everything from the server, the offline copies are not read
-    OnlineOnly
+    OnlineOnly,
+    // Only the offline copies (MetadataStore.Get)
+    OfflineOnly
 }
 }

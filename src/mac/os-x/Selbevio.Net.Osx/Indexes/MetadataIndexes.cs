@@ -8,8 +8,8 @@ using Hyena.Json;
 using Hyena.Json.Bson;
 
 using Selbevio.Data;
-using Selbevio.Indexes;
-using Selbevio.Local.Store;
+using Selbevio.Local.Indexes;
+using Selbevio.Local;
 
 namespace Selbevio.Local.Indexes {
 	public class MetadataIndexes {
@@ -75,8 +75,8 @@ namespace Selbevio.Local.Indexes {
 			});
 
 			SyncedTracks = new MetadataIndex<Track> ("SyncedTracks", track => track.IsOfflinePlayable ? IndexEntry.MapToSelf (track) : IndexEntry.Empty);
-			SyncedAlbums = new MetadataIndex<Album> ("SyncedAlbums", album => IndexEntry.MapToMany (album, album.TrackKeys.Where (track_key => Session.OfflineStore.CanStreamTrack (track_key))));
-			SyncedPlaylists = new MetadataIndex<Playlist> ("SyncedPlaylists", playlist => IndexEntry.MapToMany (playlist, playlist.TrackKeys.Where (track_key => Session.OfflineStore.CanStreamTrack (track_key))));
+			SyncedAlbums = new MetadataIndex<Album> ("SyncedAlbums", album => IndexEntry.MapToMany (album, album.TrackKeys.Where (track_key => Session.OfflineSync.CanStreamTrack (track_key))));
+			SyncedPlaylists = new MetadataIndex<Playlist> ("SyncedPlaylists", playlist => IndexEntry.MapToMany (playlist, playlist.TrackKeys.Where (track_key => Session.OfflineSync.CanStreamTrack (track_key))));
 			SyncedArtists = new ArtistToAlbumsIndex ("SyncedArtists", new MetadataIndex [] { SyncedAlbums, AlbumsToArtists }, source => {
 				if (source is Album) {
 					var artist_key = ((Album) source).ArtistKey;
