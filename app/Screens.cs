@@ -115,11 +115,6 @@ namespace Selbevio.App
 
         private static readonly Dictionary<Type, Row> rows = CreateIndex ();
 
-        // The view types that have a row (screens and parts of screens).
-        public static ICollection<Type> ViewTypes {
-            get { return rows.Keys; }
-        }
-
         // The presenter that the screen of viewType creates for view from the navigation extras and item, or null
         // (with a warning) for a view type that no screen shows or a view that is not one; null too for the
         // screens that have no presenter (IEmailSentView, IInvalidRegionEmailSubmittedView).

@@ -83,7 +83,6 @@ namespace Selbevio.Host
         readonly TextWriter output;
         readonly Func<Type, object, IDictionary<string, string>, ObjectModel, object> presenter_factory;
         readonly List<Screen> stack = new List<Screen> ();
-        readonly List<Uri> opened_uris = new List<Uri> ();
         readonly Dictionary<Type, List<Type>> screen_parts = new Dictionary<Type, List<Type>> ();
         readonly List<Type> shared_parts = new List<Type> { typeof (IContextMenuView) };
         List<object> last_list = new List<object> ();
@@ -181,13 +180,6 @@ namespace Selbevio.Host
             }
         }
 
-        public object CurrentPresenter {
-            get {
-                var screen = CurrentScreen;
-                return screen == null ? null : screen.Presenter;
-            }
-        }
-
         public DialogInfo CurrentDialog {
             get { return Dialogs.CurrentDialogInfo; }
         }
@@ -206,15 +198,6 @@ namespace Selbevio.Host
             get {
                 lock (sync) {
                     return list_version;
-                }
-            }
-        }
-
-        // The addresses NavigateToExternalUri opened.
-        public IList<Uri> OpenedUris {
-            get {
-                lock (sync) {
-                    return new List<Uri> (opened_uris);
                 }
             }
         }
@@ -239,28 +222,11 @@ namespace Selbevio.Host
             return true;
         }
 
-        // Whether the view is the top screen's, one of its parts, or a view nested in them.
-        internal bool IsOnTop (GenericViewProxy view)
+        // Whether root is the view of a screen on the stack (top: of the top screen only) or of one of its parts.
+        bool IsOnStack (GenericViewProxy root, bool top)
         {
-            var root = view.Root;
-            var screen = CurrentScreen;
-            if (screen == null) {
-                return false;
-            }
-            if (ReferenceEquals (screen.View, root)) {
-                return true;
-            }
-            foreach (var part in screen.Parts) {
-                if (ReferenceEquals (part.View, root)) {
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        bool IsOnStack (GenericViewProxy root)
-        {
-            foreach (var screen in Screens) {
+            var screens = Screens;
+            foreach (var screen in top ? screens.Skip (screens.Count - 1) : screens) {
                 if (ReferenceEquals (screen.View, root)) {
                     return true;
                 }
@@ -311,7 +277,7 @@ namespace Selbevio.Host
         {
             var text = new StringBuilder (line);
             // A view on no screen (made by a test) counts as shown
-            bool on_top = IsOnTop (view) || !IsOnStack (view.Root) && !view.Root.IsDetached;
+            bool on_top = IsOnStack (view.Root, true) || !IsOnStack (view.Root, false) && !view.Root.IsDetached;
             if (sections != null && on_top) {
                 int number = first;
                 bool titled = sections.Count > 1 || sections.Any (s => s.Title != null);
@@ -540,9 +506,6 @@ namespace Selbevio.Host
 
         internal void OpenExternal (Uri uri)
         {
-            lock (sync) {
-                opened_uris.Add (uri);
-            }
             Print ("open " + uri);
         }
 

@@ -170,27 +170,14 @@ namespace Selbevio.Host
             }
         }
 
-        public PropertyInfo FindProperty (string name)
+        // The member of members (Properties or Events) called name, else one whose name differs only in case; null if none.
+        public static T Find<T> (Dictionary<string, T> members, string name) where T : class
         {
-            PropertyInfo property;
-            if (Properties.TryGetValue (name, out property)) {
-                return property;
+            T member;
+            if (members.TryGetValue (name, out member)) {
+                return member;
             }
-            foreach (var pair in Properties) {
-                if (String.Equals (pair.Key, name, StringComparison.OrdinalIgnoreCase)) {
-                    return pair.Value;
-                }
-            }
-            return null;
-        }
-
-        public EventInfo FindEvent (string name)
-        {
-            EventInfo ev;
-            if (Events.TryGetValue (name, out ev)) {
-                return ev;
-            }
-            foreach (var pair in Events) {
+            foreach (var pair in members) {
                 if (String.Equals (pair.Key, name, StringComparison.OrdinalIgnoreCase)) {
                     return pair.Value;
                 }
@@ -336,7 +323,7 @@ namespace Selbevio.Host
 
         public object Get (string property)
         {
-            var info = shape.FindProperty (property);
+            var info = FindProperty (property);
             if (info == null) {
                 throw new ArgumentException (Name + " has no property " + property);
             }
@@ -345,7 +332,7 @@ namespace Selbevio.Host
 
         public void Set (string property, object value)
         {
-            var info = shape.FindProperty (property);
+            var info = FindProperty (property);
             if (info == null) {
                 throw new ArgumentException (Name + " has no property " + property);
             }
@@ -470,7 +457,7 @@ namespace Selbevio.Host
 
         public IGenericView Nested (string property)
         {
-            var info = shape.FindProperty (property);
+            var info = FindProperty (property);
             if (info == null || !GenericView.IsViewLike (info.PropertyType)) {
                 return null;
             }
@@ -504,7 +491,7 @@ namespace Selbevio.Host
 
         public int HandlerCount (string eventName)
         {
-            var ev = shape.FindEvent (eventName);
+            var ev = FindEvent (eventName);
             if (ev == null) {
                 return 0;
             }
@@ -516,7 +503,7 @@ namespace Selbevio.Host
 
         public void Raise (string eventName, params object[] args)
         {
-            var ev = shape.FindEvent (eventName);
+            var ev = FindEvent (eventName);
             if (ev == null) {
                 throw new ArgumentException (Name + " has no event " + eventName);
             }
@@ -541,12 +528,12 @@ namespace Selbevio.Host
 
         internal EventInfo FindEvent (string name)
         {
-            return shape.FindEvent (name);
+            return ViewShape.Find (shape.Events, name);
         }
 
         internal PropertyInfo FindProperty (string name)
         {
-            return shape.FindProperty (name);
+            return ViewShape.Find (shape.Properties, name);
         }
 
         #endregion

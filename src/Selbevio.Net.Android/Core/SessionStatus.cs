@@ -3,10 +3,8 @@ namespace Selbevio.Net.Secret
 	public enum SessionStatus
 	{
 		Uninitialized,
-		Loading,
 		Connecting,
 		Ready,
-		Offline,
 		NotReady
 	}
 }

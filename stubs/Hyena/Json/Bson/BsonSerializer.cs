@@ -24,19 +24,11 @@ namespace Hyena.Json.Bson
         const byte TypeDocument = 0x03;
         const byte TypeArray = 0x04;
         const byte TypeBinary = 0x05;
-        const byte TypeUndefined = 0x06;
-        const byte TypeObjectId = 0x07;
         const byte TypeBoolean = 0x08;
         const byte TypeDateTime = 0x09;
         const byte TypeNull = 0x0A;
-        const byte TypeJavaScript = 0x0D;
-        const byte TypeSymbol = 0x0E;
         const byte TypeInt32 = 0x10;
-        const byte TypeTimestamp = 0x11;
         const byte TypeInt64 = 0x12;
-        const byte TypeMaxKey = 0x7F;
-        const byte TypeMinKey = 0xFF;
-        const byte BinarySubtypeOld = 0x02;
 
         static readonly Encoding utf8 = new UTF8Encoding (false);
         static readonly long epoch_ticks = new DateTime (1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
@@ -307,8 +299,6 @@ namespace Hyena.Json.Bson
             case TypeDouble:
                 return reader.ReadDouble ();
             case TypeString:
-            case TypeJavaScript:
-            case TypeSymbol:
                 int length = reader.ReadInt32 ();
                 if (length < 1) {
                     throw new IOException (string.Format ("Invalid BSON string length {0}", length));
@@ -328,26 +318,16 @@ namespace Hyena.Json.Bson
                 var data = ReadExactly (reader, binary_length);
                 if (subtype == (byte)BsonBinaryType.UserDefined) {
                     return ParseUserDefinedBinary (data);
-                } else if (subtype == BinarySubtypeOld && data.Length >= 4) {
-                    var inner = new byte [data.Length - 4];
-                    Array.Copy (data, 4, inner, 0, inner.Length);
-                    return inner;
                 }
                 return data;
-            case TypeUndefined:
             case TypeNull:
-            case TypeMinKey:
-            case TypeMaxKey:
                 return null;
-            case TypeObjectId:
-                return ReadExactly (reader, 12);
             case TypeBoolean:
                 return reader.ReadByte () != 0;
             case TypeDateTime:
                 return FromUnixMilliseconds (reader.ReadInt64 ());
             case TypeInt32:
                 return reader.ReadInt32 ();
-            case TypeTimestamp:
             case TypeInt64:
                 return reader.ReadInt64 ();
             }

@@ -10,7 +10,6 @@ namespace Selbevio.Net.Secret
         WifiConnectionAvailable = 1 << 1,
         SelbevioServiceMaintenanceMode = 1 << 2,
         ManuallyOffline = 1 << 3,
-        SelbevioServiceAccessible = 1 << 4,
-        SelbevioServiceInaccessible = 1 << 5
+        SelbevioServiceAccessible = 1 << 4
     }
 }
