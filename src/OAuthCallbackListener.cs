@@ -119,7 +119,9 @@ namespace Hyena.Net.OAuth
                 Thread timeout = new Thread (delegate () {
                     Thread.Sleep (Timeout);
                     Stop ();
-                    callback (false, null);
+                    if (!oauth_authentication_success) {
+                        callback (false, null);
+                    }
                 });
                 timeout.Name = "Auth Timeout Watcher";
                 timeout.IsBackground = true;
@@ -136,7 +138,7 @@ namespace Hyena.Net.OAuth
 
             // We will only process GETs, and will ignore header params
             string [] get_parts = received.Substring (0, line_end).Split (new char [] { ' ' });
-            if (get_parts == null || get_parts.Length != 3 || get_parts[0] != "GET" || get_parts[1][0] != '/') {
+            if (get_parts == null || get_parts.Length != 3 || get_parts[0] != "GET" || !get_parts[1].StartsWith ("/")) {
                 return OnRespondFailed ("Invalid HTTP request.");
             }
             
@@ -148,7 +150,7 @@ namespace Hyena.Net.OAuth
 
                 if (success) {
                     oauth_authentication_success = true;
-                    return String.Format("HTTP/1.0 301 Moved Permanently\r\nLocation: {0}\r\n",
+                    return String.Format("HTTP/1.0 301 Moved Permanently\r\nLocation: {0}\r\n\r\n",
                         new Uri (base_uri, "/success").AbsoluteUri);
                 } else {
                     return OnRespondFailed ("Missing <code>oauth_verifier</code> or <code>oauth_token</code> parameters in query string.");
@@ -244,15 +246,20 @@ namespace Hyena.Net.OAuth
         private void OnSocketReceive (ReceiveState state)
         {
             state.Socket.BeginReceive (state.Buffer, 0, state.Buffer.Length, SocketFlags.None, delegate (IAsyncResult result) {
-                int bytes = state.Socket.EndReceive (result);
-                if (bytes > 0) {
-                    state.Data.Append (Encoding.UTF8.GetString (state.Buffer, 0, bytes));
-                }
-                
-                if (state.Socket.Available > 0) {
-                    OnSocketReceive (state);
-                } else {
-                    OnSocketReceiveFinished (state);
+                // a client that resets the connection fails the receive, the answer or the disconnect
+                try {
+                    int bytes = state.Socket.EndReceive (result);
+                    if (bytes > 0) {
+                        state.Data.Append (Encoding.UTF8.GetString (state.Buffer, 0, bytes));
+                    }
+
+                    if (state.Socket.Available > 0) {
+                        OnSocketReceive (state);
+                    } else {
+                        OnSocketReceiveFinished (state);
+                    }
+                } catch (SocketException) {
+                    state.Socket.Close ();
                 }
             }, null);
         }
@@ -278,13 +285,17 @@ namespace Hyena.Net.OAuth
             state.Socket.BeginSend (state.Buffer, state.BytesSent, state.Buffer.Length - state.BytesSent, 
                 SocketFlags.None, delegate (IAsyncResult result) {
                 
-                int bytes_sent = state.Socket.EndSend (result);
-                state.BytesSent += bytes_sent;
+                try {
+                    int bytes_sent = state.Socket.EndSend (result);
+                    state.BytesSent += bytes_sent;
 
-                if (state.BytesSent < state.Buffer.Length) {
-                    OnSocketSend (state);
-                } else {
-                    OnSocketSendFinished (state.Socket);
+                    if (state.BytesSent < state.Buffer.Length) {
+                        OnSocketSend (state);
+                    } else {
+                        OnSocketSendFinished (state.Socket);
+                    }
+                } catch (SocketException) {
+                    state.Socket.Close ();
                 }
             }, null);
         }
@@ -292,7 +303,10 @@ namespace Hyena.Net.OAuth
         private void OnSocketSendFinished (Socket socket)
         {
             socket.BeginDisconnect (false, delegate (IAsyncResult result) {
-                socket.EndDisconnect (result);
+                try {
+                    socket.EndDisconnect (result);
+                } catch (SocketException) {
+                }
                 socket.Close ();
             }, null);
         }

@@ -12,6 +12,8 @@ namespace Hyena.Net.OAuth
         
         private object refresh_monitor = new object ();
         private bool is_refreshing;
+        private System.Runtime.CompilerServices.ConditionalWeakTable<HttpRequestState, object> resent_requests =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<HttpRequestState, object> ();
         
         protected OAuthWebService () : base ()
         {
@@ -67,8 +69,9 @@ namespace Hyena.Net.OAuth
 
         protected override void OnAfterPerformHttp (HttpRequestState requestState)
         {
-            if (requestState.ResponseStatusCode == HttpStatusCode.Unauthorized ||
-                requestState.ResponseStatusCode == HttpStatusCode.Forbidden) {
+            // A request is re-sent once after a refresh; rejected again, it fails to its caller
+            if ((requestState.ResponseStatusCode == HttpStatusCode.Unauthorized ||
+                requestState.ResponseStatusCode == HttpStatusCode.Forbidden) && resent_requests.TryAdd (requestState, null)) {
 
                 Log.Error (TAG, "{0} {1} for endpoint {2}", requestState.RequestMethod,
                     requestState.ResponseStatusCode, requestState.RequestUri.AbsoluteUri);
@@ -261,6 +264,10 @@ namespace Hyena.Net.OAuth
         {
             bool is_processing = false;
             var oauth2_creds = Credentials as OAuth2Credentials;
+            if (oauth2_creds == null) {
+                refreshAction (false);
+                return;
+            }
             
             lock (refresh_monitor) {
                 if (is_refreshing) {
@@ -285,7 +292,7 @@ namespace Hyena.Net.OAuth
 
                     lock (refresh_monitor) {
                         is_refreshing = false;
-                        Monitor.Pulse (refresh_monitor);
+                        Monitor.PulseAll (refresh_monitor);
                     }
                     
                     refreshAction (oauth2_creds.IsAuthorized);

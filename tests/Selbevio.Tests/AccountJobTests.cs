@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+
+using Hyena.Net.OAuth;
 
 using Xunit;
 
@@ -39,6 +43,51 @@ namespace Selbevio.Tests
             app.Type ("do AllowOAuthActivated");
             app.WaitFor ("OnOAuthFinished (False)", mark);
             app.Type ("back");
+        }
+
+        [Fact]
+        public void WithoutASignedInUserTheThirdPartyAppAsksForOneRequestToken ()
+        {
+            var log = new StringWriter ();
+            app.SignOut ();
+            try {
+                app.Server.Log = TextWriter.Synchronized (log);
+                app.Type ("open IOAuthAuthorizationView consumer_key=partyplay-key consumer_secret=partyplay-secret-91b2");
+                app.Type ("do AllowOAuthActivated");
+                app.WaitFor (printed => log.ToString ().Contains ("/oauth/request_token"));
+                System.Threading.Thread.Sleep (1000);
+                Assert.Single (log.ToString ().Split ('\n'), line => line.Contains ("/oauth/request_token"));
+                app.Type ("back");
+            } finally {
+                app.Server.Log = null;
+                app.SignIn ();
+            }
+        }
+
+        [Fact]
+        public void TheCallbackListenerTakesTheVerifierOnceAndOutlivesBadRequests ()
+        {
+            var listener = new OAuthCallbackListener { Timeout = TimeSpan.FromSeconds (2) };
+            var uri = new Uri (listener.Bind ());
+            var answers = new System.Collections.Concurrent.ConcurrentQueue<bool> ();
+            listener.WaitForAuthentication ((success, parameters) => answers.Enqueue (success));
+
+            Func<string, string> browse = request => {
+                using (var client = new TcpClient ("localhost", uri.Port)) {
+                    var stream = client.GetStream ();
+                    var bytes = Encoding.ASCII.GetBytes (request);
+                    stream.Write (bytes, 0, bytes.Length);
+                    return new StreamReader (stream).ReadToEnd ();
+                }
+            };
+            Assert.StartsWith ("HTTP/1.1 400", browse ("GET  HTTP/1.1\r\n\r\n"));
+            using (var reset = new TcpClient ("localhost", uri.Port)) {
+                reset.LingerState = new LingerOption (true, 0);
+            }
+            Assert.StartsWith ("HTTP/1.0 301", browse ("GET " + uri.AbsolutePath + "?oauth_verifier=v1&oauth_token=t1 HTTP/1.1\r\n\r\n"));
+
+            System.Threading.Thread.Sleep (3000);
+            Assert.Equal (new [] { true }, answers.ToArray ());
         }
 
         [Fact]

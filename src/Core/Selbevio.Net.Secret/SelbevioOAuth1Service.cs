@@ -48,6 +48,7 @@ namespace Selbevio.Net.Secret
         {
             if (string.IsNullOrEmpty (email) || string.IsNullOrEmpty (password)) {
                 base.RequestOutOfBandToken ();
+                return;
             }
 
             OnAuthenticationStatusChanged (AuthenticationStatus.NotAuthenticated, AuthenticationStatus.Authenticating);

@@ -29,9 +29,9 @@ namespace Selbevio.Net
 
 		#region URIs
 
-		private static Uri api_base_uri = new Uri ("http://api.musicservice.example");
-		private static Uri web_base_uri = new Uri ("http://www.musicservice.example");
-		private static Uri media_base_uri = new Uri ("http://media.musicservice.example");
+		private static Uri api_base_uri = new Uri ("https://api.musicservice.example");
+		private static Uri web_base_uri = new Uri ("https://www.musicservice.example");
+		private static Uri media_base_uri = new Uri ("https://media.musicservice.example");
 		private static Uri api_invoke_uri = new Uri (api_base_uri, "/1/");
 
 		private static Uri oauth_request_token_uri = new Uri (api_base_uri, "/oauth/request_token");
@@ -745,7 +745,7 @@ namespace Selbevio.Net
 						s = "releaseDate";
 						break;
 					default:
-						throw new ArgumentException("sort", "invalid value: " + sort.ToString());
+						throw new ArgumentException("invalid value: " + sort.ToString(), "sort");
 				}
 			}
 
@@ -845,7 +845,7 @@ namespace Selbevio.Net
 						s = "playCount";
 						break;
 					default:
-						throw new ArgumentException("sort", "invalid value: " + sort.ToString());
+						throw new ArgumentException("invalid value: " + sort.ToString(), "sort");
 				}
 			}
 
@@ -873,7 +873,7 @@ namespace Selbevio.Net
 						s = "playCount";
 						break;
 					default:
-						throw new ArgumentException("sort", "invalid value: " + sort.ToString());
+						throw new ArgumentException("invalid value: " + sort.ToString(), "sort");
 				}
 			}
 
@@ -926,7 +926,7 @@ namespace Selbevio.Net
 						s = "playCount";
 						break;
 					default:
-						throw new ArgumentException("sort", "invalid value: " + sort.ToString());
+						throw new ArgumentException("invalid value: " + sort.ToString(), "sort");
 				}
 			}
 
@@ -954,7 +954,7 @@ namespace Selbevio.Net
 						s = "playCount";
 						break;
 					default:
-						throw new ArgumentException("sort", "invalid value: " + sort.ToString());
+						throw new ArgumentException("invalid value: " + sort.ToString(), "sort");
 				}
 			}
 

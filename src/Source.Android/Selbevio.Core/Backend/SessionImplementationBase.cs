@@ -405,7 +405,7 @@ namespace Selbevio
                 {"Email", Email},
                 {"OAuthAuthorizationString", OAuthAuthorizationString != null ? "<redacted>" : null},
                 {"LastDeviceUpdateTimestamp", LastDeviceUpdateTimestamp},
-                {"LastCheckForUpdates", LastDeviceUpdateTimestamp},
+                {"LastCheckForUpdates", Settings.Get<long>("LastCheckForUpdates", 0)},
                 {"CurrentUser", currentUserKey},
                 {"LastSyncCheckTimestamp", LastSyncCheckTimestamp},
                 {"EnableAutoSyncing", EnableAutoSyncing},

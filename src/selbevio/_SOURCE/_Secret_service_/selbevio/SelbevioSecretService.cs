@@ -26,7 +26,7 @@ namespace Selbevio.Net.Secret
 
         static readonly Uri oauth_token_uri = new Uri ("https://www.musicservice.example/oauth2/token");
         static readonly Uri api_base_uri = new Uri ("https://www.musicservice.example/api/1/");
-        static readonly Uri telus_base_uri = new Uri ("http://carrier.musicservice.example/api/1");
+        static readonly Uri telus_base_uri = new Uri ("https://carrier.musicservice.example/api/1");
 
         static readonly string telus_proxy_address = "203.0.113.18";
         static readonly int telus_proxy_port = 80;
@@ -163,6 +163,7 @@ namespace Selbevio.Net.Secret
                                 result.Result = ModelFactory.Load<ObjectModel> (content);
                             } catch(Exception e) {
                                 Log.Error (TAG, e, "Failed to resolve affiliate link {0}", short_code);
+                                throw;
                             }
                         },
                         unused => {
@@ -729,6 +730,9 @@ namespace Selbevio.Net.Secret
                 client.UploadString(url, "POST", data);
                 callback(new SelbevioResult<bool>() { Result = true });
             } catch {
+                if (callback != null) {
+                    callback(new SelbevioResult<bool>() { Result = false });
+                }
             }
         } else {
             if (callback != null) {
