@@ -244,6 +244,7 @@ namespace Selbevio.Local
         throw new Exception ("Session.CurrentUser is not set, FileStore is not available");
       }
 
+      this.StorageProvider.PropertyChanged -= this.OnStorageProviderPropertyChanged;
       this.StorageProvider.PropertyChanged += this.OnStorageProviderPropertyChanged;
 
       var user_key = Session.CurrentUser.ObjectKey.ToString ();
@@ -343,7 +344,7 @@ namespace Selbevio.Local
         FileStorage.IsOutOfSpace = false;
       }
 
-      FileStorage.next_remaining_time_check = FileStorage.next_remaining_time_check.AddMinutes (DISK_SPACE_MIN_INTERVAL);
+      FileStorage.next_remaining_time_check = DateTime.Now.AddMinutes (DISK_SPACE_MIN_INTERVAL);
 
     }
 
@@ -533,7 +534,7 @@ namespace Selbevio.Local
         this.GetReadOnlyStream (key, (k, stream) => {
           data = new Byte [stream.Length];
           using (stream) {
-            stream.Read (data, 0, data.Length);
+            stream.ReadExactly (data, 0, data.Length);
           }
         });
       } catch (Exception e) {

@@ -165,7 +165,7 @@ namespace Selbevio.Local
 				return;
 			}
 			
-			var wait = new ManualResetEvent(false);
+			using var wait = new ManualResetEvent(false);
 			Stream ret_stream = null;
 			int length = 0;
 			try {
@@ -323,7 +323,7 @@ namespace Selbevio.Local
 		{
 			try {
 				var info = response.Result;
-				var key = info.TrackKey;
+				var key = response.Success ? info.TrackKey : DownloadingTrackKey.GetValueOrDefault ();
 				if (DownloadingTrackKey == null || key != DownloadingTrackKey.GetValueOrDefault()) {
 					Log.Info (TAG, "Unexpected track key. Ignoring result.");
 					return;
@@ -509,16 +509,16 @@ namespace Selbevio.Local
 		{
 			ThreadAssist.AssertInMainThread ();
 			var DownloadedCompleted = DownloadCompleted;
-			if (DownloadedCompleted != null) {
-				// Copy key for firing event later
-				ObjectKey key = ObjectKey.INVALID;
-				if (DownloadingTrackKey != null) {
-					key = DownloadingTrackKey.GetValueOrDefault();
-					
-					DownloadingTrackKey = null;
-					DownloadingTrackInfo = null;
-					downloader = null;
-					
+			// Copy key for firing event later; the download is over whether or not anyone listens
+			ObjectKey key = ObjectKey.INVALID;
+			if (DownloadingTrackKey != null) {
+				key = DownloadingTrackKey.GetValueOrDefault();
+				
+				DownloadingTrackKey = null;
+				DownloadingTrackInfo = null;
+				downloader = null;
+				
+				if (DownloadedCompleted != null) {
 					DownloadedCompleted (key);
 				}
 			}
@@ -529,16 +529,16 @@ namespace Selbevio.Local
 		{
 			ThreadAssist.AssertInMainThread ();
 			var DownloadedFailed = DownloadFailed;
-			if (DownloadedFailed != null) {
-				// Copy key for firing event later
-				ObjectKey key = ObjectKey.INVALID;
-				if (DownloadingTrackKey != null) {
-					key = DownloadingTrackKey.GetValueOrDefault();
-					
-					DownloadingTrackKey = null;
-					DownloadingTrackInfo = null;
-					downloader = null;
-					
+			// Copy key for firing event later; the download is over whether or not anyone listens
+			ObjectKey key = ObjectKey.INVALID;
+			if (DownloadingTrackKey != null) {
+				key = DownloadingTrackKey.GetValueOrDefault();
+				
+				DownloadingTrackKey = null;
+				DownloadingTrackInfo = null;
+				downloader = null;
+				
+				if (DownloadedFailed != null) {
 					DownloadedFailed (key, tryAgain);
 				}
 			}

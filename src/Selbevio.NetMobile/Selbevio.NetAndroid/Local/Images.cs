@@ -157,7 +157,7 @@ namespace Selbevio.Local
 			};
 
 			if (uris.Count > 0) {
-				foreach (var uri in uris) {
+				foreach (var uri in uris.ToList ()) {
 					Get (uri, image_loaded_callback);
 				}
 			} else {
@@ -319,6 +319,11 @@ namespace Selbevio.Local
 
             lock (queue_lock) {
                 thread_count--;
+                // a request queued after this worker found the queues empty
+                if (store_requests.Count > 0 || web_requests.Count > 0) {
+                    thread_count++;
+                    ThreadPool.QueueUserWorkItem (state => ProcessQueues ());
+                }
             }
 		}
 

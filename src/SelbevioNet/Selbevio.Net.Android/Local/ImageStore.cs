@@ -161,7 +161,7 @@ namespace Selbevio.Local {
             });
             
             if(uris.Count > 0) {
-                foreach(Uri uri in uris) {
+                foreach(Uri uri in new List<Uri>(uris)) {
                     Get (uri, stored);
                 }
             } else {
@@ -294,6 +294,11 @@ namespace Selbevio.Local {
             
             lock(queue_lock) {
                 thread_count--;                                
+                // a request queued after this worker found the queues empty
+                if(store_requests.Count > 0 || web_requests.Count > 0) {
+                    thread_count++;
+                    ThreadPool.QueueUserWorkItem(state => ProcessQueues());
+                }
             }
         }
 

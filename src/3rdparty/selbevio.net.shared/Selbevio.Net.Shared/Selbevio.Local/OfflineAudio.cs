@@ -147,7 +147,7 @@ namespace Selbevio.Local
                 return;
             }
 
-            ManualResetEvent wait = new ManualResetEvent(false);
+            using ManualResetEvent wait = new ManualResetEvent(false);
             Stream stream = null;
             int length = 0;
             try
@@ -302,8 +302,8 @@ namespace Selbevio.Local
             {
                 TrackPlaybackInfo info = response.Result;
 
-                if (info.TrackKey != DownloadingTrackKey.GetValueOrDefault() ||
-                    DownloadingTrackKey == null)
+                if (response.Success && (info.TrackKey != DownloadingTrackKey.GetValueOrDefault() ||
+                    DownloadingTrackKey == null))
                 {
                     Log.Info(TAG, "Unexpected track key. Ignoring OnTrackInfo result.");
                     return;

@@ -31,7 +31,7 @@ namespace Selbevio.Net.Selbevio.Local
             }
 
             Stream new_stream = null;
-            var wait = new ManualResetEvent (false);
+            using var wait = new ManualResetEvent (false);
 
             Action<object,Stream> stream_open = (key, stream) => {
                 new_stream = stream;
@@ -40,6 +40,8 @@ namespace Selbevio.Net.Selbevio.Local
 
             if (Append) {
                 Store.GetAppendStream (StoreKey, stream_open);
+            } else {
+                Store.GetReadWriteStream (StoreKey, stream_open);
             }
 
             wait.WaitOne ();

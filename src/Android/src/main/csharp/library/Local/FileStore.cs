@@ -230,7 +230,7 @@ namespace Selbevio.Local {
         
         
         public void GetReadWriteStream (object key, Action<object, Stream> streamReadyCallback) {
-            GetStream (key, FileMode.OpenOrCreate, FileAccess.ReadWrite, false, streamReadyCallback);
+            GetStream (key, FileMode.Create, FileAccess.ReadWrite, false, streamReadyCallback);
         }
         
         public void GetAppendStream (object key, Action<object, Stream> streamReadyCallback) {
@@ -332,7 +332,7 @@ namespace Selbevio.Local {
                     IsLowOnSpace = false;
                     IsOutOfSpace = false;
                 }
-                next_remaining_time_check = next_remaining_time_check.AddMinutes (DISK_SPACE_MIN_INTERVAL);
+                next_remaining_time_check = DateTime.Now.AddMinutes (DISK_SPACE_MIN_INTERVAL);
             }            
         }
         
@@ -380,7 +380,7 @@ namespace Selbevio.Local {
                 GetReadOnlyStream (key, (k, stream) => {
                     data = new byte [stream.Length];
                     using (stream) {
-                        stream.Read (data, 0, data.Length);
+                        stream.ReadExactly (data, 0, data.Length);
                     }
                 });
             } catch (Exception e) {
@@ -422,6 +422,9 @@ namespace Selbevio.Local {
         
         public void Clear () {
             Log.Info (TAG, "Clearing FileStore '{0}'", Name);
+            if (store == null) {
+                return;
+            }
             
             string search_path = MakePath ("*", false);
             foreach (string path in store.GetFileNames (search_path)) {
