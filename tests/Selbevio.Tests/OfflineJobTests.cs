@@ -74,6 +74,13 @@ namespace Selbevio.Tests
                 app.WaitFor ("IPlayerView.SetPosition (\"0:01\"", mark);
                 app.Server.Log = null;
                 Assert.DoesNotContain ("getPlaybackInfo", log.ToString ());
+
+                // played past 30 s, its "time" event is kept on the device; once uploaded, the device keeps none
+                app.Type ("do SeekStarted");
+                app.Type ("do SeekFinished 29500");
+                Assert.True (SpinWait.SpinUntil (() => KeptEvents ().Contains ("time"), 20000), "no time event kept");
+                app.OnMain (() => Session.IsManuallyOffline = false);
+                Assert.True (SpinWait.SpinUntil (() => !KeptEvents ().Contains ("tid"), 20000), "uploaded events still kept");
                 app.OnMain (() => { SelbevioPlayerFrontend.Close (); return true; });
             } finally {
                 app.OnMain (() => Session.IsManuallyOffline = false);
@@ -336,6 +343,12 @@ namespace Selbevio.Tests
                 }
                 Thread.Sleep (100);
             }
+        }
+
+        // The play events that the event log keeps on the device for a later upload, as text (off the main thread).
+        static string KeptEvents ()
+        {
+            return System.Text.Encoding.ASCII.GetString (FileStorage.GetStorage ("eventlog").GetBytes ("events") ?? new byte [0]);
         }
 
         // The device copy of a track as the player's stream reads it (off the main thread), or null.

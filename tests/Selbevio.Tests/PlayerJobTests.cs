@@ -140,7 +140,8 @@ namespace Selbevio.Tests
             int mark = app.Output.Length;
             app.Type ("do NextClicked");
             app.WaitFor ("IPlayerView.SetTrackName (\"Harbour Wall\")", mark);
-            WaitUntil (() => SelbevioPlayerFrontend.IsPlaying);
+            // a manual skip loads the track after the backend's short delay
+            WaitUntil (() => Selbevio.App.AppPlayer.Backend.CurrentStream != null && SelbevioPlayerFrontend.IsPlaying);
             mark = app.Output.Length;
             app.Type ("do SeekStarted");
             app.Type ("do SeekFinished 186000");

@@ -41,6 +41,13 @@ namespace Selbevio.Tests
         }
 
         [Fact]
+        public void AnEmptyListOrAStartPastItsEndSequencesToNoTrack ()
+        {
+            Assert.Equal (PlaybackKey.Empty, Sequenced (Keys (0), 0).CurrentTrackKey);
+            Assert.Equal (PlaybackKey.Empty, Sequenced (Keys (3), 3).CurrentTrackKey);
+        }
+
+        [Fact]
         public void SkipsTracksThatCannotStream ()
         {
             var keys = Keys (5, 1, 2, 4);

@@ -281,6 +281,7 @@ namespace Selbevio.Player
         public virtual void Stop ()
         {
             lock (sequencer) {
+                CancelFuturePlay ();
                 StreamManager.UnloadAll ();
             }
         }
@@ -589,7 +590,7 @@ namespace Selbevio.Player
         {
             if (!ThreadAssist.InMainThread) {
                 ThreadAssist.ProxyToMain (() => {
-                    PlayTrackFromLoadedSource (advance, isManualPlay, false);
+                    PlayTrackFromLoadedSource (advance, isManualPlay, manualPlayShouldDelay);
                 });
                 return;
             }
@@ -665,7 +666,7 @@ namespace Selbevio.Player
                     SendStreamDownloadProgress (key, downloadProgress, true);
                     HandleReadyStream (stream);
                 }
-            });
+            }, ThreadAssist.ProxyToMain);
         }
         
         private void CancelFuturePlay ()

@@ -291,7 +291,8 @@ namespace Selbevio.Player
                         if (this.events.Count > 0) {
                             this.UploadEvents();
                         } else {
-                            // all uploaded, update persisted store
+                            // all uploaded, update persisted store (which may still hold the uploaded events)
+                            this.has_new_events = true;
                             this.PersistEvents();
                         }
                     }

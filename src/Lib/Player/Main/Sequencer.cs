@@ -232,8 +232,10 @@ namespace Selbevio.Player
 		
 			shuffled_track_keys = track_keys.KnuthShuffle ();
 
-			var track_key = track_keys[initialIndex];
-			shuffled_track_keys.Swap (shuffled_track_keys.IndexOf (track_key), 0);
+			if (initialIndex >= 0 && initialIndex < track_keys.Count) {
+				var track_key = track_keys[initialIndex];
+				shuffled_track_keys.Swap (shuffled_track_keys.IndexOf (track_key), 0);
+			}
 			
 			if (shuffle) {
 				active_track_keys = shuffled_track_keys;

@@ -32,7 +32,7 @@ namespace Selbevio.Data {
 
 		public override int GetHashCode ()
 		{
-			return json_object != null ? json_object.GetHashCode () : 0;
+			return json_object != null ? json_object.ToString ().GetHashCode () : 0;
 		}
 
 		public override bool Equals (object obj)

@@ -57,9 +57,12 @@ namespace Selbevio.Ipc
 			}
 			
 			if (iterate_done_signal != null) {
+				iterate_done_signal.Set ();
 				iterate_done_signal.Dispose ();
 				iterate_done_signal = null;
 			}
+
+			base.DisposeResources ();
 		}
 		
 		protected override void OnStartBusMonitor ()
@@ -94,6 +97,7 @@ namespace Selbevio.Ipc
 		protected override void OnSignalBusMonitor ()
 		{
 			if (iterate_signal != null) {
+				iterate_done_signal.Reset ();
 				iterate_signal.Set ();
 				iterate_done_signal.WaitOne ();
 			}

@@ -229,10 +229,9 @@ namespace Selbevio.Ipc
 		protected void BusMonitorException (Exception e)
 		{
 			Log.Error (TAG, e, "{0}: BusMonitorException: stopping", OwnerName);
-			lock (entrypoint_lock) {
-				DisposeResources ();
-				IsRunning = false;
-			}
+			// not under entrypoint_lock: Stop and SignalBusMonitor hold it while they wait for this thread
+			DisposeResources ();
+			IsRunning = false;
 		}
 		
 		protected void BusMonitorPreIterationLoop ()

@@ -86,11 +86,11 @@ namespace Selbevio.Net
                 while(keep_running) {
                     string message = null;
                     lock(message_queue) {
-                        while(message_queue.Count == 0) {
+                        while(message_queue.Count == 0 && keep_running) {
                             Monitor.Wait(message_queue);
                         }
 
-                        message = message_queue.Dequeue();
+                        message = message_queue.Count > 0 ? message_queue.Dequeue() : null;
                     }
                     
                     if(!keep_running) {
@@ -132,6 +132,10 @@ namespace Selbevio.Net
                         socket = null;
                     } catch(Exception e) {
                         Log.Error(TAG, e, "Exception when trying to close socket");
+                        if(socket != null) {
+                            socket.Close();
+                            socket = null;
+                        }
                     }
                 }
             }
@@ -398,7 +402,10 @@ namespace Selbevio.Net
                 }
 
                 subscriptions.Add(topic);
-                socket.Send("SUB " + topic);
+                // sent again with all subscriptions when the socket connects
+                if(socket != null) {
+                    socket.Send("SUB " + topic);
+                }
             }
         }
         
@@ -410,7 +417,9 @@ namespace Selbevio.Net
                 }
                 
                 subscriptions.Remove(topic);
-                socket.Send("UNSUB " + topic);
+                if(socket != null) {
+                    socket.Send("UNSUB " + topic);
+                }
             }
         }
         
