@@ -122,7 +122,7 @@ namespace Selbevio.UI.Presenters
 					ListSource = cached_source;
 					ModelFactory.LoadAdditionalExtras<Source>(tk, SOURCE_EXTRAS,
 						delegate(Source result) {
-							if(Disposed) return;
+							if(Disposed || cached_source.Tracks == null) return;
 							// After we've got all the tracks, load the rest of the view
 							SetSource(cached_source, syncedOnly);
 							Load();
@@ -339,7 +339,7 @@ namespace Selbevio.UI.Presenters
 		{
 			if(ListSource != null && ListTracks != null)
 			{
-				SetSource(ListSource, !Session.IsSelbevioServiceAccessible);
+				SetSource(ListSource, synced_only || !Session.IsSelbevioServiceAccessible);
 			}
 			
 			Load();

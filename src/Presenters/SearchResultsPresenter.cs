@@ -106,7 +106,7 @@ namespace Selbevio.UI.Presenters
             // Find the top result type other than User
             Type type = null;
             foreach (var candidate in GetTypes (result)) {
-                if (candidate != typeof (User)) {
+                if (candidate != typeof (User) && result.Groups[candidate].Count > 0) {
                     type = candidate;
                     break;
                 }
@@ -134,6 +134,9 @@ namespace Selbevio.UI.Presenters
 
                 if (keys.Count > 0) {
                     Session.WebService.Get<Source> (keys, "tracks", response => {
+                        if (Disposed || response.Result == null || response.Result.Count == 0) {
+                            return;
+                        }
                         NavigationManager.Navigate (response.Result[0]);
                     });
                 }

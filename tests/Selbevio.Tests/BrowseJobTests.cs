@@ -97,6 +97,12 @@ namespace Selbevio.Tests
             printed = TypeAndWait ("do UpdatedQuery \"glass orchard\" true", "ISourceListView.State = Loaded");
             Assert.Contains ("== ISourceListView (type=a, key=a3)", printed);
             Assert.Contains ("3. Winter Garden (Live) (t9)", printed);
+
+            // play on load with only a user found: nothing is opened, the results show
+            app.Type ("back");
+            printed = TypeAndWait ("do UpdatedQuery Marchetti true", "ISearchResultsView.State = Loaded");
+            Assert.Contains ("Cleo Marchetti (s3)", printed);
+            Assert.DoesNotContain ("== ", printed);
         }
 
         [Fact]

@@ -112,6 +112,13 @@ namespace Selbevio.Tests
             Assert.True (filtered.IsLoaded);
             Assert.True (filtered.HasErrors);
             Assert.Equal (new ObjectKey [] { "t8301" }, filtered.Keys);
+
+            // an object that arrives broken fails the list, also when a later one fills its last slot
+            var broken = new ListModel<Track> (new ObjectKey [] { "t8303", "t8304" });
+            ModelFactory.Load<Track> (Json ("{'type': 't', 'key': 't8303', 'name': 'Lua', 'url': 'http://'}"));
+            ModelFactory.Load<Track> (TrackJson ("t8304", "Céu", 95));
+            Assert.True (broken.IsLoaded);
+            Assert.True (broken.HasErrors);
         }
 
         [Fact]
@@ -126,6 +133,7 @@ namespace Selbevio.Tests
             Assert.False (list.HasErrors);
             Assert.Equal (new ObjectKey [] { "t8401", "r8401" }, list.Keys);
             Assert.IsType<Artist> (list [1]);
+            Assert.False (((ObjectType)"zz").IsPlaylist);
         }
 
         [Fact]

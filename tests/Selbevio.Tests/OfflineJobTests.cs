@@ -161,6 +161,14 @@ namespace Selbevio.Tests
                 var tracks = app.WaitFor ("ISourceListView.SetList", mark);
                 Assert.Contains ("Paper Boats (t1)", tracks);
                 Assert.DoesNotContain ("(t7)", tracks);
+
+                // opened for its synced songs only, the list keeps to them when the service comes back
+                mark = app.Output.Length;
+                app.OnMain (() => Session.IsManuallyOffline = false);
+                tracks = app.WaitFor (shown => shown.Contains ("IConnectionStatusView.SetServiceAvailable (True)") &&
+                    shown.Contains ("ISourceListView.SetList"), mark);
+                Thread.Sleep (1000);
+                Assert.DoesNotContain ("(t7)", app.Output.Since (mark));
             } finally {
                 app.OnMain (() => Session.IsManuallyOffline = false);
                 SetOnDevice ("a", "a1", false);

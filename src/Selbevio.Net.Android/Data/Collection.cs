@@ -105,7 +105,7 @@ namespace Selbevio.Data
 		void LoadCachedCollectionData ()
 		{
 			if (cache.IsAvailable && cache.Has (key_cached_collection)) {
-				active_refresh_count++;
+				Interlocked.Increment(ref active_refresh_count);
 				ThreadPool.QueueUserWorkItem (state => {
 					Log.Info (TAG, "Loading cached collection");
 					try {
@@ -118,7 +118,7 @@ namespace Selbevio.Data
 						});
 					} catch (Exception e) {
 						Log.Error (TAG, e, "Exception deserializing cached collection");
-						active_refresh_count--;
+						Interlocked.Decrement(ref active_refresh_count);
 					}
 
 					ThreadAssist.ProxyToMain (() => {
@@ -139,7 +139,7 @@ namespace Selbevio.Data
 				return;
 			}
 
-			active_refresh_count++;
+			Interlocked.Increment(ref active_refresh_count);
 
 			Session.WebService.GetKeysInCollection (response => {
 				if (response != null && response.Result != null) {
@@ -148,7 +148,7 @@ namespace Selbevio.Data
 					});
 				} else {
 					Log.Warning(TAG, "Failed to call GetKeysInCollection");
-					active_refresh_count--;
+					Interlocked.Decrement(ref active_refresh_count);
 				}
 			}, current_version, ensureCurrent);
 		}
@@ -161,7 +161,7 @@ namespace Selbevio.Data
 
 				if (new_version <= current_version) {
 					Log.Info(TAG, "Collection cache is up to date");
-					active_refresh_count--;
+					Interlocked.Decrement(ref active_refresh_count);
 					return;
 				}
 
@@ -187,7 +187,7 @@ namespace Selbevio.Data
 
 			} catch (Exception e) {
 				Log.Error(TAG, "Error parsing collection data: {0}", e);
-				active_refresh_count--;
+				Interlocked.Decrement(ref active_refresh_count);
 			}
 		}
 
@@ -224,7 +224,7 @@ namespace Selbevio.Data
 				Log.Warning(TAG, "SetNewCollectionKeys called with version {0}. Current version is {1}", version, current_version);
 			}
 
-			active_refresh_count--;
+			Interlocked.Decrement(ref active_refresh_count);
 		}
 
 		void OnCollectionChanged(IEnumerable<ObjectKey> newOfflineKeys = null,

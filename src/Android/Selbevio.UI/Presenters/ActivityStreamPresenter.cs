@@ -71,9 +71,10 @@ namespace Selbevio.UI.Presenters
         protected override void Load()
         {
             this.view.State = ListViewState.Loading;
+            var requested_scope = this.scope_string;
             Session.WebService.GetActivityStream(
                 response => {
-                    if (!this.Disposed) {
+                    if (!this.Disposed && requested_scope == this.scope_string) {
                         this.SetUpdateSet(response.Result);
                     }
                 }, this.user, this.scope_string);

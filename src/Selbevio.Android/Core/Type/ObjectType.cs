@@ -72,7 +72,7 @@ namespace Selbevio.Data {
 		public bool Is (Type type)
 		{
 			Type real_type = RealType;
-			return real_type == type || real_type.IsSubclassOf (type);
+			return real_type == type || (real_type != null && real_type.IsSubclassOf (type));
 		}
 
 		public bool IsPlaylist {

@@ -50,6 +50,9 @@ namespace Selbevio.Data.Models {
         private void ForEachItemAdd(System.Collections.IEnumerable items) {
             foreach(object item in items) {
                 var artist = (Artist)item;
+                if(artist == null) {
+                    continue; // an unbound slot, added when its artist loads (Replace)
+                }
                 var group = group_array[ArtistGroup.GetGroupIndex(artist)];
                 
                 if(group.OnFilter(artist)) {
@@ -60,6 +63,9 @@ namespace Selbevio.Data.Models {
 
         private void ForEachItemRemove(System.Collections.IEnumerable items) {
             foreach(object item in items) {
+                if(item == null) {
+                    continue;
+                }
                 var artist = item as Artist;
                 Action perform_remove = () => {
                     var group = group_array[ArtistGroup.GetGroupIndex(artist)];
@@ -85,6 +91,10 @@ namespace Selbevio.Data.Models {
                 break;
               case System.Collections.Specialized.NotifyCollectionChangedAction.Remove:
                 ForEachItemRemove(args.OldItems);
+                break;
+              case System.Collections.Specialized.NotifyCollectionChangedAction.Replace:
+                ForEachItemRemove(args.OldItems);
+                ForEachItemAdd(args.NewItems);
                 break;
               case System.Collections.Specialized.NotifyCollectionChangedAction.Reset:
                 Rebuild();

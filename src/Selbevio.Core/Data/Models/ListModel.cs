@@ -134,14 +134,14 @@ namespace Selbevio.Data.Models {
 
 		protected override void OnUnboundSlotCountChanged(int oldCount, int newCount)
 		{
-			if (oldCount == 0 && newCount == 1) {
+			if (oldCount == 0 && newCount > 0) {
 				ModelFactory.ObjectCreated += OnModelCreated;
 				ModelFactory.ObjectCreationFailed += ModelCreationFailed;
 			} else if (oldCount == 1 && newCount == 0 || Count == 0) {
 				ModelFactory.ObjectCreated -= OnModelCreated;
 				ModelFactory.ObjectCreationFailed -= ModelCreationFailed;
 
-				DoneLoading(!HasErrors);
+				DoneLoading(!has_errors);
 			}
 		}
 

@@ -22,6 +22,10 @@ namespace Selbevio.Data.Models {
         public ListModelBase(ListModelBase<T> model) {
             unbound_slot_count = model.unbound_slot_count;
             items.AddRange(model.items);
+            // a copy fills its own unbound slots
+            if (unbound_slot_count > 0) {
+                OnUnboundSlotCountChanged(0, unbound_slot_count);
+            }
         }
 
         public ListModelBase(IEnumerable<ObjectKey> keys) {

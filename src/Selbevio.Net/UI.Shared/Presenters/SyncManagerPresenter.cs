@@ -97,7 +97,7 @@ namespace Selbevio.UI.Presenters
                     button_text = SelbevioCatalog.CheckNow;
                     secondary_text = SelbevioCatalog.GetSyncedCountSongs (total_tracks_synced);
                     view.SetSecondaryStatusText (secondary_text);
-                } else if (sync_coordinator.CanResume) {
+                } else if (unsynced_count > 0) {
                     primary_text = SelbevioCatalog.GetUnableToSyncCountSongs (unsynced_count);
                     if (sync_coordinator.CanResume)
                         button_text = SelbevioCatalog.ResumeSync;

@@ -100,6 +100,7 @@ namespace Selbevio.Data {
             IsCollaborating = data.GetValueOrFallback<bool> (IsCollaborating, "isCollaborating");
             IsSubscribed = data.GetValueOrFallback<bool> (IsSubscribed, "isSubscribed");
             ArtistsTooltip = data.GetValueOrFallback<string> (ArtistsTooltip, "artistsTooltip");
+            Description = data.GetValueOrFallback<string> (Description, "description");
         }
 
         public override bool IsInCollection {

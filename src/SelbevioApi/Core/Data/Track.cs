@@ -107,6 +107,7 @@ namespace Selbevio.Data {
             ArtistName = data.GetValueOrFallback<string> (ArtistName, "artist");
             AlbumName = data.GetValueOrFallback<string> (AlbumName, "album");
             AlbumArtistName = data.GetValueOrFallback<string> (AlbumArtistName, "albumArtist");
+            TrackNumber = data.GetValueOrFallback<int> (TrackNumber, "trackNum");
 
             ArtistKey = data.GetKey (ArtistKey, "artistKey");
             AlbumKey = data.GetKey (AlbumKey, "albumKey");

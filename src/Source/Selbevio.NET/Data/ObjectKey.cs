@@ -74,7 +74,7 @@ namespace Selbevio.Data
 
         public override int GetHashCode ()
         {
-            return value != null ? value.GetHashCode () : 0;
+            return !String.IsNullOrEmpty (value) ? value.GetHashCode () : 0;
         }
 
         public static bool operator == (ObjectKey a, ObjectKey b)

@@ -70,6 +70,7 @@ namespace Selbevio.UI.Presenters
         private void OnSessionConnectionStatusChanged(object sender, ConnectionStatusArgs args)
         {
             view.State = ListViewState.Loading;
+            Load();
         }
 
         private void model_Changed(object sender, EventArgs e)

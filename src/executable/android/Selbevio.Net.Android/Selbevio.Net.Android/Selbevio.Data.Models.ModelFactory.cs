@@ -177,8 +177,9 @@ namespace Selbevio.Data.Models
                 var weak_objects = weak_ref_map.Values;
                 objects = new List<ObjectModel> (weak_objects.Count);
                 foreach (var weak_ref in weak_objects) {
-                    if (weak_ref.IsAlive) {
-                        objects.Add (weak_ref.Target as ObjectModel);
+                    var model = weak_ref.Target as ObjectModel;
+                    if (model != null) {
+                        objects.Add (model);
                     }
                 }
             }

@@ -64,8 +64,8 @@ namespace Selbevio.Data.Models
             if (IsLoaded) {
                 return this;
             }
-            HasErrors = !success;
             IsLoaded = true;
+            HasErrors = !success;
             OnLoaded ();
             return this;
         }

@@ -16,6 +16,8 @@ namespace Selbevio.Data.Updates
             IsLoaded = true;
             HasErrors = !success;
             OnPropertyChanged (new PropertyChangedEventArgs ("IsLoaded"));
+            OnPropertyChanged (new PropertyChangedEventArgs ("IsLoading"));
+            OnPropertyChanged (new PropertyChangedEventArgs ("HasErrors"));
         }
 
         public bool HasErrors { get; private set; }
