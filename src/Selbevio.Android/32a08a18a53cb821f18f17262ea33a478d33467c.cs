@@ -17,7 +17,7 @@ namespace Selbevio.Local.Bson
 
       public override string ToString ()
       {
-        return "{IndexEntry key:" + (MappedEntries == null ? "null" : FirstMappedKey.ToString ()) + "}";
+        return "{IndexEntry key:" + (MappedEntries == null || MappedEntries.Count == 0 ? "null" : FirstMappedKey.ToString ()) + "}";
       }
 
       public IndexEntry FirstMappedEntry {

@@ -139,7 +139,7 @@ namespace Selbevio.Local.Bson
             IndexEntry entry;
             if (!index.TryGetValue(key, out entry))
                 return -1;
-            return entry.MappedEntries.Count;
+            return entry.MappedEntries != null ? entry.MappedEntries.Count : 0;
         }
 
         public int GetSyncedAlbumCountForArtist (ObjectKey artistKey) {

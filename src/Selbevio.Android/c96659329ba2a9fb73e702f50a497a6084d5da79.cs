@@ -120,6 +120,7 @@ namespace Selbevio.Local.Bson {
                 });
             } catch (Exception ex) {
                 callback(null, new BsonObjectDatabaseException (ex, "Exception when deserializing {0}; removing from FileStore", key));
+                return;
             }
             callback(model, null);
         }
@@ -152,7 +153,8 @@ namespace Selbevio.Local.Bson {
                 throw new ArgumentNullException ("callback");
 
             Action<Exception> update_indexes = (exception) => {
-              if (Indexes != null)
+              // nothing was stored after an exception: the indexes stay as they are
+              if (Indexes != null && exception == null)
                 Indexes.UpdateAll (model);
               else
                 Log.Warning (TAG, "Unable to update indexes.");

@@ -93,12 +93,16 @@ namespace Sqlite
         {
             if (runningInTransactionCallback == null)
                 throw new ArgumentNullException ("runningInTransactionCallback");
+            // a run inside another's transaction leaves the commit or rollback to the outer run
+            bool outer = !IsInTransaction;
             try {
                 BeginTransaction(transactionType);
                 runningInTransactionCallback();
-                Commit();
+                if (outer)
+                    Commit();
             } catch {
-                Rollback();
+                if (outer)
+                    Rollback();
                 throw;
             } 
         }

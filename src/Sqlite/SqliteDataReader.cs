@@ -39,6 +39,7 @@ namespace Sqlite
             
             if (dispose_wait != null) {
                 dispose_wait.WaitOne ();
+                dispose_wait.Dispose ();
                 dispose_wait = null;
             }
         }

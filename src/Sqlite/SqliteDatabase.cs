@@ -127,6 +127,7 @@ namespace Selbevio.Local.Sqlite
 			if (global::Sqlite.Native.Core.VersionNumber < 3007000) {
 				Log.Wtf (TAG, "Not enabling WAL journal mode because SQLite is too old ({0}). Throwing an exception because Selbevio requires WAL.",
 				         global::Sqlite.Native.Core.VersionNumber);
+				connection.Dispose ();
 				throw new InvalidOperationException ("Bailing because SQLite WAL is required (3.7+)");
 			} else if ((open_flags & OpenFlags.ReadOnly) != 0) {
 				Log.Info (TAG, "Not enabling WAL journal mode because of read-only connection");
@@ -136,6 +137,7 @@ namespace Selbevio.Local.Sqlite
 					Log.Info (TAG, "WAL journal mode enabled");
 				} catch (SqliteException e) {
 					Log.Error (TAG, e, "Unable to enable WAL journaling on a non-readonly database");
+					connection.Dispose ();
 					throw;
 				}
 			}

@@ -139,9 +139,9 @@ namespace Selbevio.Tests
 
             int mark = app.Output.Length;
             app.Type ("do NextClicked");
-            app.WaitFor ("IPlayerView.SetTrackName (\"Harbour Wall\")", mark);
-            // a manual skip loads the track after the backend's short delay
-            WaitUntil (() => Selbevio.App.AppPlayer.Backend.CurrentStream != null && SelbevioPlayerFrontend.IsPlaying);
+            var skipped = app.WaitFor ("IPlayerView.SetTrackName (\"Harbour Wall\")", mark);
+            // a manual skip loads the track after the backend's short delay: the seek comes once it plays
+            app.WaitFor ("IPlayerView.SetPosition (\"0:01\"", mark + skipped.IndexOf ("IPlayerView.SetTrackName (\"Harbour Wall\")"));
             mark = app.Output.Length;
             app.Type ("do SeekStarted");
             app.Type ("do SeekFinished 186000");

@@ -60,6 +60,14 @@ namespace Selbevio.Tests
                 throw new InvalidOperationException ();
             }));
             Assert.Equal (3, connection.CreateCommand ("SELECT COUNT(*) FROM Items").ExecuteScalar<int> ());
+
+            // a run inside another's callback is part of the outer transaction: the outer failure discards both
+            Assert.Throws<InvalidOperationException> (() => connection.RunInTransaction (() => {
+                connection.RunInTransaction (() => connection.CreateCommand ("DELETE FROM Items WHERE Count = 1").ExecuteNonQuery ());
+                connection.CreateCommand ("DELETE FROM Items WHERE Count = 2").ExecuteNonQuery ();
+                throw new InvalidOperationException ();
+            }));
+            Assert.Equal (3, connection.CreateCommand ("SELECT COUNT(*) FROM Items").ExecuteScalar<int> ());
         }
 
         [Fact]

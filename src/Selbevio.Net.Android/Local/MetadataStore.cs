@@ -83,7 +83,9 @@ namespace Selbevio.Local
         public void RemoveAllData ()
         {
             file_store.Clear ();
-            Indexes.RemoveAllIndexCaches ();
+            if (Indexes != null) {
+                Indexes.RemoveAllIndexCaches ();
+            }
         }
 
         // Indexable Item Methods
@@ -236,7 +238,9 @@ namespace Selbevio.Local
         public void RemoveOffline (ObjectKey key)
         {
             try {
-                Indexes.RemoveAll (key);
+                if (Indexes != null) {
+                    Indexes.RemoveAll (key);
+                }
                 file_store.Remove (key);
             } catch (Exception e) {
                 Log.Error (TAG, e, "Exception when trying to remove {0} from FileStore", key);
@@ -269,7 +273,7 @@ namespace Selbevio.Local
 
             Action load_remote = delegate {
                 if (processed_count >= model.Count) {
-                    if (!Session.IsSelbevioServiceAccessible) {
+                    if (!Session.IsSelbevioServiceAccessible || behavior == ObjectModelLoadBehavior.OfflineOnly) {
                         model.DoneLoading (true);
                     } else if (behavior == ObjectModelLoadBehavior.OfflineOnlyOnlineIfNeeded) {
                         GetRemote (model.Keys.Where (key => model [key] == null));
@@ -289,7 +293,7 @@ namespace Selbevio.Local
                 
                 GetFromOffline (key, offline_o => {
                     ++processed_count;
-                    if (offline_o != null || (offline_o == null && behavior != ObjectModelLoadBehavior.OfflineOnly)) {
+                    if (offline_o != null || (offline_o == null && behavior != ObjectModelLoadBehavior.OfflineOnly) || processed_count >= model.Count) {
                         load_remote ();
                     }
                 });

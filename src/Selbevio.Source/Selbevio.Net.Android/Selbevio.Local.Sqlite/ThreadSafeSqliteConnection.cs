@@ -208,7 +208,7 @@ namespace Selbevio.Local.Sqlite
         {
             var rows_affected = -1;
             Exception exception = null;
-			var wait = new ManualResetEvent(false);
+			using var wait = new ManualResetEvent(false);
 
 			AsyncExecuteNonQuery (command, (result, e) => {
 				rows_affected = result;
@@ -243,7 +243,7 @@ namespace Selbevio.Local.Sqlite
         {
             var scalar = default(T);
             Exception exception = null;
-			var wait = new ManualResetEvent(false);
+			using var wait = new ManualResetEvent(false);
 
 			AsyncExecuteScalar<T> (command, (result, e) => {
 				exception = e;
@@ -282,7 +282,7 @@ namespace Selbevio.Local.Sqlite
             var out_result = default(T);
             var result_success = false;
             Exception exception = null;
-            var wait = new ManualResetEvent(false);
+            using var wait = new ManualResetEvent(false);
 
             AsyncTryExecuteScalar<T> (command, (success, scalar, e) =>
             {

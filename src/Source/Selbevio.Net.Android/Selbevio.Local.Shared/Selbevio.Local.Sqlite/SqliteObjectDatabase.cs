@@ -276,7 +276,9 @@ namespace Selbevio.Local.Sqlite
             Playlist playlist = model as Playlist;
             
             if(album != null) {
-                yield return parent_delete_command(album.ArtistKey);
+                // only this album's link: the artist's other albums keep theirs
+                yield return Connection.CreateCommand("DELETE FROM ObjectKeys WHERE ParentObjectKey = :parent AND ObjectKey = :key",
+                    "parent", album.ArtistKey, "key", album.ObjectKey);
                 yield return parent_insert_command(album.ArtistKey, album.ObjectKey);
             }
             
@@ -393,7 +395,9 @@ namespace Selbevio.Local.Sqlite
                 where_builder.Append(',');
                 key_parameters.Add(parameter_name, key);
             }
-            where_builder.Length -= 1;
+            if(key_index > 0) {
+                where_builder.Length -= 1;
+            }
             where_builder.Append(')');
             
             Select(where_builder.ToString(), null, callback, null, key_parameters);
@@ -473,6 +477,8 @@ namespace Selbevio.Local.Sqlite
                 Connection.CreateCommand("DELETE FROM ObjectModels WHERE ObjectKey = :key", "key", key)
                     .ExecuteNonQuery();
                 Connection.CreateCommand("DELETE FROM ObjectKeys WHERE ObjectKey = :key", "key", key)
+                    .ExecuteNonQuery();
+                Connection.CreateCommand("DELETE FROM ObjectKeys WHERE ParentObjectKey = :key", "key", key)
                     .ExecuteNonQuery();
             });
         }

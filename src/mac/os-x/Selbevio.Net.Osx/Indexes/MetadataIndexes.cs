@@ -278,6 +278,7 @@ namespace Selbevio.Local.Indexes {
 					});
 				} catch (Exception e) {
 					Log.Error (TAG, e, "Unable to get stream for index '{0}'", index.Name);
+					success = false;
 					wait.Set ();
 				}
 
