@@ -93,10 +93,14 @@ namespace Sqlite
         {
             if (runningInTransactionCallback == null)
                 throw new ArgumentNullException ("runningInTransactionCallback");
-            // a run inside another's transaction leaves the commit or rollback to the outer run
-            bool outer = !IsInTransaction;
+            // a run inside another's transaction leaves the commit or rollback to the outer run; whether this run
+            // begins one is decided under the lock that begins it, so that no run begins a transaction it leaves open
+            bool outer = false;
             try {
-                BeginTransaction(transactionType);
+                lock (monitor) {
+                    outer = !IsInTransaction;
+                    BeginTransaction(transactionType);
+                }
                 runningInTransactionCallback();
                 if (outer)
                     Commit();
