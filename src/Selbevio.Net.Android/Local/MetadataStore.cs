@@ -293,9 +293,7 @@ namespace Selbevio.Local
                 
                 GetFromOffline (key, offline_o => {
                     ++processed_count;
-                    if (offline_o != null || (offline_o == null && behavior != ObjectModelLoadBehavior.OfflineOnly) || processed_count >= model.Count) {
-                        load_remote ();
-                    }
+                    load_remote ();
                 });
             }
             

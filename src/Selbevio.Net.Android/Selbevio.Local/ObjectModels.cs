@@ -148,9 +148,7 @@ public sealed class ObjectModels {
             } else {
                 GetFromOffline (key, o => {
                     processed_count++;
-                    if (o != null || (o == null && behavior != ObjectModelLoadBehavior.OfflineThenOnline) || processed_count >= model.Count) {
-                        load_remote ();
-                    }
+                    load_remote ();
                 });
             }
         }

@@ -69,7 +69,6 @@ namespace Selbevio.UI.Presenters
 
         private void OnSessionConnectionStatusChanged(object sender, ConnectionStatusArgs args)
         {
-            view.State = ListViewState.Loading;
             Load();
         }
 
