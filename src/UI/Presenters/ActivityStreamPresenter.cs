@@ -46,9 +46,7 @@ namespace Selbevio.UI.Presenters
                 this.scope_string = "user";
             }
 
-            string header;
-            header = SelbevioCatalog.GetRecentActivityString(user_text, this.user.LanguageGender);
-            view.HeaderView.Title = header;
+            view.HeaderView.Title = SelbevioCatalog.GetRecentActivityString(user_text, this.user.LanguageGender);
 
             if (show_scopes) {
                 view.HeaderView.RegisterScopeButton(new List<ScopeAction>() {
@@ -96,10 +94,10 @@ namespace Selbevio.UI.Presenters
                 case ListLoadType.DragLoad:
                     view.ShowDragLoadingIndicator = true;
                     Session.WebService.GetActivityStream(
-                        callback => {
+                        response => {
                             if (!this.Disposed) {
-                                if (callback.Success && callback.Result != null) {
-                                    this.SetUpdateSet(callback.Result);
+                                if (response.Success && response.Result != null) {
+                                    this.SetUpdateSet(response.Result);
                                 }
                                 view.ShowDragLoadingIndicator = false;
                             }
@@ -108,11 +106,11 @@ namespace Selbevio.UI.Presenters
                 case ListLoadType.ScrollLoad:
                     view.ShowScrollLoadingIndicator = true;
                     Session.WebService.GetActivityStream(
-                        callback => {
+                        response => {
                             if (!this.Disposed) {
-                                if (callback.Success && callback.Result != null) {
-                                    this.last_id = callback.Result.LastId;
-                                    this.view.AddRangeToUpdateSet(callback.Result);
+                                if (response.Success && response.Result != null) {
+                                    this.last_id = response.Result.LastId;
+                                    this.view.AddRangeToUpdateSet(response.Result);
                                 }
                                 view.ShowScrollLoadingIndicator = false;
                             }

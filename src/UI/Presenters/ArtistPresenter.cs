@@ -105,12 +105,12 @@ namespace Selbevio.UI.Presenters
 
         void OnMoreActivated (object sender, Type type)
         {
-            var ondemand_artists = new Dictionary<string,string> () {
+            var extras = new Dictionary<string,string> () {
                 { NavigationManager.EXTRAS_TYPE, type.Name },
                 { NavigationManager.EXTRAS_KEY, (string) artist.ObjectKey }
             };
 
-            NavigationManager.Navigate (typeof (IMoreSourcesView), ondemand_artists);
+            NavigationManager.Navigate (typeof (IMoreSourcesView), extras);
         }
 
         void SetResults (ListModel<Album> albums, ListModel<Track> tracks)

@@ -213,7 +213,7 @@ namespace Selbevio.UI.Presenters
                     int trackCount=Math.Min(collectionTrackKeys.Count,COLLECTION_STATION_COUNT);
                     var trackKeys = collectionTrackKeys.GetRange(0, trackCount);
 
-                    var radio = ModelFactory.Load<Radio> (ObjectType.FromRealType (typeof (Radio)), collection_key) as Radio;
+                    var radio = ModelFactory.Load<Radio> (ObjectType.FromRealType (typeof (Radio)), collection_key);
                     radio.Name = Vernacular.Catalog.GetString ("Your Collection Station");
                     radio.BaseIconUri = Session.CurrentUser.BaseIconUri;
                     radio.BigIcon = Session.CurrentUser.BigIcon;

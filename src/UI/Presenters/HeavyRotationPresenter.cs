@@ -40,12 +40,12 @@ namespace Selbevio.UI.Presenters
                 InitScope (scope);
             }
 
-            ListModel<ObjectModel> new_model = Load ((callback) => {
+            ListModel<ObjectModel> new_model = Load ((response) => {
                                                           if (Disposed) {
                                                               return;
                                                           }
 
-                                                          if (callback.Result != null && callback.Result.Count < 1) {
+                                                          if (response.Result != null && response.Result.Count < 1) {
                                                               scope = ScopeAction.Everyone;
                                                               if (show_scopes) {
                                                                   view.HeaderView.CurrentScope = ScopeAction.Everyone;

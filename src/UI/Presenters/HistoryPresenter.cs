@@ -49,7 +49,7 @@ namespace Selbevio.UI.Presenters
         protected override void view_ItemActionActivated(object sender, int index, ObjectModel item, object userData)
         {
 			if (item is Source) {
-				((IContextMenuView)view).ShowMenu (item as Source, userData);
+				view.ShowMenu (item as Source, userData);
 			} 
         }
         

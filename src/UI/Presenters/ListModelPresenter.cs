@@ -47,7 +47,7 @@ namespace Selbevio.UI.Presenters
 
         protected override void Load()
         {
-            var list = Load((callback) => { }, 0, EnableCaching);
+            var list = Load((response) => { }, 0, EnableCaching);
             SetList(list, null);
         }
 
@@ -57,11 +57,11 @@ namespace Selbevio.UI.Presenters
                 case ListLoadType.DragLoad:
                     if (SupportsDragLoad) {
                         view.ShowDragLoadingIndicator = true;
-                        Load((callback) => {
+                        Load((response) => {
 
                                 if (!Disposed) {
-                                    if (callback.Success && callback.Result != null)
-                                        SetList(callback.Result, null);
+                                    if (response.Success && response.Result != null)
+                                        SetList(response.Result, null);
 
                                     view.ShowDragLoadingIndicator = false;
                                 }
@@ -71,10 +71,10 @@ namespace Selbevio.UI.Presenters
                 case ListLoadType.ScrollLoad:
                     if (SupportsScrollLoad) {
                         view.ShowScrollLoadingIndicator = true;
-                        Load((callback) => {
+                        Load((response) => {
                                 if (!Disposed) {
-                                    if (callback.Success && callback.Result != null)
-                                        view.AddRangeToList(callback.Result);
+                                    if (response.Success && response.Result != null)
+                                        view.AddRangeToList(response.Result);
 
                                     view.ShowScrollLoadingIndicator = false;
                                 }

@@ -56,15 +56,14 @@ namespace Selbevio.UI.Presenters
 
         protected override void view_ItemActivated(object sender, int index, Source item)
         {
-            var source = (Source)item;
             var extras = new System.Collections.Generic.Dictionary<string, string>();
             extras.Add(NavigationManager.EXTRAS_DISABLE_MORE_BY_ARTIST, System.Convert.ToString (true));
-            NavigationManager.Navigate(source, extras);
+            NavigationManager.Navigate(item, extras);
         }
 
         protected override void view_ItemActionActivated(object sender, int index, Source item, object userData)
         {
-            ((IContextMenuView)view).ShowMenu(item, userData);
+            view.ShowMenu(item, userData);
         }
         
         protected override bool SupportsScrollLoad { get { return true; } }

@@ -32,7 +32,7 @@ namespace Selbevio.UI.Presenters
 
         protected override void view_ItemActionActivated(object sender, int index, Album item, object userData)
         {
-            ((IContextMenuView)view).ShowMenu(item, userData);
+            view.ShowMenu(item, userData);
         }
 
         protected override bool SupportsScrollLoad { get { return true; } }

@@ -96,7 +96,7 @@ namespace Selbevio.UI.Presenters
         protected override void view_ItemActionActivated(object sender, int index, Playlist item, object userData)
         {
             if (item is Source) {
-                view.ShowMenu(item as Source, userData);
+                view.ShowMenu(item, userData);
             }
         }
     }

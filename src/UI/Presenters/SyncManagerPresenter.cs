@@ -143,7 +143,7 @@ namespace Selbevio.UI.Presenters
                 return;
             }
             
-            if (total_tracks_to_sync == 0 && (state == OfflineSyncCoordinator.SyncState.Idle || state == 0)) {
+            if (total_tracks_to_sync == 0 && (state == OfflineSyncCoordinator.SyncState.Idle || state == OfflineSyncCoordinator.SyncState.Unavailable)) {
                 view.SetPrimaryStatusText (SelbevioCatalog.NoSongsToSync);
                 view.SetSecondaryStatusText(GetLastSyncText ());
             } else {
