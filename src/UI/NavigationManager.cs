@@ -75,8 +75,8 @@ namespace Selbevio.UI
                 if (type == ObjectType.Empty) {
                     type = ObjectType.FromRealType (item.GetType ());
                 }
-                all_extras[EXTRAS_TYPE] = (string)type;
-                all_extras[EXTRAS_KEY] = (string)item.ObjectKey;
+                all_extras[EXTRAS_TYPE] = type;
+                all_extras[EXTRAS_KEY] = item.ObjectKey;
             }
             if (extras != null) {
                 foreach (var extra in extras) {
