@@ -176,7 +176,7 @@ namespace Selbevio.Data
 
 		public override string ToString()
 		{
-			return (string)ObjectKey;
+			return ObjectKey;
 		}
 
 		public static implicit operator ObjectKey(ObjectModel model)

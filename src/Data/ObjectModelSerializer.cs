@@ -13,14 +13,12 @@ namespace Selbevio.Data {
 	public class ObjectModelSerializer : SelbevioBsonSerializer {
 		private static IEnumerable<DictionaryEntry> EvaluatePropertiesForObject (object selbevioObject)
 		{
-			var properties = from prop in ObjectModelReflection.GetPropertiesForType (selbevioObject.GetType ()).Values
+			return from prop in ObjectModelReflection.GetPropertiesForType (selbevioObject.GetType ()).Values
 				select new { prop, value = prop.Property.GetValue (selbevioObject, null) } into a
 				where a.value != null
 				select new { a.prop, value_type = a.value.GetType (), a.value } into a
 				where !a.value_type.IsValueType || !Activator.CreateInstance (a.value_type).Equals (a.value)
 				select new DictionaryEntry (a.prop.FieldName, a.value);
-
-			return properties;
 		}
 
 		public void Serialize (ObjectModel selbevioObject, string path)
@@ -83,7 +81,7 @@ namespace Selbevio.Data {
 					key = (ObjectKey)element.Value;
 					break;
 				case "data":
-					if (type == ObjectType.Empty || (string)key == (string)ObjectType.Empty) {
+					if (type == ObjectType.Empty || (string)key == (string)ObjectKey.Empty) {
 						throw new IOException ("ObjectModel serialization out of order; did not receive key or type elements before data");
 					}
 					var properties_for_type = ObjectModelReflection.GetPropertiesForType (type.RealType);

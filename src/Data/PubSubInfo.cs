@@ -39,15 +39,15 @@ namespace Selbevio.Data {
 		{
 			if (obj is PubSubInfo) {
 				PubSubInfo info = (PubSubInfo)obj;
-				string value = null;
+				string other_json = null;
 				if (info.json_object != null) {
-					value = info.json_object.ToString ();
+					other_json = info.json_object.ToString ();
 				}
-				string value2 = null;
+				string this_json = null;
 				if (json_object != null) {
-					value2 = json_object.ToString ();
+					this_json = json_object.ToString ();
 				}
-				return value2 == value;
+				return this_json == other_json;
 			}
 			return false;
 		}

@@ -137,9 +137,9 @@ namespace Selbevio.Data {
             Price = data.GetValueOrFallback<string> (Price, "price");
             PlayCount = data.GetValueOrFallback<long> (PlayCount, "playCount");
 
-            long tmp;
-            if (data.TryGetValue<long> ("duration", out tmp)) {
-                Duration = TimeSpan.FromSeconds (tmp);
+            long duration_seconds;
+            if (data.TryGetValue<long> ("duration", out duration_seconds)) {
+                Duration = TimeSpan.FromSeconds (duration_seconds);
             }
 
             if (data.ContainsKey ("tracks")) {
