@@ -32,8 +32,7 @@ namespace Selbevio.Ipc
 			writer.Write (message.IntArg1);
 			writer.Write (message.IntArg2);
 			
-			var json_data = message.JsonString;
-			writer.Write (json_data ?? String.Empty);
+			writer.Write (message.JsonString ?? String.Empty);
 		}
 	}
 }

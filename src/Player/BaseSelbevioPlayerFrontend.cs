@@ -29,7 +29,7 @@ namespace Selbevio.Player
         }
         protected abstract void OnSessionStatusChanged (object sender, SessionStatusArgs args);
 
-        protected bool is_background_messsage_bus_listening;
+        protected bool is_background_message_bus_listening;
 
         private object monitor = new object ();
 
@@ -202,12 +202,12 @@ namespace Selbevio.Player
 
         protected void HandleHelloMessage(HelloMessage message)
         {
-            is_background_messsage_bus_listening = true;
+            is_background_message_bus_listening = true;
         }
 
         protected void HandleGoodbyeMessage(GoodbyeMessage message)
         {
-            is_background_messsage_bus_listening = false;
+            is_background_message_bus_listening = false;
         }
 
         /*

@@ -108,12 +108,12 @@ namespace Selbevio.Player
         {
             ThreadAssist.AssertInMainThread ();
             
-            bool sendHello = false;
+            bool settingChanged = false;
             
             foreach (Message message in e) {
                 try {
                     if (message is SourceLoadRequestMessage) {
-                        LoadSource ((ISourceLoadRequest)(message as SourceLoadRequestMessage));
+                        LoadSource (message as SourceLoadRequestMessage);
                     } else if (message is HelloMessage) {
                         if (sequencer.Count > 0) {
                             Message[] messages;
@@ -156,14 +156,14 @@ namespace Selbevio.Player
                         var operationMessage = message as PlayerStateOperationMessage;
                         PerformPlayerStateOperation (operationMessage.Operation);
                     } else if (message is SettingChangedMessage) {
-                        sendHello = true;
+                        settingChanged = true;
                     }
                 } catch (Exception ex) {
                     Log.Error (TAG, ex, "Unhandled exception for message '{0}'", message);
                 }
             }
 
-            if (sendHello) {
+            if (settingChanged) {
                 Session.Settings.InvalidateCache ();
             }
         }
@@ -309,10 +309,10 @@ namespace Selbevio.Player
         
         protected void SkipPrevious (bool manualPlay)
         {
-            bool join = Position > SONG_RESTART_DURATION;
-            var direction = join ? SequenceDirection.Current : SequenceDirection.Previous;
+            bool restart = Position > SONG_RESTART_DURATION;
+            var direction = restart ? SequenceDirection.Current : SequenceDirection.Previous;
             
-            if (manualPlay && !join) {
+            if (manualPlay && !restart) {
                 EventReporter.TrackSkipped ();
             } else if (manualPlay) {
                 EventReporter.TrackSeek (TimeSpan.Zero);
@@ -1060,8 +1060,7 @@ namespace Selbevio.Player
                         delegate(object key, Stream stream) {
                             try {
                                 using (BinaryReader reader = new BinaryReader (stream)) {
-                                    var val = new BsonObject<BsonSerializer> (reader);
-                                    ApplyRestoredState (val);
+                                    ApplyRestoredState (new BsonObject<BsonSerializer> (reader));
                                 }
                             }
                             catch (Exception ex) {

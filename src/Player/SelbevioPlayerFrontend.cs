@@ -222,14 +222,14 @@ namespace Selbevio.Player
 		#region Testing Helpers
 		
 		private static Random random = new Random ();
-		private static FutureHandler<object> wb;
+		private static FutureHandler<object> gorilla_handler;
 		
 		public static void AddGorilla ()
 		{
 			var dt = TimeSpan.FromSeconds (random.Next (30, 90));
 			
-			if (wb == null) {
-				wb = new FutureHandler<object> (future => {
+			if (gorilla_handler == null) {
+				gorilla_handler = new FutureHandler<object> (future => {
 					try {
 						if (random.Next (0, 2) == 0) {
 							SkipPrevious ();
@@ -243,7 +243,7 @@ namespace Selbevio.Player
 				});
 			}
 			
-			Future.Schedule (dt, wb);
+			Future.Schedule (dt, gorilla_handler);
 		}
 		
 		#endregion

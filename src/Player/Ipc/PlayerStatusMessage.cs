@@ -1,7 +1,7 @@
 namespace Selbevio.Player.Ipc
 {
     /// <summary>
-    /// Notifies that hte current <see cref="Selbevio.Player.Ipc.PlayerStatus"/> has changed.
+    /// Notifies that the current <see cref="Selbevio.Player.PlayerStatus"/> has changed.
     /// </summary>
     public sealed class PlayerStatusMessage : Selbevio.Ipc.Message
     {
@@ -10,7 +10,7 @@ namespace Selbevio.Player.Ipc
         }
 
         /// <summary>
-        /// The <see cref="Selbevio.Player.Ipc.PlayerStatus"/> prior to this status change.
+        /// The <see cref="Selbevio.Player.PlayerStatus"/> prior to this status change.
         /// </summary>
         public PlayerStatus PreviousStatus {
             get { return (PlayerStatus)IntArg1; }
@@ -18,7 +18,7 @@ namespace Selbevio.Player.Ipc
         }
 
         /// <summary>
-        /// The <see cref="Selbevio.Player.Ipc.PlayerStatus"/> after the status change.
+        /// The <see cref="Selbevio.Player.PlayerStatus"/> after the status change.
         /// </summary>
         public PlayerStatus CurrentStatus {
             get { return (PlayerStatus)IntArg2; }
