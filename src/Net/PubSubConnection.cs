@@ -168,7 +168,7 @@ namespace Selbevio.Net
                         recByteCount = socket.Receive(buffer, buffer.Length, SocketFlags.None);
                     } catch(Exception e) {
                         if(e is SocketException) {
-                            if((e as SocketException).ErrorCode == 10004) {
+                            if((e as SocketException).ErrorCode == (int)SocketError.Interrupted) {
                                 Log.Info(TAG, "Socket interrupt");
                                 break;
                             }

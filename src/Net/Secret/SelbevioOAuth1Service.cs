@@ -39,9 +39,9 @@ namespace Selbevio.Net.Secret
             this.email = null;
             this.password = null;
             oauth_complete_callback = null;
-            AuthenticationStatus tmp = Credentials.IsAuthorized ? AuthenticationStatus.Authenticated : AuthenticationStatus.NotAuthenticated;
+            AuthenticationStatus oldstatus = Credentials.IsAuthorized ? AuthenticationStatus.Authenticated : AuthenticationStatus.NotAuthenticated;
             Credentials.ResetAuthorization ();
-            OnAuthenticationStatusChanged (tmp, AuthenticationStatus.NotAuthenticated);
+            OnAuthenticationStatusChanged (oldstatus, AuthenticationStatus.NotAuthenticated);
         }
 
         protected override void RequestOutOfBandToken ()

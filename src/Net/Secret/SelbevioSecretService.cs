@@ -521,7 +521,7 @@ namespace Selbevio.Net.Secret
                             "timestamp", timestamp),
                         result, false, false,
                         o => { result.Result = (JsonObject)o; },
-                        populatedInvoke => { callback (result); } );
+                        populateInvoked => { callback (result); } );
         }
         
         public void GetKeysInCollection (SelbevioResultCallback<JsonObject> callback, int lastVersion, bool ensureCurrent)
@@ -533,7 +533,7 @@ namespace Selbevio.Net.Secret
                             "ensureCurrent", ensureCurrent),
                         result, false, false,
                         o => { result.Result = (JsonObject)o; },
-                        populatedInvoke => { callback (result); } );
+                        populateInvoked => { callback (result); } );
         }
         
         public ListModel<RecommendedAlbum> GetUserRecommendations (SelbevioResultCallback<ListModel<RecommendedAlbum>> callback, User user, int count, bool showCached)
@@ -550,9 +550,9 @@ namespace Selbevio.Net.Secret
                                 Artist artist = null;
                             
                                 // may not have an album... null out the result
-                                object evt;
-                                if (apiobj.TryGetValue<object>("album", out evt)) {
-                                    var album_json = evt as JsonObject;
+                                object album_value;
+                                if (apiobj.TryGetValue<object>("album", out album_value)) {
+                                    var album_json = album_value as JsonObject;
                                     if(album_json != null && album_json.Count > 0) {
                                         album = ModelFactory.Load<Album> (album_json);
                                     }
@@ -563,9 +563,9 @@ namespace Selbevio.Net.Secret
                                 }
                                 
                                 // the artist is optional (and will possibly be dispayed in the UI)
-                                object artist_evt;
-                                if (apiobj.TryGetValue<object>("artist", out artist_evt)) {
-                                    var artist_json = artist_evt as JsonObject;
+                                object artist_value;
+                                if (apiobj.TryGetValue<object>("artist", out artist_value)) {
+                                    var artist_json = artist_value as JsonObject;
                                     if(artist_json != null && artist_json.Count > 0) {
                                         artist = ModelFactory.Load<Artist> (artist_json);
                                     }
@@ -661,7 +661,7 @@ namespace Selbevio.Net.Secret
                             // load groups
                             } else {
                                 foreach(JsonObject obj in (JsonArray)e.Value) {
-                                    var loaded = (ObjectModel) ModelFactory.Load<ObjectModel> (obj);
+                                    var loaded = ModelFactory.Load<ObjectModel> (obj);
                                     split_search_result.Groups[type].Add (loaded);
                                 }
                             }
@@ -706,7 +706,7 @@ namespace Selbevio.Net.Secret
                     QP (),
                     result, false, true, 
                     o => result.Result = (PubSubInfo)(JsonObject)o,
-                    populatedInvoke => callback (result) );
+                    populateInvoked => callback (result) );
     }
 
      public void GetApplicationMetadata (SelbevioResultCallback<JsonObject> callback, string consumerKey)
@@ -716,7 +716,7 @@ namespace Selbevio.Net.Secret
             QP (true, "consumer_key", consumerKey),
             result, false, false,
             o => { result.Result = (JsonObject)o; },
-            populatedInvoke => { callback (result); } );
+            populateInvoked => { callback (result); } );
      }
         
     public void SubmitAppLog (string log, string appName, bool synchronous = false, SelbevioResultCallback<bool> callback = null)

@@ -116,16 +116,16 @@ namespace Hyena.Net.OAuth
                 listen_thread.Start ();
                 
                 // Start a timeout thread
-                Thread timeout = new Thread (delegate () {
+                Thread timeout_watcher = new Thread (delegate () {
                     Thread.Sleep (Timeout);
                     Stop ();
                     if (!oauth_authentication_success) {
                         callback (false, null);
                     }
                 });
-                timeout.Name = "Auth Timeout Watcher";
-                timeout.IsBackground = true;
-                timeout.Start ();
+                timeout_watcher.Name = "Auth Timeout Watcher";
+                timeout_watcher.IsBackground = true;
+                timeout_watcher.Start ();
             }
         }
 
