@@ -12,8 +12,8 @@ namespace Selbevio.Local
 
     public DesktopFileStorageProvider(SessionImplementationBase session)
     {
-      var c_and_ds = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-      this.root_path = Path.Combine(c_and_ds, Path.Combine("Selbevio", session.AppId));
+      var app_data = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+      this.root_path = Path.Combine(app_data, Path.Combine("Selbevio", session.AppId));
       this.drive_info = new DriveInfo(Path.GetPathRoot(this.root_path));
     }
 

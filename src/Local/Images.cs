@@ -407,7 +407,7 @@ namespace Selbevio.Local
                 return;
             }
 
-            bool saved = Store.PutBytes (key: uri.Query, data: bytes);
+            Store.PutBytes (key: uri.Query, data: bytes);
         }
 
         protected abstract TMainThreadImage ProcessImageOnMainThreadImpl (TBackgroundThreadImage image);

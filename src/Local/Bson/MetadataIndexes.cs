@@ -215,21 +215,21 @@ namespace Selbevio.Local.Bson
         private void LoadIndexes ()
         {
             lock (indexes) {
-                bool need_restore = true;
-                bool need_rebuild = true;
+                bool load_cached_indexes = true;
+                bool indexes_loaded_from_cache = true;
 
-                if (need_restore) {
+                if (load_cached_indexes) {
                 using (Log.InfoTimer (TAG, "Loading indexes from cache")) {
                     foreach (var index in indexes) {
                         if (!LoadIndexFromCache (index)) {
-                            need_rebuild = false;
+                            indexes_loaded_from_cache = false;
                             break;
                         }
                     }
                 }
                 }
 
-                if (!need_rebuild) {
+                if (!indexes_loaded_from_cache) {
                     using (Log.InfoTimer (TAG, "Rebuilding all indexes from disk")) {
                         RebuildAllIndexesFromDisk (object_models);
                     }
