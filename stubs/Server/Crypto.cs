@@ -1,6 +1,6 @@
 // Replacement of the Selbevio music service's servers, written from the client's calls (src/): not the
 // service's code. This file: the encryption the client and the service share, written here from the
-// description at the top of src/Core/Selbevio/Util/CryptoHelper.cs (same algorithm, own code):
+// description at the top of src/CryptoHelper.cs (same algorithm, own code):
 //   Encrypt (key, data) = IV || AES-128-CBC (key, IV, data + PKCS#7), IV = first 16 bytes of HMAC-SHA256 (key, data)
 //   Decrypt checks the length, the padding and the IV; any failure is a CryptographicException.
 //   SERVER_AES_KEY = ASCII "Selbevio-server!"; shared secret = lower-case hex HMAC-SHA256 (UTF-8 user key, UTF-8 device id).

@@ -1,5 +1,5 @@
 // Replacement for part of the Hyena library (Hyena.Json), written from the callers in src/
-// (Core/Selbevio/Util/ApplicationProcess.cs writes its JSON log lines with these helpers).
+// (src/ApplicationProcess.cs writes its JSON log lines with these helpers).
 using System;
 using System.IO;
 using System.Text;

@@ -1,5 +1,5 @@
 // Replacement for part of the Hyena library (Hyena.Json.Bson.Writer), written from the callers in src/.
-// src/ only imports this namespace (a using directive in Selbevio.Data/Metadata/MetadataIndexes.cs);
+// src/ only imports this namespace (a using directive in src/Local/Bson/MetadataIndexes.cs);
 // no type of it is used, so it holds just this marker.
 namespace Hyena.Json.Bson.Writer
 {
