@@ -40,8 +40,7 @@ namespace Selbevio
 
                 try {
                     using(Stream stream = OpenStream(FileMode.Open, FileAccess.Read)) {
-                        var bson = new BsonObject<SelbevioBsonSerializer>(new BinaryReader(stream));
-                        settings = bson;
+                        settings = new BsonObject<SelbevioBsonSerializer>(new BinaryReader(stream));
                         isMigration = false;
                         return;
                     }

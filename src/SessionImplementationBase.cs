@@ -125,8 +125,7 @@ namespace Selbevio
                 Scope       = "trusted"
             };
 
-            string authString = OAuthAuthorizationString;
-            credentials.SetAuthorizationString(authString);
+            credentials.SetAuthorizationString(OAuthAuthorizationString);
 
 
             if (WebService == null) {
@@ -317,10 +316,10 @@ namespace Selbevio
                 if (current_user == null) {
                     Settings.Remove("CurrentUser");
                 } else {
-                    var ret = new MemoryStream();
-                    using (var w = new BinaryWriter(ret)) {
+                    var stream = new MemoryStream();
+                    using (var w = new BinaryWriter(stream)) {
                         new ObjectModelSerializer().Serialize(current_user, w);
-                        Settings["CurrentUser"] = ret.ToArray();
+                        Settings["CurrentUser"] = stream.ToArray();
                     }
                 }
             }

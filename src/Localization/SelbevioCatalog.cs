@@ -439,11 +439,11 @@ public static class SelbevioCatalog
 		string formatted = null;
 		if (when.Days >= 1) {
 			if (when.Days > 24) {
-				int months = (int)Math.Round ((double)when.Days / 30d);
+				int months = (int)Math.Round (when.Days / 30d);
 				formatted = Catalog.Format (Catalog.GetPluralString (
 					"{0} month ago", "{0} months ago", months, "{0} is the number of months"), months);
 			} else if (when.Days > 7) {
-				int weeks = (int)Math.Round ((double)when.Days / 7d);
+				int weeks = (int)Math.Round (when.Days / 7d);
 				formatted = Catalog.Format (Catalog.GetPluralString (
 					"{0} week ago", "{0} weeks ago", weeks, "{0} is the number of weeks"), weeks);
 			} else {
@@ -524,9 +524,9 @@ public static class SelbevioCatalog
 		return Catalog.Format (Catalog.GetString ("Following {0}", "{0} is the name of a user"), name);
 	}
 
-	public static string GetFollowActionString (bool canFollow)
+	public static string GetFollowActionString (bool canUnfollow)
 	{
-		return canFollow ? Catalog.GetString ("Unfollow") : Catalog.GetString ("Follow");
+		return canUnfollow ? Catalog.GetString ("Unfollow") : Catalog.GetString ("Follow");
 	}
 
 	public static string GetFollowsString (string name)
