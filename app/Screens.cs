@@ -76,7 +76,7 @@ namespace Selbevio.App
 
             // Artist page (EXTRAS_KEY: the artist) and its albums / songs (EXTRAS_TYPE: "Album" or "Track")
             Row.Of<IArtistView> ((view, args) => new ArtistPresenter (args.Key, view)),
-            Row.Of<IMoreSourcesView> ((view, args) => new MoreSourcesPresenter (view, (ObjectKey)args.Key, args.TypeName)),
+            Row.Of<IMoreSourcesView> ((view, args) => new MoreSourcesPresenter (view, args.Key, args.TypeName)),
 
             // Browse (EXTRAS_KEY: the user, none for the signed-in user)
             Row.Of<INewReleasesView> ((view, args) => new NewReleasesPresenter (view)),
@@ -210,7 +210,7 @@ namespace Selbevio.App
                 get {
                     var key = Get (NavigationManager.EXTRAS_KEY);
                     if (key == null && item != null) {
-                        key = (string)item.ObjectKey;
+                        key = item.ObjectKey;
                     }
                     return String.IsNullOrEmpty (key) ? null : key;
                 }
@@ -222,7 +222,7 @@ namespace Selbevio.App
                     var type = RawType;
                     foreach (var t in object_types) {
                         if (t.Name == type) {
-                            return (string)ObjectType.FromRealType (t);
+                            return ObjectType.FromRealType (t);
                         }
                     }
                     return type;
@@ -265,9 +265,9 @@ namespace Selbevio.App
                     return key;
                 }
 
-                var live = ModelFactory.GetInstance<ObjectModel> ((ObjectKey)key);
+                var live = ModelFactory.GetInstance<ObjectModel> (key);
                 if (live == null) {
-                    ModelFactory.Load<T> (ObjectType.FromRealType (typeof (T)), (ObjectKey)key);
+                    ModelFactory.Load<T> (ObjectType.FromRealType (typeof (T)), key);
                 } else if (!(live is T)) {
                     Log.Warning (TAG, "{0} is a {1}, not a {2}", key, live.GetType ().Name, typeof (T).Name);
                 }

@@ -185,7 +185,7 @@ namespace Selbevio.Host
     {
         public Slot (ObjectKey key)
         {
-            Key = (string)key;
+            Key = key;
         }
 
         public string Key { get; private set; }

@@ -823,7 +823,7 @@ namespace Selbevio.Host
         static string KeyOf (object item)
         {
             if (item is ObjectModel) {
-                return (string)((ObjectModel)item).ObjectKey;
+                return ((ObjectModel)item).ObjectKey;
             }
             if (item is Slot) {
                 return ((Slot)item).Key;

@@ -1,5 +1,5 @@
 // Replacement of the Selbevio music service's servers, written from the client's calls (src/): not the
-// service's code. This file: catalogue methods (get, look-ups, search, charts, new releases, heavy rotation,
+// service's code. This file: catalogue methods (get, search, charts, new releases, heavy rotation,
 // artist albums / tracks, stations, recommendations), each computed from the data and the request.
 using System;
 using System.Collections.Generic;
@@ -296,7 +296,7 @@ namespace Selbevio.Server
 
         #endregion
 
-        #region Artists, labels, codes
+        #region Artists
 
         IEnumerable<T> SortSources<T> (IEnumerable<T> items, string sort, Func<T, string> name, Func<T, DateTime> date, Func<T, long> plays)
         {

@@ -1,6 +1,6 @@
 // Replacement of the Selbevio music service's servers, written from the client's calls (src/): not the
 // service's code. This file: the user's collection (keys and version, add / remove, offline flags, the
-// offline "sync" check, listings by artist / album / track). A collection holds track and playlist keys;
+// offline "sync" check, listings by artist / album). A collection holds track and playlist keys;
 // artists and albums in it are shown as "rl<artist>_<user>" / "al<album>_<user>" objects (album artist).
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 // Replacement of the Selbevio music service's servers, written from the client's calls (src/): not the
 // service's code. This file: devices and playback (registerDevice's key exchange, updateDevice,
 // getPlaybackInfo with the encrypted stream URL and playback key, the one active player per account,
-// uploaded play events, pubsub connection details, playback tokens).
+// uploaded play events, pubsub connection details).
 using System;
 using System.Linq;
 using System.Security.Cryptography;

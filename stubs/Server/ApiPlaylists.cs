@@ -1,6 +1,6 @@
 // Replacement of the Selbevio music service's servers, written from the client's calls (src/): not the
 // service's code. This file: playlists (the user's groups and ordered list, create, add / remove tracks,
-// delete, collaboration, fields, order, playlists holding a track). Only the owner, or a collaborator
+// delete). Only the owner, or a collaborator
 // the playlist's collaboration mode admits, may change a playlist.
 using System;
 using System.Collections.Generic;

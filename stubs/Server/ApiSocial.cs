@@ -1,5 +1,5 @@
 // Replacement of the Selbevio music service's servers, written from the client's calls (src/): not the
-// service's code. This file: users and what they do (current user, find, follow / unfollow, followers,
+// service's code. This file: users and what they do (current user, follow / unfollow, followers,
 // following, the activity stream, play history, the server-side queue).
 using System;
 using System.Collections.Generic;

@@ -104,7 +104,7 @@ namespace Selbevio.Server
         public string ActivePlayer;
         public List<JsonNode> Events = new List<JsonNode> ();
         public JsonObject CarrierInfo; // stored by setCarrierSubscription (StoreInfo); grants nothing
-        public string PubSubTopic { get { return "user." + Key; } }
+        public string PubSubTopic { get { return PubSubServer.UserTopic (Key); } }
 
         public string DisplayName { get { return (FirstName + " " + LastName).Trim (); } }
 
@@ -191,7 +191,7 @@ namespace Selbevio.Server
             if (root.TryGetProperty ("app", out e)) {
                 App.ClientId = Str (e, "clientId");
                 App.ClientSecret = Str (e, "clientSecret");
-                App.TokenLifetimeSeconds = Int (e, "tokenLifetimeSeconds", 3600);
+                App.TokenLifetimeSeconds = Int (e, "tokenLifetimeSeconds", App.TokenLifetimeSeconds);
             }
             foreach (var a in Array (root, "oauth1Apps")) {
                 OAuth1Apps.Add (new OAuth1App {
@@ -201,7 +201,7 @@ namespace Selbevio.Server
             }
             if (root.TryGetProperty ("signup", out e)) {
                 InviteAllowed = Bool (e, "inviteAllowed", true);
-                MinimumAge = Int (e, "minimumAge", 13);
+                MinimumAge = Int (e, "minimumAge", MinimumAge);
             }
             if (root.TryGetProperty ("appVersions", out e) && e.ValueKind == JsonValueKind.Object) {
                 foreach (var p in e.EnumerateObject ()) {

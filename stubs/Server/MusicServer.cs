@@ -261,12 +261,12 @@ namespace Selbevio.Server
             probe.Start ();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop ();
-            return port < 65535 ? port : 0;
+            return port < IPEndPoint.MaxPort ? port : 0;
         }
 
         bool TryListen (int port)
         {
-            if (port <= 0 || port >= 65535) {
+            if (port <= 0 || port >= IPEndPoint.MaxPort) {
                 return false;
             }
             HttpListener l = null;

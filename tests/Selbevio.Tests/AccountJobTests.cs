@@ -15,7 +15,8 @@ using Selbevio.UI.Views;
 
 namespace Selbevio.Tests
 {
-    // DESIGN.md jobs 5 to 8, typed as a user would into the running app.
+    // Third-party authorization, settings, the log submission and the home screen, typed as a user would into the
+    // running app.
     [Collection ("App")]
     public class AccountJobTests
     {

@@ -19,7 +19,7 @@ using Selbevio.UI.Views;
 
 namespace Selbevio.Tests
 {
-    // DESIGN.md jobs 9 to 16 (search, sources, artists, discovery, collection, playlists, people), typed as a user
+    // Search, sources, artists, discovery, collection, playlists and people, typed as a user
     // would into the running app against the server replacement. Every change made is undone.
     [Collection ("App")]
     public class BrowseJobTests
@@ -326,7 +326,7 @@ namespace Selbevio.Tests
         }
     }
 
-    // What the lists the jobs show rest on.
+    // What the browse screens' lists rest on.
     public class BrowseRuleTests
     {
         public BrowseRuleTests ()

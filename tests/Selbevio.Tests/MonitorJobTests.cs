@@ -11,7 +11,7 @@ using Selbevio.UI.Views;
 
 namespace Selbevio.Tests
 {
-    // DESIGN.md job 24: the update check, maintenance mode and the subscription monitor, run in the app against the
+    // The update check, maintenance mode and the subscription monitor, run in the app against the
     // server replacement.
     [Collection ("App")]
     public class MonitorJobTests

@@ -12,7 +12,7 @@ using Selbevio.UI.Views;
 
 namespace Selbevio.Tests
 {
-    // DESIGN.md jobs 21 (offline sync), 22 (synced-only browsing) and 23 (cover images), and the sync rules they
+    // Offline sync, synced-only browsing and cover images, and the sync rules they
     // rest on, run in the app against the server replacement. Album a2 (t4-t6) and playlist p1 (t1, t7, t10, t13)
     // share no track; a1 (t1-t3) is The Lanterns' album in ada's collection.
     [Collection ("App")]

@@ -11,9 +11,9 @@ using Selbevio.UI.Views;
 
 namespace Selbevio.Tests
 {
-    // DESIGN.md jobs 17 to 20, typed as a user would into the running app: the player's frontend and backend joined
-    // by the two buses, the silent audio output, and the server replacement. The tracks last minutes: a seek near
-    // the end of one makes it finish.
+    // Playing, playing elsewhere, playback events and the saved queue, typed as a user would into the running app:
+    // the player's frontend and backend joined by the two buses, the silent audio output, and the server
+    // replacement. The tracks last minutes: a seek near the end of one makes it finish.
     [Collection ("App")]
     public class PlayerJobTests : IDisposable
     {

@@ -7,7 +7,7 @@ using Selbevio.UI.Views;
 
 namespace Selbevio.Tests
 {
-    // DESIGN.md jobs 1 and 2, typed as a user would into the running app.
+    // The intro screen and signing in, typed as a user would into the running app.
     [Collection ("App")]
     public class SignInJobTests
     {

@@ -8,7 +8,7 @@ using Selbevio.UI.Views;
 
 namespace Selbevio.Tests
 {
-    // DESIGN.md jobs 3 and 4, typed as a user would into the running app.
+    // Signing up (region check, invitation, registration), typed as a user would into the running app.
     [Collection ("App")]
     public class SignUpJobTests
     {

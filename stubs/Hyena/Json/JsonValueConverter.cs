@@ -9,7 +9,6 @@ namespace Hyena.Json
 {
     internal static class JsonValueConverter
     {
-        static readonly DateTime epoch = new DateTime (1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         public static bool TryConvert (object value, Type type, out object result)
         {
@@ -44,7 +43,7 @@ namespace Hyena.Json
                             DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out date)) {
                         result = date;
                     } else if (is_number) {
-                        result = epoch.AddSeconds (Convert.ToDouble (value, CultureInfo.InvariantCulture));
+                        result = DateTimeExtensions.Epoch.AddSeconds (Convert.ToDouble (value, CultureInfo.InvariantCulture));
                     }
                 } else if (type == typeof (string)) {
                     if (value is bool) {

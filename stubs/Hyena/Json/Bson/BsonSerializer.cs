@@ -31,7 +31,6 @@ namespace Hyena.Json.Bson
         const byte TypeInt64 = 0x12;
 
         static readonly Encoding utf8 = new UTF8Encoding (false);
-        static readonly long epoch_ticks = new DateTime (1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
 
         protected BinaryWriter Writer { get; set; }
 
@@ -238,7 +237,7 @@ namespace Hyena.Json.Bson
             if (value.Kind == DateTimeKind.Local) {
                 value = value.ToUniversalTime ();
             }
-            long ticks = value.Ticks - epoch_ticks;
+            long ticks = value.Ticks - DateTimeExtensions.Epoch.Ticks;
             long ms = ticks / TimeSpan.TicksPerMillisecond;
             if (ticks % TimeSpan.TicksPerMillisecond < 0) {
                 ms--;
@@ -356,10 +355,10 @@ namespace Hyena.Json.Bson
 
         static DateTime FromUnixMilliseconds (long ms)
         {
-            long min = (DateTime.MinValue.Ticks - epoch_ticks) / TimeSpan.TicksPerMillisecond;
-            long max = (DateTime.MaxValue.Ticks - epoch_ticks) / TimeSpan.TicksPerMillisecond;
+            long min = (DateTime.MinValue.Ticks - DateTimeExtensions.Epoch.Ticks) / TimeSpan.TicksPerMillisecond;
+            long max = (DateTime.MaxValue.Ticks - DateTimeExtensions.Epoch.Ticks) / TimeSpan.TicksPerMillisecond;
             ms = Math.Max (min, Math.Min (max, ms));
-            return new DateTime (epoch_ticks + ms * TimeSpan.TicksPerMillisecond, DateTimeKind.Utc);
+            return new DateTime (DateTimeExtensions.Epoch.Ticks + ms * TimeSpan.TicksPerMillisecond, DateTimeKind.Utc);
         }
 
         #endregion
