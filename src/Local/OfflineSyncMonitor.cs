@@ -2,7 +2,6 @@
 
 using System;
 using System.Collections.Generic;
-using System.Threading;
 
 using Hyena;
 using Hyena.Json;
@@ -78,7 +77,6 @@ namespace Selbevio.Local
                 if (data != null) {
                     // Call back out to get the already synced keys
                     get_already_synced (already_synced_keys => {
-                        ThreadPool.QueueUserWorkItem (state => {
 
                             var alreadySynced = new HashSet<ObjectKey> (already_synced_keys);
                             var actuallyOffline = new HashSet<ObjectKey> ();
@@ -103,7 +101,6 @@ namespace Selbevio.Local
                                     completeCallback (true);
                                 });
                             }
-                        });
                     });
                 } else {
                     #if LOGGING

@@ -82,6 +82,8 @@ namespace Selbevio.Tests
                 app.OnMain (() => Session.IsManuallyOffline = false);
                 Assert.True (SpinWait.SpinUntil (() => !KeptEvents ().Contains ("tid"), 20000), "uploaded events still kept");
                 app.OnMain (() => { SelbevioPlayerFrontend.Close (); return true; });
+                // stopped before the test ends, so that the next sync does not find the player playing
+                WaitUntil (() => !SelbevioPlayerFrontend.IsPlaying, "stopped");
             } finally {
                 app.OnMain (() => Session.IsManuallyOffline = false);
                 SetOnDevice ("a", "a2", false);
